@@ -1513,24 +1513,6 @@ namespace SolvaLin.Droid
         }
 
 
-        public static string RandomString(int length)
-        {
-            Random random = new Random();
-            return new string(Enumerable.Repeat("ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789", length)
-              .Select(s => s[random.Next(s.Length)]).ToArray());
-        }
-
-        public static int RandomNumber()
-        {
-
-            Random random = new Random();
-            int first = random.Next(0, 100);
-            int second = random.Next(0, 50);
-            int third = random.Next(2, 70);
-
-            return first + second + third;
-        }
-
 
         protected string GenerateDefaultValue(string sFieldDef, int i)
         {

@@ -76,7 +76,7 @@ namespace SolvaLin.Droid
             {
                 InitPage();
             }
-            global::SolvaLin.Droid.Class.ErrorLog.RegisterEvents();
+            global::SolvaLin.Droid.ErrorLog.RegisterEvents();
         }
         private void RequestLocationPermission()
         {
@@ -445,7 +445,7 @@ namespace SolvaLin.Droid
                         }
                         else
                         {
-                            responseString = responseString.Replace("|", Environment.NewLine);
+                            responseString = responseString.Replace("|", System.Environment.NewLine);
                             if (!responseString.Contains("No Msgs"))
                             {
                                 var alert = new Android.App.AlertDialog.Builder(this);

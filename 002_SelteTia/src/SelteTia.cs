@@ -17,7 +17,7 @@ namespace SelteTia
 
         #region setup_folder_stuff
 
-        public static string GetPELRITOFolder()
+        public static string GetKMTFolder()
         {
 
             string ExternalFolder = Android.OS.Environment.ExternalStorageDirectory.Path;
@@ -33,38 +33,57 @@ namespace SelteTia
         }
         public static string GetTempFolder()
         {
-            return GetPELRITOFolder() + "/Temp";
+            return GetKMTFolder() + "/Temp";
         }
-        public static string GetCacheFolder()
+        /// <summary>
+        /// The shared Cache folder, or with bJobCache the current job's own cache, which keeps
+        /// each job's form state (previous values, defect and child IDs) apart.
+        /// </summary>
+        public static string GetCacheFolder(bool bJobCache)
         {
-            return GetPELRITOFolder() + "/Cache";
+            if (!bJobCache) { return GetKMTFolder() + "/Cache"; }
+            string sJob = GetConfigSetting("CURRENTJOB");
+            return Directory.CreateDirectory(GetMobileDataFolder() + "/" + sJob + "/Cache").FullName;
+        }
+        /// <summary>A job's own cache is used once a current job is chosen.</summary>
+        public static bool GetJobCacheSetting()
+        {
+            return GetConfigSetting("CURRENTJOB") != "";
+        }
+        public static string GetLegacy()
+        {
+            return GetKMTFolder() + "/Legacy";
+        }
+        public static string GetGlobalSync()
+        {
+            return GetKMTFolder() + "/GlobalSync";
         }
         public static string GetMobileDataFolder()
         {
-            return GetPELRITOFolder() + "/MobileData";
+            return GetKMTFolder() + "/MobileData";
         }
         public static string GetFormsFolder()
         {
 
-            return GetPELRITOFolder() + "/Forms";
+            return GetKMTFolder() + "/Forms";
         }
         public static string GetOutBoxFolder()
         {
 
-            return GetPELRITOFolder() + "/Outbox";
+            return GetKMTFolder() + "/Outbox";
         }
         public static string GetConfigFile()
         {
-            return GetPELRITOFolder() + "/K-Config.txt";
+            return GetKMTFolder() + "/K-Config.txt";
         }
         public static string GetResourcesFolder()
         {
-            return GetPELRITOFolder() + "/Resources";
+            return GetKMTFolder() + "/Resources";
 
         }
         public static string GetLogFolder()
         {
-            return GetPELRITOFolder() + "/Logs";
+            return GetKMTFolder() + "/Logs";
         }
         #endregion
 
@@ -113,6 +132,36 @@ namespace SelteTia
         /// Appends to DebugLog.txt in the Logs folder. AppendText throws if that folder does not
         /// exist.
         /// </summary>
+        /// <summary>
+        /// Notes in Logs/JFLLog.txt which app version opened the current job, and how many
+        /// lines and bytes its job file held then.
+        /// </summary>
+        public static void LogJFLData(string sJob, string sVersion)
+        {
+            if (sJob == string.Empty) { return; }
+            string sJFL = GetMobileDataFolder() + "/" + sJob + "/" + sJob + ".JFL";
+            int iLines = System.IO.File.Exists(sJFL) ? System.IO.File.ReadAllLines(sJFL).Count(l => l.Trim() != string.Empty) : 0;
+            System.IO.File.AppendAllText(Path.Combine(GetLogFolder(), "JFLLog.txt"), StandardDate() + " " + sVersion + " " + sJob + " " + iLines + " lines " + Math.Max(GetFileLength(sJFL), 0) + " bytes" + PELRITONewLine());
+        }
+
+        public static string RandomString(int length)
+        {
+            Random random = new Random();
+            return new string(Enumerable.Repeat("ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789", length)
+              .Select(s => s[random.Next(s.Length)]).ToArray());
+        }
+
+        public static int RandomNumber()
+        {
+
+            Random random = new Random();
+            int first = random.Next(0, 100);
+            int second = random.Next(0, 50);
+            int third = random.Next(2, 70);
+
+            return first + second + third;
+        }
+
         public static void WriteToDebug(string Message)
         {
           
@@ -191,7 +240,7 @@ namespace SelteTia
         public static string GetConfigSetting(string sSetting)
         {
 
-            string fileName = GetPELRITOFolder() + "/K-Config.txt";
+            string fileName = GetKMTFolder() + "/K-Config.txt";
             return SelteTia.GetSetting(sSetting, fileName);
         }
 
@@ -629,7 +678,7 @@ namespace SelteTia
     }
 
 
-    public class PELRITOMaths
+    public class KMTMaths
     {
         public static double GetDist(double x1, double y1, double x2, double y2)
         {

@@ -1,0 +1,231 @@
+// Stand-in for Android.App: activities with their lifecycle and back stack, services, dialogs.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Android.Content;
+using Android.OS;
+using Android.Views;
+using Android.Widget;
+
+namespace Android.App
+{
+    public enum Result { Canceled = 0, Ok = -1, FirstUser = 1 }
+    public enum StartCommandResult { NotSticky = 2, Sticky = 1, RedeliverIntent = 3 }
+    [Flags] public enum StartCommandFlags { Redelivery = 1, Retry = 2 }
+    [Flags] public enum PendingIntentFlags { UpdateCurrent = 134217728, Immutable = 67108864 }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public class ActivityAttribute : Attribute
+    {
+        public bool MainLauncher { get; set; }
+        public string Name { get; set; }
+        public string Label { get; set; }
+        public string Icon { get; set; }
+        public string Theme { get; set; }
+        public bool AlwaysRetainTaskState { get; set; }
+        public Android.Content.PM.ScreenOrientation ScreenOrientation { get; set; }
+        public Android.Content.PM.ConfigChanges ConfigurationChanges { get; set; }
+        public bool NoHistory { get; set; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class IntentFilterAttribute : Attribute
+    {
+        public IntentFilterAttribute(string[] actions) { Actions = actions; }
+        public string[] Actions { get; }
+        public string[] Categories { get; set; }
+        public string DataScheme { get; set; }
+        public string DataHost { get; set; }
+        public string DataPath { get; set; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public class ServiceAttribute : Attribute
+    {
+        public string Name { get; set; }
+        public bool Exported { get; set; }
+    }
+
+    public class Application : ContextWrapper
+    {
+        public static new Context Context => ActivityThread.App;
+    }
+
+    public abstract class Service : ContextWrapper
+    {
+        public virtual void OnCreate() { }
+        public virtual StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId) => StartCommandResult.Sticky;
+        public virtual void OnDestroy() { }
+        public abstract IBinder OnBind(Intent intent);
+        public void StopSelf() => ActivityThread.StopService(new Intent(this, GetType()));
+    }
+
+    public class ActionBar : Java.Lang.Object
+    {
+        public bool IsShowing { get; private set; } = true;
+        public void Hide() => IsShowing = false;
+        public void Show() => IsShowing = true;
+    }
+
+    public class PendingIntent : Java.Lang.Object
+    {
+        PendingIntent(Intent intent) { Intent = intent; }
+        public Intent Intent { get; }
+        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(intent);
+    }
+
+    public class Activity : ContextWrapper
+    {
+        View _content;
+        internal Activity Caller;
+        internal int RequestCode = -1;
+        internal Result ResultCode = Result.Canceled;
+        internal Intent ResultData;
+        public bool Resumed { get; private set; }
+
+        public Intent Intent { get; set; }
+        public bool IsFinishing { get; private set; }
+        public ActionBar ActionBar { get; } = new ActionBar();
+        public Window Window { get; } = new Window();
+        public Java.Lang.Class Class => new Java.Lang.Class(GetType());
+        public View ContentView => _content;
+        public LayoutInflater LayoutInflater => new LayoutInflater(this);
+        public virtual MenuInflater MenuInflater => new MenuInflater(this);
+        public Android.Content.PM.ScreenOrientation RequestedOrientation { get; set; }
+
+        protected virtual void OnCreate(Bundle savedInstanceState) { }
+        protected virtual void OnStart() { }
+        protected virtual void OnRestart() { }
+        protected virtual void OnResume() { Resumed = true; }
+        protected virtual void OnPause() { Resumed = false; }
+        protected virtual void OnStop() { }
+        protected virtual void OnDestroy() { }
+        protected virtual void OnNewIntent(Intent intent) { }
+        protected virtual void OnActivityResult(int requestCode, Result resultCode, Intent data) { }
+        public virtual void OnWindowFocusChanged(bool hasFocus) { }
+        public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, Android.Content.PM.Permission[] grantResults) { }
+        public virtual void OnBackPressed() => Finish();
+
+        // The runtime's calls into the lifecycle.
+        internal void CallCreate() => OnCreate(null);
+        internal void CallStart() => OnStart();
+        internal void CallRestart() => OnRestart();
+        internal void CallResume() { OnResume(); Resumed = true; }
+        internal void CallPause() { OnPause(); Resumed = false; }
+        internal void CallStop() => OnStop();
+        internal void CallDestroy() => OnDestroy();
+        internal void CallActivityResult(int requestCode, Result resultCode, Intent data) => OnActivityResult(requestCode, resultCode, data);
+        public void DeliverNewIntent(Intent intent) => OnNewIntent(intent);
+        internal void CallPermissionsResult(int code, string[] perms) => OnRequestPermissionsResult(code, perms, perms.Select(_ => Android.Content.PM.Permission.Granted).ToArray());
+
+        public virtual void SetContentView(int layoutResID) => SetContentView(LayoutInflater.Inflate(layoutResID, null));
+        public virtual void SetContentView(View view) { _content = view; }
+        public T FindViewById<T>(int id) where T : View => _content?.FindViewById<T>(id);
+        public View FindViewById(int id) => _content?.FindViewById<View>(id);
+
+        public void StartActivityForResult(Intent intent, int requestCode) => ActivityThread.Launch(intent, this, requestCode);
+        public void StartActivityForResult(Type type, int requestCode) => StartActivityForResult(new Intent(this, type), requestCode);
+        public void SetResult(Result resultCode) { ResultCode = resultCode; }
+        public void SetResult(Result resultCode, Intent data) { ResultCode = resultCode; ResultData = data; }
+
+        public virtual void Finish()
+        {
+            if (IsFinishing) return;
+            IsFinishing = true;
+            ActivityThread.Finished(this);
+        }
+
+        public void FinishAffinity()
+        {
+            foreach (var a in ActivityThread.BackStack.ToList()) a.Finish();
+            Finish();
+        }
+
+        public void OverridePendingTransition(int enterAnim, int exitAnim) { }
+        public void RunOnUiThread(Action action) => ActivityThread.Post(action);
+    }
+
+    public class Dialog : Java.Lang.Object, IDialogInterface
+    {
+        public Dialog(Context context) { Owner = context as Activity; }
+        internal Activity Owner;
+        public string Title { get; set; }
+        public string Message { get; set; }
+        public View View { get; set; }
+        public bool Cancelable { get; set; } = true;
+        public bool IsShowing => ActivityThread.Dialogs.Contains(this);
+        internal IDialogInterfaceOnDismissListener DismissListener;
+        public readonly List<(string Text, int Which, EventHandler<DialogClickEventArgs> Handler)> Buttons = new List<(string, int, EventHandler<DialogClickEventArgs>)>();
+        public string[] Items;
+        internal EventHandler<DialogClickEventArgs> ItemHandler;
+
+        public virtual void SetContentView(int layoutResID) => View = new LayoutInflater(Owner).Inflate(layoutResID, null);
+        public virtual void SetContentView(View view) => View = view;
+        public void SetTitle(string title) => Title = title;
+        public void SetCancelable(bool flag) => Cancelable = flag;
+        public T FindViewById<T>(int id) where T : View => View?.FindViewById<T>(id);
+
+        public void Show()
+        {
+            if (!IsShowing) ActivityThread.Dialogs.Add(this);
+        }
+
+        public void Dismiss()
+        {
+            if (!ActivityThread.Dialogs.Remove(this)) return;
+            DismissListener?.OnDismiss(this);
+        }
+
+        public void Cancel() => Dismiss();
+        public void Hide() => Dismiss();
+
+        /// <summary>The user presses a button: the dialog closes and the button's handler runs.</summary>
+        public bool Press(string text)
+        {
+            var b = Buttons.FirstOrDefault(x => string.Equals(x.Text, text, StringComparison.OrdinalIgnoreCase));
+            if (b.Text == null) return false;
+            Dismiss();
+            b.Handler?.Invoke(this, new DialogClickEventArgs(b.Which));
+            return true;
+        }
+
+        public bool Choose(string text)
+        {
+            int i = Items == null ? -1 : Array.FindIndex(Items, x => string.Equals(x, text, StringComparison.OrdinalIgnoreCase));
+            if (i < 0) return false;
+            Dismiss();
+            ItemHandler?.Invoke(this, new DialogClickEventArgs(i));
+            return true;
+        }
+    }
+
+    public class AlertDialog : Dialog
+    {
+        public AlertDialog(Context context) : base(context) { }
+
+        public class Builder : Java.Lang.Object
+        {
+            readonly AlertDialog _d;
+            public Builder(Context context) { _d = new AlertDialog(context); }
+            public Builder SetTitle(string title) { _d.Title = title; return this; }
+            public Builder SetMessage(string message) { _d.Message = message; return this; }
+            public Builder SetView(View view) { _d.View = view; return this; }
+            public Builder SetCancelable(bool cancelable) { _d.Cancelable = cancelable; return this; }
+            public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler) => Button(text, -1, handler);
+            public Builder SetNegativeButton(string text, EventHandler<DialogClickEventArgs> handler) => Button(text, -2, handler);
+            public Builder SetNeutralButton(string text, EventHandler<DialogClickEventArgs> handler) => Button(text, -3, handler);
+            public Builder SetItems(string[] items, EventHandler<DialogClickEventArgs> handler) { _d.Items = items; _d.ItemHandler = handler; return this; }
+            public Builder SetOnDismissListener(IDialogInterfaceOnDismissListener listener) { _d.DismissListener = listener; return this; }
+
+            Builder Button(string text, int which, EventHandler<DialogClickEventArgs> handler)
+            {
+                _d.Buttons.RemoveAll(b => b.Which == which);
+                _d.Buttons.Add((text, which, handler));
+                return this;
+            }
+
+            public AlertDialog Create() => _d;
+            public AlertDialog Show() { _d.Show(); return _d; }
+        }
+    }
+}
