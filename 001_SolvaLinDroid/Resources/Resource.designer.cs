@@ -72,6 +72,25 @@ namespace SolvaLin.Droid
             public const int btnJobs = 2131230745;
             public const int btnSettings = 2131230746;
             public const int btnSync = 2131230747;
+            public const int txtEditTitle = 2131230748;
+            public const int edtEditValue = 2131230749;
+            public const int btnEditOk = 2131230750;
+            public const int txtListTitle = 2131230751;
+            public const int lstEntries = 2131230752;
+            public const int btnListOk = 2131230753;
+            public const int txtPickerTitle = 2131230754;
+            public const int timePicker = 2131230755;
+            public const int btnTimeOk = 2131230756;
+            public const int txtSketchTitle = 2131230757;
+            public const int imgSketch = 2131230758;
+            public const int btnSketchClear = 2131230759;
+            public const int btnSketchSave = 2131230760;
+            public const int lstForms = 2131230761;
+            public const int EditImageView = 2131230762;
+            public const int accept = 2131230763;
+            public const int refresh = 2131230764;
+            public const int cancel = 2131230765;
+            public const int tool = 2131230766;
 
             static Id()
             {
@@ -87,6 +106,13 @@ namespace SolvaLin.Droid
             public const int spinnerlayout = 2130903043;
             public const int Test = 2130903044;
             public const int MainController = 2130903045;
+            public const int EditTextField = 2130903046;
+            public const int FormListProperty = 2130903047;
+            public const int DatePicker = 2130903048;
+            public const int TimePicker = 2130903049;
+            public const int SignatureActivity = 2130903050;
+            public const int FormSelectionController = 2130903051;
+            public const int EditImage = 2130903052;
 
             static Layout()
             {
@@ -99,6 +125,16 @@ namespace SolvaLin.Droid
             public const int ApplicationName = 2131034112;
 
             static String()
+            {
+                global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+            }
+        }
+
+        public partial class Menu
+        {
+            public const int EditImageMenu = 2131165184;
+
+            static Menu()
             {
                 global::Android.Runtime.ResourceIdManager.UpdateIdValues();
             }

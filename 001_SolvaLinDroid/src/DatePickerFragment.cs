@@ -37,7 +37,7 @@ namespace SolvaLin.Droid
                 currently.Year, currently.Month - 1, currently.Day);
         }
 
-        public void OnDateSet(DatePicker view, int year, int monthOfYear, int dayOfMonth)
+        public void OnDateSet(Android.Widget.DatePicker view, int year, int monthOfYear, int dayOfMonth)
         {
             // Add one back to turn the picker's 0-based month into a DateTime month, so 2 becomes
             // March.

@@ -170,10 +170,9 @@ namespace SolvaLin.Droid
         private void Accept_Click(object sender, EventArgs e)
         {
             string[] arr = sImagePath.Split('/');
-            // The folder and file name are taken from path segments 6 and 7, so sImagePath must
-            // have at least eight '/'-separated parts. For example, ".../Job/a.jpg" gives "<data
-            // folder>/Job/Original-a.jpg".
-            string originalImage = SelteTia.SelteTia.GetMobileDataFolder() + "/" + arr[6]+ "/Original-" + arr[7];
+            // The folder and file name are the path's last two segments. For example,
+            // ".../Job/a.jpg" gives "<data folder>/Job/Original-a.jpg".
+            string originalImage = SelteTia.SelteTia.GetMobileDataFolder() + "/" + arr[arr.Length - 2]+ "/Original-" + arr[arr.Length - 1];
             // Save has to run before the bitmaps are recycled, because it reads the image view,
             // which still shows _bmp.
             SaveEditImage(sImagePath, originalImage);

@@ -24,6 +24,10 @@ namespace SolvaLin.Droid
             SetContentView(Resource.Layout.MainController);
             _txtCurrentJob = FindViewById<TextView>(Resource.Id.txtCurrentJob);
             _txtGpsState = FindViewById<TextView>(Resource.Id.txtGpsState);
+            FindViewById<Button>(Resource.Id.btnRecord).Click += delegate
+            {
+                StartActivityForResult(typeof(FormSelectionController), 1);
+            };
 
             string sSpeechVer = Intent.GetStringExtra("SpeechVer");
             if (!string.IsNullOrEmpty(sSpeechVer))

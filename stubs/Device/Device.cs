@@ -39,6 +39,8 @@ namespace Device
         public string Start()
         {
             var app = AppAssembly;
+            // The phone is set up for the UK, as the app's dates and speech are.
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = new CultureInfo("en-GB");
             ActivityThread.Init(app, _storage, _data);
             app.GetType("Java.Interop.__TypeRegistrations").GetMethod("RegisterPackages", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, null);
             Type launcher = app.GetTypes().First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
@@ -75,7 +77,11 @@ namespace Device
                         {
                             int n = int.Parse(a[1]);
                             if (av is Spinner sp && cmd == "tap") sp.SetSelection(n);
-                            else if (cmd == "tap") av.PerformItemClick(null, n, n);
+                            else if (cmd == "tap")
+                            {
+                                if (av is ListView lv && lv.ChoiceMode == ChoiceMode.Multiple) lv.SetItemChecked(n, !lv.IsItemChecked(n));
+                                av.PerformItemClick(null, n, n);
+                            }
                             else av.PerformItemLongClick(n);
                         }
                         else if (!v.Enabled) return a[0] + " is disabled";
@@ -85,9 +91,12 @@ namespace Device
                     }
                 case "type":
                     {
-                        var v = FindView(a[0]) as TextView;
-                        if (v == null) return "no edit box " + a[0];
-                        v.Text = string.Join(" ", a.Skip(1));
+                        var v = FindView(a[0]);
+                        string text = string.Join(" ", a.Skip(1));
+                        if (v is DatePicker dp) { var d = DateTime.Parse(text); dp.UpdateDate(d.Year, d.Month - 1, d.Day); }
+                        else if (v is TimePicker tp) { var t = TimeSpan.Parse(text); tp.Hour = t.Hours; tp.Minute = t.Minutes; }
+                        else if (v is TextView tv) tv.Text = text;
+                        else return "no edit box " + a[0];
                         return null;
                     }
                 case "touch":
@@ -121,6 +130,13 @@ namespace Device
                             else intent.PutExtra(key, value);
                         }
                         (Current ?? (Context)ActivityThread.App).StartActivity(intent);
+                        return null;
+                    }
+                case "shot":
+                    {
+                        var iv = FindView(a[0]) as ImageView;
+                        if (iv?.Bitmap == null) return "no bitmap shown in " + a[0];
+                        using (var f = File.Create(a[1])) iv.Bitmap.Compress(Android.Graphics.Bitmap.CompressFormat.Png, 100, f);
                         return null;
                     }
                 case "gps":
@@ -184,7 +200,7 @@ namespace Device
         /// <summary>A view by its Resource.Id name; "dialog" is the open dialog's edit box.</summary>
         public View FindView(string name)
         {
-            if (name == "dialog") return ActivityThread.Dialogs.LastOrDefault()?.View?.Descendants().OfType<EditText>().FirstOrDefault();
+            if (name == "dialog") return ActivityThread.Dialogs.LastOrDefault()?.View?.Descendants().FirstOrDefault(v => v is EditText || v is DatePicker || v is TimePicker);
             int id = ActivityThread.ResourceId("Id", name);
             return id == 0 ? null : Views().FirstOrDefault(v => v.Id == id);
         }
@@ -226,8 +242,10 @@ namespace Device
             if (v is AdapterView av && av.Count > 0)
             {
                 int sel = v is Spinner sp ? sp.SelectedItemPosition : -1;
-                sb.Append(" [").Append(string.Join(" | ", Enumerable.Range(0, av.Count).Select(i => (i == sel ? "*" : "") + av.GetItemAtPosition(i)))).Append(']');
+                sb.Append(" [").Append(string.Join(" | ", Enumerable.Range(0, av.Count).Select(i => (i == sel ? "*" : "") + (v is ListView lv && lv.IsItemChecked(i) ? "[x] " : "") + av.GetItemAtPosition(i)))).Append(']');
             }
+            if (v is DatePicker date) sb.Append(' ').Append(new DateTime(date.Year, date.Month + 1, date.DayOfMonth).ToString("yyyy-MM-dd"));
+            if (v is TimePicker time) sb.Append(' ').Append(time.Hour.ToString("00")).Append(':').Append(time.Minute.ToString("00"));
             sb.AppendLine();
         }
     }

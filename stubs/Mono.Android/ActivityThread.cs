@@ -125,6 +125,11 @@ namespace Android.App
         internal static void Launch(Intent intent, Activity caller, int requestCode)
         {
             Type t = intent.ComponentType;
+            if (intent.Action == Android.Provider.MediaStore.ActionImageCapture && caller != null)
+            {
+                Camera.TakePicture(intent, caller, requestCode);
+                return;
+            }
             if (!IsAppActivity(t))
             {
                 if (t != null && typeof(Service).IsAssignableFrom(t)) { StartService(intent); return; }
@@ -149,9 +154,42 @@ namespace Android.App
             });
         }
 
+        /// <summary>The phone's camera app: it writes a JPEG of what it sees to the path asked for.</summary>
+        static class Camera
+        {
+            public static void TakePicture(Intent intent, Activity caller, int requestCode)
+            {
+                string path = (intent.GetParcelableExtra(Android.Provider.MediaStore.ExtraOutput) as Android.Net.Uri)?.Path;
+                Post(() =>
+                {
+                    var result = Result.Canceled;
+                    if (path != null)
+                    {
+                        Directory.CreateDirectory(Path.GetDirectoryName(path));
+                        using (var bmp = new SkiaSharp.SKBitmap(640, 480))
+                        using (var c = new SkiaSharp.SKCanvas(bmp))
+                        using (var sky = new SkiaSharp.SKPaint { Color = new SkiaSharp.SKColor(120, 170, 230) })
+                        using (var ground = new SkiaSharp.SKPaint { Color = new SkiaSharp.SKColor(90, 140, 70) })
+                        {
+                            c.DrawRect(0, 0, 640, 300, sky);
+                            c.DrawRect(0, 300, 640, 180, ground);
+                            c.Flush();
+                            using (var data = bmp.Encode(SkiaSharp.SKEncodedImageFormat.Jpeg, 90))
+                            using (var f = File.Create(path)) data.SaveTo(f);
+                        }
+                        Print("Camera: photo saved to " + path);
+                        result = Result.Ok;
+                    }
+                    if (BackStack.Contains(caller)) caller.CallActivityResult(requestCode, result, null);
+                });
+            }
+        }
+
         internal static void Finished(Activity a)
         {
             bool wasTop = Current == a;
+            if (a.ResultCode != Result.Canceled || a.ResultData?.Extras != null)
+                Print("Result of " + a.GetType().Name + ": " + a.ResultCode + (a.ResultData?.Extras == null ? "" : " " + a.ResultData.Describe()));
             BackStack.Remove(a);
             foreach (var d in Dialogs.Where(d => d.Owner == a).ToList()) Dialogs.Remove(d);
             Post(() =>

@@ -90,6 +90,7 @@ namespace Android.App
         public Java.Lang.Class Class => new Java.Lang.Class(GetType());
         public View ContentView => _content;
         public LayoutInflater LayoutInflater => new LayoutInflater(this);
+        public FragmentManager FragmentManager => new FragmentManager(this);
         public virtual MenuInflater MenuInflater => new MenuInflater(this);
         public Android.Content.PM.ScreenOrientation RequestedOrientation { get; set; }
 
@@ -143,6 +144,46 @@ namespace Android.App
 
         public void OverridePendingTransition(int enterAnim, int exitAnim) { }
         public void RunOnUiThread(Action action) => ActivityThread.Post(action);
+    }
+
+    public class FragmentManager : Java.Lang.Object
+    {
+        internal FragmentManager(Activity activity) { Activity = activity; }
+        internal Activity Activity { get; }
+    }
+
+    public class Fragment : Java.Lang.Object
+    {
+        public Activity Activity { get; internal set; }
+    }
+
+    public class DialogFragment : Fragment
+    {
+        Dialog _dialog;
+        public virtual Dialog OnCreateDialog(Bundle savedInstanceState) => new Dialog(Activity);
+        public void Show(FragmentManager manager, string tag)
+        {
+            Activity = manager.Activity;
+            _dialog = OnCreateDialog(null);
+            _dialog.Show();
+        }
+        public void Dismiss() => _dialog?.Dismiss();
+    }
+
+    /// <summary>A dialog holding a date picker, with OK and Cancel.</summary>
+    public class DatePickerDialog : AlertDialog
+    {
+        public interface IOnDateSetListener { void OnDateSet(DatePicker view, int year, int month, int dayOfMonth); }
+
+        public DatePickerDialog(Context context, IOnDateSetListener listener, int year, int month, int dayOfMonth) : base(context)
+        {
+            var picker = new DatePicker(context);
+            picker.UpdateDate(year, month, dayOfMonth);
+            View = picker;
+            Title = "Set date";
+            Buttons.Add(("OK", -1, (s, e) => listener.OnDateSet(picker, picker.Year, picker.Month, picker.DayOfMonth)));
+            Buttons.Add(("Cancel", -2, null));
+        }
     }
 
     public class Dialog : Java.Lang.Object, IDialogInterface

@@ -172,6 +172,7 @@ namespace Android.Graphics
         public float StrokeWidth { get; set; }
         public float TextSize { get; set; } = 12;
         public bool AntiAlias { get; set; }
+        public bool Dither { get; set; }
         public Join StrokeJoin { get; set; }
         public Cap StrokeCap { get; set; }
         public Align TextAlign { get; set; }
@@ -236,6 +237,7 @@ namespace Android.Graphics
             return true;
         }
         public bool ClipRect(Rect r) => ClipRect(r, Region.Op.Intersect);
+        public bool ClipRect(RectF r, Region.Op op) => ClipRect(new Rect((int)r.Left, (int)r.Top, (int)r.Right, (int)r.Bottom), op);
         public bool ClipRect(float left, float top, float right, float bottom) { _c.ClipRect(new SKRect(left, top, right, bottom)); return true; }
         public int Save() => _c.Save();
         public void Restore() => _c.Restore();

@@ -29,6 +29,7 @@ namespace Android
             public const int SimpleListItem1 = 17367043;
             public const int SimpleSpinnerItem = 17367048;
             public const int SimpleSpinnerDropDownItem = 17367049;
+            public const int SimpleListItemMultipleChoice = 17367059;
         }
         public static class Color
         {
@@ -71,7 +72,7 @@ namespace Android.Net
         Uri(string uri) { _uri = uri; }
         public static Uri Parse(string uri) => new Uri(uri);
         public static Uri FromFile(Java.IO.File file) => new Uri("file://" + file.Path);
-        public string Path => System.Uri.TryCreate(_uri, UriKind.Absolute, out var u) ? u.AbsolutePath : _uri;
+        public string Path => System.Uri.TryCreate(_uri, UriKind.Absolute, out var u) ? (u.IsFile ? u.LocalPath : u.AbsolutePath) : _uri;
         public override string ToString() => _uri;
     }
 }
@@ -133,3 +134,12 @@ namespace Android.Support.V4.App
 
 namespace Android.Support.Design.Widget { internal static class NamespaceHolder { } }
 namespace Android.Support.V7.App { internal static class NamespaceHolder { } }
+
+namespace Android.Provider
+{
+    public static class MediaStore
+    {
+        public const string ActionImageCapture = "android.media.action.IMAGE_CAPTURE";
+        public const string ExtraOutput = "output";
+    }
+}

@@ -22,12 +22,14 @@ namespace Android.Views
         public void ClearFlags(WindowManagerFlags flags) { }
     }
 
-    public interface IOnClickListener { void OnClick(View v); }
 
     public class View : Java.Lang.Object
     {
         public View(Context context) { Context = context; }
         public View(Context context, Android.Util.IAttributeSet attrs) : this(context) { }
+
+        public interface IOnClickListener { void OnClick(View v); }
+        public interface IOnTouchListener { bool OnTouch(View v, MotionEvent e); }
 
         public Context Context { get; }
         public int Id { get; set; } = -1;
@@ -54,6 +56,11 @@ namespace Android.Views
         public virtual void Invalidate() { }
         public void RefreshDrawableState() { }
         public void SetOnClickListener(IOnClickListener l) { Click += (s, e) => l.OnClick(this); }
+        public void SetOnTouchListener(IOnTouchListener l) { Touch += (s, e) => e.Handled = l.OnTouch(this, e.Event); }
+        public void Layout(int l, int t, int r, int b) { Width = r - l; Height = b - t; }
+        public void BuildDrawingCache() { }
+        /// <summary>Draws the view into a canvas; an image view draws its bitmap scaled to its size.</summary>
+        public virtual void Draw(Canvas canvas) { }
 
         public virtual bool PerformClick()
         {

@@ -89,6 +89,10 @@ namespace Android.Widget
         public Bitmap Bitmap { get; private set; }
         public void SetImageResource(int resId) { ImageResource = resId; Bitmap = null; }
         public void SetImageBitmap(Bitmap bm) { Bitmap = bm; ImageResource = 0; }
+        public override void Draw(Canvas canvas)
+        {
+            if (Bitmap != null) canvas.DrawBitmap(Bitmap, new Rect(0, 0, Bitmap.Width, Bitmap.Height), new Rect(0, 0, Width, Height), null);
+        }
     }
 
     public class ImageButton : ImageView { public ImageButton(Context context) : base(context) { } }
@@ -241,9 +245,67 @@ namespace Android.Widget
 
     public enum ChoiceMode { None = 0, Single = 1, Multiple = 2 }
 
+    public class DatePicker : FrameLayout
+    {
+        public DatePicker(Context context) : base(context) { var d = DateTime.Today; UpdateDate(d.Year, d.Month - 1, d.Day); }
+        public int Year { get; private set; }
+        /// <summary>0 to 11, as Android's.</summary>
+        public int Month { get; private set; }
+        public int DayOfMonth { get; private set; }
+        public void UpdateDate(int year, int month, int dayOfMonth) { Year = year; Month = month; DayOfMonth = dayOfMonth; }
+    }
+
+    public class TimePicker : FrameLayout
+    {
+        public TimePicker(Context context) : base(context) { Hour = DateTime.Now.Hour; Minute = DateTime.Now.Minute; }
+        public int Hour { get; set; }
+        public int Minute { get; set; }
+    }
+
+    /// <summary>A menu shown by a view; the device prints its items and the user chooses one.</summary>
+    public class PopupMenu : Java.Lang.Object
+    {
+        readonly Context _context;
+        public PopupMenu(Context context, View anchor) { _context = context; }
+        public IMenu Menu { get; } = new Android.Views.Menu();
+        public event EventHandler<MenuItemClickEventArgs> MenuItemClick;
+        public event EventHandler<DismissEventArgs> DismissEvent;
+        public void Inflate(int menuRes) => new MenuInflater(_context).Inflate(menuRes, Menu);
+
+        public void Show()
+        {
+            var items = Enumerable.Range(0, Menu.Size()).Select(Menu.GetItem).ToList();
+            var d = new MenuDialog(_context, this) { Title = "menu", Items = items.Select(i => i.Title).ToArray() };
+            d.ItemHandler = (s, e) => MenuItemClick?.Invoke(this, new MenuItemClickEventArgs(items[e.Which]));
+            d.Show();
+        }
+
+        public void Dismiss() => ActivityThread.Dialogs.OfType<MenuDialog>().FirstOrDefault(d => d.Menu == this)?.Dismiss();
+
+        class MenuDialog : Dialog, IDialogInterfaceOnDismissListener
+        {
+            public readonly PopupMenu Menu;
+            public MenuDialog(Context c, PopupMenu m) : base(c) { Menu = m; DismissListener = this; }
+            public void OnDismiss(IDialogInterface dialog) => Menu.DismissEvent?.Invoke(Menu, new DismissEventArgs());
+        }
+
+        public class MenuItemClickEventArgs : EventArgs
+        {
+            public MenuItemClickEventArgs(IMenuItem item) { Item = item; }
+            public IMenuItem Item { get; }
+            public bool Handled { get; set; } = true;
+        }
+
+        public class DismissEventArgs : EventArgs { }
+    }
+
     public class ListView : AbsListView
     {
+        readonly HashSet<int> _checked = new HashSet<int>();
         public ListView(Context context) : base(context) { }
+        public bool IsItemChecked(int position) => _checked.Contains(position);
+        public void SetItemChecked(int position, bool value) { if (value) _checked.Add(position); else _checked.Remove(position); }
+        public int CheckedItemCount => _checked.Count;
         public IListAdapter Adapter { get; set; }
         public override IAdapter RawAdapter => Adapter;
     }
