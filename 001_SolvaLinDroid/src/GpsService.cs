@@ -20,8 +20,8 @@ namespace SolvaLin.Droid
     }
 
     /// <summary>
-    /// Listens to the device's GPS provider and keeps the latest fix in Location.preferences,
-    /// where the screens read it. GPSTime is the key they listen for.
+    /// Listens to the device's GPS provider and keeps the latest fix, with its grid position, in
+    /// Location.preferences, where the screens read it. GPSTime is the key they listen for.
     /// </summary>
     [Service]
     public class GpsService : Service, ILocationListener
@@ -58,6 +58,14 @@ namespace SolvaLin.Droid
             editor.PutString("Longitude", location.Longitude.ToString("0.0000000"));
             editor.PutString("Altitude", location.Altitude.ToString("0.000"));
             editor.PutString("Accuracy", location.Accuracy.ToString("0.0"));
+            // The grid position in the PROJECTION setting's coordinate system.
+            double dEasting, dNorthing, dLevel;
+            SelteTia.UKCoordSys cs = new SelteTia.UKCoordSys();
+            cs.SetCoordSystem(SelteTia.SelteTia.GetConfigSetting("PROJECTION"), SelteTia.SelteTia.GetResourcesFolder() + "/OSTN02.TRN");
+            cs.LatLngAltToENZ(location.Latitude, location.Longitude, location.Altitude, out dEasting, out dNorthing, out dLevel);
+            editor.PutString("Easting", dEasting.ToString("0.000"));
+            editor.PutString("Northing", dNorthing.ToString("0.000"));
+            editor.PutString("Level", dLevel.ToString("0.000"));
             editor.PutString("EngineType", "GPS");
             // PositionCount is the number of missed fixes; the screens treat 10 or less as a live fix.
             editor.PutInt("PositionCount", 0);

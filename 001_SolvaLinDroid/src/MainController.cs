@@ -63,9 +63,9 @@ namespace SolvaLin.Droid
                 _txtGpsState.Text = "GPS: no fix";
                 return;
             }
-            _txtGpsState.Text = string.Format("GPS {0}: Lat {1} Lon {2} Alt {3} Acc {4}m",
+            _txtGpsState.Text = string.Format("GPS {0}: Lat {1} Lon {2} Alt {3} Acc {4}m E {5} N {6}",
                 prefs.GetString("GPSTime", ""), prefs.GetString("Latitude", ""), prefs.GetString("Longitude", ""),
-                prefs.GetString("Altitude", ""), prefs.GetString("Accuracy", ""));
+                prefs.GetString("Altitude", ""), prefs.GetString("Accuracy", ""), prefs.GetString("Easting", ""), prefs.GetString("Northing", ""));
         }
     }
 }
