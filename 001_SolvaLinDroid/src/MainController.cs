@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
 using Android.OS;
@@ -24,6 +25,7 @@ namespace SolvaLin.Droid
             SetContentView(Resource.Layout.MainController);
             _txtCurrentJob = FindViewById<TextView>(Resource.Id.txtCurrentJob);
             _txtGpsState = FindViewById<TextView>(Resource.Id.txtGpsState);
+            FindViewById<Button>(Resource.Id.btnSync).Click += BtnSync_Click;
 
             string sSpeechVer = Intent.GetStringExtra("SpeechVer");
             if (!string.IsNullOrEmpty(sSpeechVer))
@@ -53,6 +55,47 @@ namespace SolvaLin.Droid
             if (key == "GPSTime")
             {
                 ShowGpsState(sharedPreferences);
+            }
+        }
+
+        /// <summary>
+        /// Sends the Outbox to the office, then fetches the company's forms and the user's jobs. The
+        /// SFTP calls block, so they run off the UI thread; SFTPContoller shows its own connect errors.
+        /// </summary>
+        async void BtnSync_Click(object sender, EventArgs e)
+        {
+            SFTPContoller sftp = new SFTPContoller();
+            string sCompany = "K-" + SelteTia.SelteTia.GetConfigSetting("COMPANY");
+            string sUser = SelteTia.SelteTia.GetConfigSetting("USERNAME");
+            int iSentJobs = 0, iSentPhotos = 0, iForms = 0, iJobs = 0;
+            try
+            {
+                bool bSynced = await Task.Run(() =>
+                {
+                    if (!sftp.Connect(sCompany))
+                    {
+                        return false;
+                    }
+                    try
+                    {
+                        sftp.SendJobs(out iSentJobs, out iSentPhotos);
+                        sftp.RetrieveFormsFolder(out iForms);
+                        sftp.RetrieveJobs(sUser, out iJobs);
+                    }
+                    finally
+                    {
+                        sftp.Disconect();
+                    }
+                    return true;
+                });
+                if (bSynced)
+                {
+                    Toast.MakeText(this, string.Format("Sent {0} jobs and {1} photos, received {2} forms and {3} jobs", iSentJobs, iSentPhotos, iForms, iJobs), ToastLength.Long).Show();
+                }
+            }
+            catch (Exception ex)
+            {
+                DialogHelper.ShowError("Sync failed", ex, this);
             }
         }
 

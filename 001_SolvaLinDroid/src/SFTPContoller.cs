@@ -77,7 +77,7 @@ namespace SolvaLin.Droid
                 handler(this, e);
             }
         }
-        public void Connect(string sCompany)
+        public bool Connect(string sCompany)
         {
             AppendRecordFile(SelteTia.SelteTia.GetLogFolder() + "/SFTPLOG.txt", "Creating SFTP Instance");
             _client = new Sftp();
@@ -94,7 +94,7 @@ namespace SolvaLin.Droid
             {
                 AppendRecordFile(SelteTia.SelteTia.GetLogFolder() + "/SFTPLOG.txt", "FAILED to connect using Servername: " + serverName + " and Port " + port);
                 FinishWithError("Exception occured while connecting to the server.", ex, Result.Canceled);
-                return;
+                return false;
             }
 
             try
@@ -107,8 +107,9 @@ namespace SolvaLin.Droid
             {
                 AppendRecordFile(SelteTia.SelteTia.GetLogFolder() + "/SFTPLOG.txt", "Login FAILED using Company: " + sCompany);
                 FinishWithError("Exception occured while logging into the server.", ex, Result.Canceled);
-                return;
+                return false;
             }
+            return true;
         }
 
         public void RetrieveFormsFolder(out int iFormReceivedCount)

@@ -280,7 +280,7 @@ namespace Android.Content.PM
 {
     public enum Permission { Granted = 0, Denied = -1 }
     public enum ScreenOrientation { Unspecified = -1, Landscape = 0, Portrait = 1, Sensor = 4, ReverseLandscape = 8, ReversePortrait = 9 }
-    [Flags] public enum ConfigChanges { Orientation = 128, ScreenSize = 1024, KeyboardHidden = 32 }
+    [Flags] public enum ConfigChanges { Orientation = 128, ScreenSize = 1024, KeyboardHidden = 32, ScreenLayout = 256 }
 }
 
 namespace Android.Content.Res
