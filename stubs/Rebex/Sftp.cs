@@ -52,8 +52,6 @@ namespace Rebex.Net
 
         public void Login(string userName, string password)
         {
-            if (_host == null) throw new InvalidOperationException("Not connected to the server.");
-            _client?.Dispose();
             _client = new SftpClient(_host, _port, userName, password);
             Run(() => _client.Connect());
         }
@@ -87,11 +85,7 @@ namespace Rebex.Net
 
         public void DeleteFile(string remotePath) => Run(() => Client.DeleteFile(remotePath));
 
-        public void Disconnect()
-        {
-            Run(() => _client?.Disconnect());
-            _host = null;
-        }
+        public void Disconnect() => Run(() => _client?.Disconnect());
 
         public void Dispose()
         {
