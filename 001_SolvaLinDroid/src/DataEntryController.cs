@@ -1055,7 +1055,7 @@ namespace SolvaLin.Droid
                 return "";
             }
 
-            SelteTia.KMTMaths.BrgDistCalc3D(ptGPS.x, ptGPS.y, ptGPS.z, lat, lng, dheight, ref dbrg, ref dHd, ref bh);
+            SelteTia.KMTMaths.BrgDistCalc3D(ptGPS.x, ptGPS.y, ptGPS.z, lat, lng, dheight, out dbrg, out dHd, out bh);
 
             PT3D pt = new PT3D(dbrg, dHd, bh);
             return pt.AsWKT();
@@ -1862,7 +1862,7 @@ namespace SolvaLin.Droid
         {
             string[] sConcat = sDefault.Split(',');
             string sNemaData = "";
-            string NemaData = SelteTia.SelteTia.GetTempFolder() + "NEMA.txt";
+            string NemaData = SelteTia.SelteTia.GetTempFolder() + "/NEMA.txt";
 
             if (sConcat[1] == "D")
             {
@@ -5538,7 +5538,7 @@ namespace SolvaLin.Droid
         void ClearNemaData()
         {
 
-            string NemaData = SelteTia.SelteTia.GetTempFolder() + "NEMA.txt";
+            string NemaData = SelteTia.SelteTia.GetTempFolder() + "/NEMA.txt";
             if (File.Exists(NemaData))
             {
                 SelteTia.SelteTia.DeleteFile(NemaData);

@@ -9,7 +9,7 @@ using Android.Content.Res;
 
 namespace SelteTia
 {
-    public class SelteTia
+    public partial class SelteTia
     {
         public SelteTia()
         {
@@ -582,9 +582,9 @@ namespace SelteTia
               
           }
 
-          public static string StandardDate()
+          public static string StandardDate(DateTime? dtDate = null)
           {
-              return System.DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
+              return (dtDate ?? System.DateTime.Now).ToString("dd/MM/yyyy HH:mm:ss");
           
           }
         #endregion
@@ -602,12 +602,13 @@ namespace SelteTia
           }
 
           /// <summary>
-          /// Blanks the first line that contains the part of sFeature after the first '/'. The line
-          /// is overwritten with spaces and not removed, so offsets into the file stay the same.
+          /// Blanks the first line whose _FOID and _CLASS match: sFeature is "class/foid", or with
+          /// sClass given, the FOID itself (an empty class matches any). The line is overwritten
+          /// with spaces and not removed, so offsets into the file stay the same.
           /// </summary>
-          public static void DeleteFeature(string sJob, string sFeature)
+          public static void DeleteFeature(string sJob, string sFeature, string sClass = null)
           {
-              string[] split = sFeature.Split('/');
+              string[] split = sClass == null ? sFeature.Split('/') : new string[] { sClass, sFeature };
 
 
               string sLine;
@@ -618,7 +619,7 @@ namespace SelteTia
               StreamReader srFile = new StreamReader(sJob);
               while ((sLine = srFile.ReadLine()) != null)
               {
-                  if (sLine.Contains(split[1]))
+                  if (ExtractJSONfield("_FOID", sLine) == split[1] && (split[0] == string.Empty || ExtractJSONfield("_CLASS", sLine) == split[0]))
                   {
                       StartLoc = LineLength;
                       length = sLine.Length;
@@ -678,7 +679,7 @@ namespace SelteTia
     }
 
 
-    public class KMTMaths
+    public partial class KMTMaths
     {
         public static double GetDist(double x1, double y1, double x2, double y2)
         {

@@ -12,7 +12,7 @@ namespace Android.Content
     public enum FileCreationMode { Private = 0, Append = 32768 }
     [Flags] public enum ActivityFlags { NewTask = 0x10000000, ClearTop = 0x04000000, SingleTop = 0x20000000, NoHistory = 0x40000000, ClearTask = 0x8000 }
 
-    public abstract class Context : Java.Lang.Object
+    public abstract partial class Context : Java.Lang.Object
     {
         public const string InputMethodService = "input_method";
         public const string LocationService = "location";
