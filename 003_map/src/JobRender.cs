@@ -4,6 +4,7 @@ using System.IO;
 
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 
 using Android.Graphics;
 using SelteTia;
@@ -92,6 +93,21 @@ namespace map
         {
             return Color.ParseColor(sColor);
         }
+
+        /// <summary>
+        /// The feature's own line in the job file, found by its FOID, or empty if it is not there.
+        /// </summary>
+        public string GetFullSourceData(string sJob)
+        {
+            foreach (string sLine in File.ReadLines(sJob))
+            {
+                if (SelteTia.SelteTia.ExtractJSONfield("_FOID", sLine) == sFoid)
+                {
+                    return sLine;
+                }
+            }
+            return string.Empty;
+        }
     }
 
     public class JobRender
@@ -106,6 +122,10 @@ namespace map
         private string _sFoid;
         private PT3D _dCen = new PT3D(0, 0, 0);
         private float _fDen;
+        // When the sketch got its first and its latest node; both stay at DateTime's default
+        // until a node is added.
+        private DateTime _dtStartGeom;
+        private DateTime _dtEndGeom;
 
         public JobRender(string sCurrentJob, float fDensity)
         {
@@ -170,7 +190,11 @@ namespace map
             srNTF.Close();
         }
 
-        public void DrawJob(Bitmap bmp, double dMapX, double dMapY, double dMapScale)
+        /// <summary>
+        /// In inspection mode the features already inspected, which DataEntryController restyles
+        /// Gray, are drawn first, so the ones still to inspect stay on top.
+        /// </summary>
+        public void DrawJob(Bitmap bmp, double dMapX, double dMapY, double dMapScale, bool bInspectionMode = false)
         {
             // The centre, scale and bitmap size are stored here because m2pix depends on them.
             // Code that converts to pixels before the first DrawJob call works with a zero scale
@@ -185,7 +209,7 @@ namespace map
             Canvas c = new Canvas(bmp);
 
             //features
-            foreach (kmtFeature jobfeature in _lKMTFeatures)
+            foreach (kmtFeature jobfeature in _lKMTFeatures.OrderBy(f => bInspectionMode && f.featureColour.ToArgb() != Color.Gray.ToArgb()))
             {
                 if (jobfeature.nodeList == null || jobfeature.nodeList.Count == 0)
                 {
@@ -424,20 +448,47 @@ namespace map
         }
 
         /// <summary>
-        /// An iFunc of 0 clears the sketch and 1 appends a node. Any other value does nothing.
+        /// An iFunc of 0 clears the sketch and its times, and 1 appends a node. Any other value
+        /// does nothing.
         /// </summary>
-        public void AddNewLineNode(int iFunc, double pointX, double pointY)
+        public void AddNewLineNode(int iFunc, double pointX, double pointY, double pointZ = 0.0)
         {
             if (iFunc == 0)
             {
                 _lNewLineNodes.Clear();
+                _dtStartGeom = _dtEndGeom = default(DateTime);
             }
 
             if (iFunc == 1)
             {
-                PT3D newNode = new PT3D(pointX, pointY, 0.0);
+                PT3D newNode = new PT3D(pointX, pointY, pointZ);
+                if (_lNewLineNodes.Count == 0)
+                {
+                    _dtStartGeom = DateTime.Now;
+                }
+                _dtEndGeom = DateTime.Now;
                 _lNewLineNodes.Add(newNode);
             }
+        }
+
+        public DateTime getStartGeom()
+        {
+            return _dtStartGeom;
+        }
+
+        public DateTime getEndGeom()
+        {
+            return _dtEndGeom;
+        }
+
+        public List<PT3D> LineNodes()
+        {
+            return _lNewLineNodes;
+        }
+
+        public List<kmtFeature> KMTFeatures()
+        {
+            return _lKMTFeatures;
         }
 
         /// <summary>
@@ -482,34 +533,44 @@ namespace map
 
         public void DisplayNewLineNodes(Bitmap bmp)
         {
-            if (_lNewLineNodes.Count == 0)
+            DisplayLineNodes(bmp, Color.Rgb(0, 255, 0), null);
+        }
+
+        /// <summary>
+        /// Draws the given nodes, or the sketch when lNodes is null, as segments in this colour.
+        /// </summary>
+        public void DisplayLineNodes(Bitmap bmp, Color color, List<PT3D> lNodes)
+        {
+            List<PT3D> lDraw = lNodes ?? _lNewLineNodes;
+
+            if (lDraw.Count == 0)
             {
                 return;
             }
 
             Paint stroke = new Paint();
 
-            stroke.SetARGB(255, 0, 255, 0);
+            stroke.Color = color;
             stroke.SetStyle(Paint.Style.Stroke);
             stroke.StrokeWidth = 10;
 
             Canvas c = new Canvas(bmp);
 
-            // A sketch with one node is shown as a yellow square, and longer sketches as green
-            // segments.
-            if (_lNewLineNodes.Count == 1)
+            // A sketch with one node is shown as a yellow square, other single nodes as a square
+            // in their colour, and longer lists as segments.
+            if (lDraw.Count == 1)
             {
-                Point p = m2pix(_lNewLineNodes[0]);
-                DrawVectorSymbol(c, p, 2, Color.Yellow);
+                Point p = m2pix(lDraw[0]);
+                DrawVectorSymbol(c, p, 2, lNodes == null ? Color.Yellow : color);
                 return;
             }
 
-            if (_lNewLineNodes.Count > 1)
+            if (lDraw.Count > 1)
             {
-                for (int n = 1; n < _lNewLineNodes.Count; n++)
+                for (int n = 1; n < lDraw.Count; n++)
                 {
-                    Point p1 = m2pix(_lNewLineNodes[n - 1]);
-                    Point p2 = m2pix(_lNewLineNodes[n]);
+                    Point p1 = m2pix(lDraw[n - 1]);
+                    Point p2 = m2pix(lDraw[n]);
 
                     c.DrawLine(p1.X, p1.Y, p2.X, p2.Y, stroke);
                 }
@@ -703,6 +764,63 @@ namespace map
             }
         }
 
+        public void setSelectedFeature(string sClass, string sFoid)
+        {
+            _sClass = sClass;
+            _sFoid = sFoid;
+        }
+
+        /// <summary>
+        /// The job feature with the selected class and foid, or null if there is none.
+        /// </summary>
+        public kmtFeature GetSelectedFeatureType()
+        {
+            return _lKMTFeatures.Find(f => f.sClass == _sClass && f.sFoid == _sFoid);
+        }
+
+        /// <summary>
+        /// The features found under the last snap, as a list of their own.
+        /// </summary>
+        public List<kmtFeature> getSamePosFeatures()
+        {
+            return new List<kmtFeature>(_SelectedFeatures);
+        }
+
+        public void ClearSelectedFeatureList()
+        {
+            _SelectedFeatures.Clear();
+        }
+
+        public void AddSelectedItem(kmtFeature feature)
+        {
+            _SelectedFeatures.Add(feature);
+        }
+
+        /// <summary>
+        /// The value of the feature's iAnno'th annotation field (1 is the first). The field names
+        /// follow the colour and symbol in the line's _STYLE ("Red,1,Name"), as DataEntryController
+        /// appends the form's MapAnno; with bFromForm they come from the MapAnno of the form
+        /// sClass itself where it has one.
+        /// </summary>
+        public string GetMapAnnoText(int iAnno, string sClass, string sData, bool bFromForm)
+        {
+            string sAnno = SelteTia.SelteTia.ExtractJSONfield("_STYLE", sData);
+            int iField = iAnno + 1;
+            string sForm = SelteTia.SelteTia.GetFormsFolder() + "/" + sClass + ".JSN";
+
+            if (bFromForm && File.Exists(sForm))
+            {
+                string sFormAnno = File.ReadLines(sForm).Select(l => SelteTia.SelteTia.ExtractJSONfield("MapAnno", l)).FirstOrDefault(a => a != string.Empty);
+                if (sFormAnno != null)
+                {
+                    sAnno = sFormAnno;
+                    iField = iAnno - 1;
+                }
+            }
+
+            return SelteTia.SelteTia.ExtractJSONfield(SelteTia.SelteTia.getCSVField(iField, sAnno, ","), sData);
+        }
+
         public string getSelectedFeature(bool bCombined)
         {
             if (bCombined)
@@ -713,9 +831,13 @@ namespace map
             return _sFoid;
         }
 
-        public bool SnapToFeature(ref double X, ref double Y)
+        /// <summary>
+        /// Selects the job features within pixRad pixels of X,Y and moves X,Y onto one of them. A
+        /// radius of 0 takes only features exactly there. With bDuplicate the tap places a copy of
+        /// the selected record, so X,Y snap but the selected class and foid stay.
+        /// </summary>
+        public bool SnapToFeature(ref double X, ref double Y, bool bDuplicate = false, int pixRad = 50)
         {
-            int pixRad = 50;
             bool makePoly;
 
             // sort out search radius
@@ -759,7 +881,7 @@ namespace map
                     }
 
                     double newDist = SelteTia.SelteTia.GetDist(jobFeature.nodeList[0].x, jobFeature.nodeList[0].y, X, Y);
-                    if (newDist < searchRad)
+                    if (newDist <= searchRad)
                     {
                         _SelectedFeatures.Add(jobFeature);
                         lastFeature = jobFeature.nodeList[0];
@@ -771,7 +893,7 @@ namespace map
                     foreach (PT3D node in jobFeature.nodeList)
                     {
                         double newDist = SelteTia.SelteTia.GetDist(node.x, node.y, X, Y);
-                        if (newDist < searchRad)
+                        if (newDist <= searchRad)
                         {
                             addfeat = true;
                             // Each node inside the radius overwrites the earlier one, so the snap
@@ -806,6 +928,11 @@ namespace map
 
             X = lastFeature.x;
             Y = lastFeature.y;
+
+            if (bDuplicate)
+            {
+                return true;
+            }
             // The selected class and foid come from the first match, while the snapped coordinates
             // come from the last match.
             _sClass = _SelectedFeatures[0].sClass;

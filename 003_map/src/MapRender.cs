@@ -272,6 +272,8 @@ namespace map
             bool _bOptimiseLargeScaleMaps;
 
             float _fDen;
+            // The WKT of the nodes that the last background snap found.
+            public string _snappedNodeGeom = string.Empty;
 
             public clsVectorRender(float fDen)
             {
@@ -1016,7 +1018,7 @@ namespace map
 
             #endregion
 
-            protected float ResolutionIndependeantWidth(int iStyleWidth)
+            public float ResolutionIndependeantWidth(int iStyleWidth)
             {// map style pen
                 float fWidthFactor = 1;
 
@@ -1181,6 +1183,41 @@ namespace map
                     }
                 }
                 objReader.Close();
+            }
+
+            /// <summary>
+            /// The overall extents of a .GRP overlay: the union of its group records.
+            /// </summary>
+            public void GetOverlayExtents(string sGRP, ref double dMinX, ref double dMinY, ref double dMaxX, ref double dMaxY)
+            {
+                List<pmpGroup> lGroups = new List<pmpGroup>();
+                using (System.IO.BinaryReader brGRP = new System.IO.BinaryReader(System.IO.File.OpenRead(sGRP)))
+                {
+                    for (pmpGroup mapGrp = new pmpGroup(brGRP); mapGrp.GRPtype != 99; mapGrp = new pmpGroup(brGRP))
+                        lGroups.Add(mapGrp);
+                }
+                if (lGroups.Count == 0)
+                    return;
+                dMinX = lGroups.Min(g => g.dptMin.dX);
+                dMinY = lGroups.Min(g => g.dptMin.dY);
+                dMaxX = lGroups.Max(g => g.dptMax.dX);
+                dMaxY = lGroups.Max(g => g.dptMax.dY);
+            }
+
+            /// <summary>
+            /// The centre of a raster index's tiles, and as iLevel the whole metres per pixel that
+            /// fit them into the last drawn window (at least 1).
+            /// </summary>
+            public void GetINXExtents(string sINX, ref PT3D dptCentre, ref int iLevel)
+            {
+                List<TileInfo> lstTileInfo = new List<TileInfo>();
+                LoadMappingINX(sINX, lstTileInfo);
+                if (lstTileInfo.Count == 0)
+                    return;
+                double dMinX = lstTileInfo.Min(t => t.dptTopLeft.x), dMaxX = lstTileInfo.Max(t => t.dptBottomRight.x);
+                double dMinY = lstTileInfo.Min(t => t.dptBottomRight.y), dMaxY = lstTileInfo.Max(t => t.dptTopLeft.y);
+                dptCentre = new PT3D((dMinX + dMaxX) / 2, (dMinY + dMaxY) / 2, 0);
+                iLevel = Math.Max(1, (int)Math.Ceiling(Math.Max((dMaxX - dMinX) / Math.Max(1, _winPixSize.X), (dMaxY - dMinY) / Math.Max(1, _winPixSize.Y))));
             }
 
             public void intialiseMapCenter(Bitmap bmp, double dX, double dY, double dScale)
@@ -1743,6 +1780,38 @@ namespace map
                 }
             }
 
+            /// <summary>
+            /// Writes the GPS accuracy text in the top right corner.
+            /// </summary>
+            public void DisplayGpsAccuracy(Bitmap bmp, string sAccuracy)
+            {
+                Paint textPen = new Paint { TextSize = ResolutionIndependeantWidth(15), TextAlign = Paint.Align.Right };
+                new Canvas(bmp).DrawText(sAccuracy, bmp.Width - ResolutionIndependeantWidth(10), ResolutionIndependeantWidth(20), textPen);
+            }
+
+            /// <summary>
+            /// Draws a scale bar in the bottom right corner: a round 1, 2 or 5 times a power of ten
+            /// metres, at most a quarter of the width, with its length written above it.
+            /// </summary>
+            public void DisplayDistance(Bitmap bmp)
+            {
+                if (_dScale <= 0)
+                    return;
+                double dMetres = Math.Pow(10, Math.Floor(Math.Log10(bmp.Width / 4 * _dScale)));
+                if (dMetres * 5 <= bmp.Width / 4 * _dScale)
+                    dMetres *= 5;
+                else if (dMetres * 2 <= bmp.Width / 4 * _dScale)
+                    dMetres *= 2;
+
+                Paint svPen = new Paint { StrokeWidth = ResolutionIndependeantWidth(2), TextSize = ResolutionIndependeantWidth(15), TextAlign = Paint.Align.Center };
+                float fRight = bmp.Width - ResolutionIndependeantWidth(10);
+                float fLeft = fRight - m2pix(dMetres);
+                float fY = bmp.Height - ResolutionIndependeantWidth(10);
+                Canvas g = new Canvas(bmp);
+                g.DrawLine(fLeft, fY, fRight, fY, svPen);
+                g.DrawText(dMetres >= 1000 ? (dMetres / 1000) + "km" : dMetres + "m", (fLeft + fRight) / 2, fY - ResolutionIndependeantWidth(5), svPen);
+            }
+
             public void DisplayHighlightedZoomIndicator(Bitmap bmp, int iPosX, int iPosY, bool bMoved)
             {
                 Paint svPen = new Paint();
@@ -1912,6 +1981,7 @@ namespace map
                                         {
                                             _SnappedNodeList.Add(ptArray[iStartIndex]);
                                             _SnappedNodeList.Add(ptArray[iStartIndex + 1]);
+                                            ptArray = new dPoint[] { ptArray[iStartIndex], ptArray[iStartIndex + 1] };
                                         }
                                         else
                                         {
@@ -1920,6 +1990,7 @@ namespace map
                                                 _SnappedNodeList.Add(ptArray[i]);
                                             }
                                         }
+                                        _snappedNodeGeom = SelteTia.SelteTia.PTStoWKT(ptArray.Select(d => new PT3D(d.dX, d.dY, 0)).ToList(), false);
                                     }
                                 }
                                 else if (iNodeCount == 1)
@@ -1928,6 +1999,7 @@ namespace map
                                     {
                                         _iSnappedLineNum = mmHead.ID2;
                                         _SnappedNodeList.Add(ptArray[0]);
+                                        _snappedNodeGeom = new PT3D(ptArray[0].dX, ptArray[0].dY, 0).AsWKT();
                                         bFound = true;
                                     }
                                 }

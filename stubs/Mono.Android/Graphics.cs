@@ -19,7 +19,17 @@ namespace Android.Graphics
 
         public static Color Argb(int a, int r, int g, int b) => new Color(r, g, b, a);
         public static Color Rgb(int r, int g, int b) => new Color(r, g, b);
-        public static Color ParseColor(string s) => new Color((int)(uint)SKColor.Parse(s));
+        /// <summary>As Android: "#RRGGBB", "#AARRGGBB" or one of its colour names, in any case.</summary>
+        public static Color ParseColor(string s) => s.StartsWith("#") ? new Color((int)(uint)SKColor.Parse(s))
+            : Names.TryGetValue(s.ToLowerInvariant(), out uint argb) ? new Color((int)argb) : throw new ArgumentException("Unknown color");
+        static readonly System.Collections.Generic.Dictionary<string, uint> Names = new()
+        {
+            ["black"] = 0xFF000000, ["darkgray"] = 0xFF444444, ["gray"] = 0xFF888888, ["lightgray"] = 0xFFCCCCCC, ["white"] = 0xFFFFFFFF,
+            ["red"] = 0xFFFF0000, ["green"] = 0xFF00FF00, ["blue"] = 0xFF0000FF, ["yellow"] = 0xFFFFFF00, ["cyan"] = 0xFF00FFFF,
+            ["magenta"] = 0xFFFF00FF, ["aqua"] = 0xFF00FFFF, ["fuchsia"] = 0xFFFF00FF, ["darkgrey"] = 0xFF444444, ["grey"] = 0xFF888888,
+            ["lightgrey"] = 0xFFCCCCCC, ["lime"] = 0xFF00FF00, ["maroon"] = 0xFF800000, ["navy"] = 0xFF000080, ["olive"] = 0xFF808000,
+            ["purple"] = 0xFF800080, ["silver"] = 0xFFC0C0C0, ["teal"] = 0xFF008080,
+        };
         internal SKColor Sk => new SKColor(R, G, B, A);
 
         public static Color White => new Color(255, 255, 255);
