@@ -220,7 +220,7 @@ namespace Android.Graphics
     {
         readonly SKCanvas _c;
         readonly Bitmap _bmp;
-        public Canvas(Bitmap bitmap) { _bmp = bitmap; _c = new SKCanvas(bitmap.Sk); }
+        public Canvas(Bitmap bitmap) { _bmp = bitmap; _c = new SKCanvas(bitmap.Sk); _c.Save(); }
         public int Width => _bmp.Width;
         public int Height => _bmp.Height;
 
@@ -242,7 +242,7 @@ namespace Android.Graphics
 
         public bool ClipRect(Rect r, Region.Op op)
         {
-            if (op == Region.Op.Replace) { _c.RestoreToCount(1); _c.Save(); _c.ClipRect(r.Sk); }
+            if (op == Region.Op.Replace) { _c.RestoreToCount(1); _c.Save(); _c.ClipRect(r.Sk); } // clips stay above the first save, so Replace can drop them
             else _c.ClipRect(r.Sk, op == Region.Op.Difference ? SKClipOperation.Difference : SKClipOperation.Intersect);
             return true;
         }

@@ -93,5 +93,27 @@ namespace SolvaLin.Tests
             phone.Do("start FormSelectionController AutoLoadForm=true FormName=RD8K");
             Assert.Equal("Result of FormSelectionController: Ok FormName=RD8K", Result(phone));
         }
+    
+
+        [Fact]
+        public void EditImageDrawsOnAPhotoAndKeepsTheOriginal()
+        {
+            using var phone = new Phone("COMPANY=Acme", "USERNAME=bob");
+            phone.Start();
+            string photo = Path.Combine(phone.DaldaRix, "MobileData", "J1", "P1.jpg");
+            string shot = Path.Combine(phone.Storage, "pen.png");
+            phone.Do("start CameraField JPEGName=J1/P1.jpg", "start EditImage 'Image=" + photo + "'",
+                "touch EditImageView DOWN 100 100", "touch EditImageView MOVE 400 400", "shot EditImageView '" + shot + "'");
+            var pen = Android.Graphics.BitmapFactory.DecodeFile(shot).GetPixel(250, 250);
+            Assert.True(pen.R > 200 && pen.G < 50, pen.ToString());
+
+            phone.Do("tap tool", "choose Highlight", "touch EditImageView DOWN 500 500", "touch EditImageView MOVE 800 900", "touch EditImageView UP 800 900",
+                "tap tool", "choose Time Stamp", "tap accept");
+            Assert.Equal("EditImage", Result(phone).Split(' ')[2].TrimEnd(':'));
+            var edited = Android.Graphics.BitmapFactory.DecodeFile(photo);
+            Assert.True(edited.GetPixel(650, 700).B > edited.GetPixel(650, 300).B + 60, "outside the highlight is dimmed");
+            Assert.True(edited.GetPixel(5, 1900).G < 40, "the stamp's band");
+            Assert.Equal(640, Android.Graphics.BitmapFactory.DecodeFile(Path.Combine(phone.DaldaRix, "MobileData", "J1", "Original-P1.jpg")).Width);
+        }
     }
 }
