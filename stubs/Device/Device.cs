@@ -42,6 +42,7 @@ namespace Device
             // The phone is set up for the UK, as the app's dates and speech are.
             CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = new CultureInfo("en-GB");
             ActivityThread.Init(app, _storage, _data);
+            ZXing.Mobile.MobileBarcodeScanner.Reset();
             app.GetType("Java.Interop.__TypeRegistrations").GetMethod("RegisterPackages", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, null);
             Type launcher = app.GetTypes().First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
             ActivityThread.Guard(() => ActivityThread.App.StartActivity(new Intent(ActivityThread.App, launcher)));
@@ -154,6 +155,9 @@ namespace Device
                         var tag = new Android.Nfc.Tech.Tag(Android.Nfc.NdefMessage.TextRecord(string.Join(" ", a)));
                         return Android.Nfc.NfcAdapter.Discover(tag) ? null : "no screen is reading NFC tags";
                     }
+                case "scan":
+                    ZXing.Mobile.MobileBarcodeScanner.Sees(string.Join(" ", a));
+                    return null;
                 default:
                     return "unknown command " + cmd;
             }
