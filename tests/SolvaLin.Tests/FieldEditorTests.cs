@@ -87,8 +87,8 @@ namespace SolvaLin.Tests
             File.WriteAllText(Path.Combine(phone.DaldaRix, "Forms", "Wall.JSN"), "");
             File.WriteAllText(Path.Combine(phone.DaldaRix, "Forms", "Tree.JSN"), "");
             phone.Start();
-            Assert.Contains("lstForms ListView [Tree | Wall]", phone.Do("start FormSelectionController"));
-            phone.Do("tap lstForms 1");
+            Assert.Contains("lstForms ListView [JobCard | settingsa | Tree | Wall]", phone.Do("start FormSelectionController"));
+            phone.Do("tap lstForms 3");
             Assert.Equal("Result of FormSelectionController: Ok FormName=Wall", Result(phone));
             phone.Do("start FormSelectionController AutoLoadForm=true FormName=RD8K");
             Assert.Equal("Result of FormSelectionController: Ok FormName=RD8K", Result(phone));
