@@ -24,6 +24,8 @@ namespace SolvaLin.Droid
         {
             public const int slide_in_left = 2130968576;
             public const int slide_out_left = 2130968577;
+            public const int fadeup = 2130968578;
+            public const int fadedown = 2130968579;
 
             static Animation()
             {
@@ -91,6 +93,13 @@ namespace SolvaLin.Droid
             public const int refresh = 2131230764;
             public const int cancel = 2131230765;
             public const int tool = 2131230766;
+            public const int listView = 2131230767;
+            public const int MenuJobManager = 2131230768;
+            public const int bJobManContinue = 2131230769;
+            public const int bJobManFinish = 2131230770;
+            public const int bJobManAddJob = 2131230771;
+            public const int txtJobHeading = 2131230772;
+            public const int txtJobFieldValue = 2131230773;
 
             static Id()
             {
@@ -113,6 +122,8 @@ namespace SolvaLin.Droid
             public const int SignatureActivity = 2130903050;
             public const int FormSelectionController = 2130903051;
             public const int EditImage = 2130903052;
+            public const int JobManager = 2130903053;
+            public const int JobManagerRow = 2130903054;
 
             static Layout()
             {
@@ -133,6 +144,7 @@ namespace SolvaLin.Droid
         public partial class Menu
         {
             public const int EditImageMenu = 2131165184;
+            public const int popdown_menu = 2131165185;
 
             static Menu()
             {

@@ -1,3 +1,6 @@
+// The job list's rows (JobManagerController, JobManagerAdapter) are the same entries under this name.
+global using TableItem = SolvaLin.Droid.FormEntryDef;
+
 namespace SolvaLin.Droid
 {
 	/// <summary>

@@ -231,7 +231,7 @@ namespace SolvaLin.Droid
         public void ExtractZMPFile(string archiveFilenameIn)
         {
             // must be set to encoding in effect when file zipped
-            ZipConstants.DefaultCodePage = 0;
+            ZipStrings.CodePage = 0;
 
             // Directories named in the archive are deleted first, so old map tiles under the same
             // names do not mix with the new ones.
@@ -652,8 +652,9 @@ namespace SolvaLin.Droid
                 if (File.Exists(JFL))
                 {
                     // The first JFL line is kept as the row's FieldDefinition. Its JobDesc field
-                    // is shown as a toast when the row is tapped.
-                    sJobDesc = File.ReadLines(JFL).First();
+                    // is shown as a toast when the row is tapped. An empty JFL (a CSV with only a
+                    // header makes one) gives an empty description.
+                    sJobDesc = File.ReadLines(JFL).FirstOrDefault() ?? "";
                 }
 
                 DateTime creationDate = File.GetCreationTime(dir);
@@ -701,7 +702,8 @@ namespace SolvaLin.Droid
             AddJob = FindViewById<ImageButton>(Resource.Id.bJobManAddJob);
             AddJob.Click += (c, d) =>
             {
-                var nextScreen = new Intent(this, typeof(DataEntryController));
+                // typeof(DataEntryController) once that screen is in the build; until then nothing is found and the intent is only printed.
+                var nextScreen = new Intent(this, Type.GetType("SolvaLin.Droid.DataEntryController"));
 
                 // IsSetting 2 and the NewJob flag tell the data entry screen to create a job.
                 // Request code 1 returns here through OnActivityResult.

@@ -30,6 +30,10 @@ namespace SolvaLin.Droid
                 StartActivityForResult(typeof(FormSelectionController), 1);
             };
             FindViewById<Button>(Resource.Id.btnSync).Click += BtnSync_Click;
+            FindViewById<Button>(Resource.Id.btnJobs).Click += delegate
+            {
+                StartActivity(typeof(JobManagerController));
+            };
 
             string sSpeechVer = Intent.GetStringExtra("SpeechVer");
             if (!string.IsNullOrEmpty(sSpeechVer))

@@ -85,6 +85,7 @@ namespace Android.App
             StorageDirectory = storage;
             DataDirectory = data;
             Directory.CreateDirectory(storage);
+            Directory.CreateDirectory(Path.Combine(storage, Android.OS.Environment.DirectoryDownloads)); // as a phone's storage has
             Directory.CreateDirectory(data);
             BackStack.Clear(); Dialogs.Clear(); Services.Clear();
             lock (_output) _output.Clear();

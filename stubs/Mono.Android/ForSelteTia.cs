@@ -1,5 +1,6 @@
 // Stand-in for Android's PackageManager and ApplicationInfo (Android.Content.PM) and the members of
-// Context that give them: the app's label is its ApplicationName string resource.
+// Context that give them: the app's label is its ApplicationName string resource, and every other app
+// counts as installed, so its launch intent names its package and the device prints it.
 namespace Android.Content
 {
     public abstract partial class Context
@@ -11,7 +12,10 @@ namespace Android.Content
 
 namespace Android.Content.PM
 {
-    public class PackageManager : Java.Lang.Object { }
+    public class PackageManager : Java.Lang.Object
+    {
+        public Intent GetLaunchIntentForPackage(string packageName) => new Intent(Intent.ActionMain).SetPackage(packageName);
+    }
 
     public class ApplicationInfo : Java.Lang.Object
     {

@@ -52,6 +52,7 @@ namespace Android.Views
         public void SetBackgroundColor(Color color) => BackgroundColor = color;
         public void SetBackgroundResource(int resid) => BackgroundResource = resid;
         public bool RequestFocus() => Focusable;
+        public bool RequestFocusFromTouch() => Focusable;
         public void ClearFocus() { }
         public virtual void Invalidate() { }
         public void RefreshDrawableState() { }

@@ -17,6 +17,7 @@ namespace Android.Widget
         Toast(string text) { _text = text; }
         public static Toast MakeText(Context context, string text, ToastLength duration) => new Toast(text);
         public void Show() => ActivityThread.Print("Toast: " + _text);
+        public void Cancel() { }
     }
 
     public class LinearLayout : ViewGroup
