@@ -247,8 +247,8 @@ namespace SolvaLin.Droid
                 zf = new ZipFile(fs);
                 foreach (ZipEntry zipEntry in zf)
                 {
-                    // Directory entries are only created here. The root entry "/" is skipped and
-                    // so is any path that resolves outside the output folder.
+                    // Directory entries are created here (a file's own folder also below). The root
+                    // entry "/" is skipped and so is any path that resolves outside the output folder.
                     if (!zipEntry.IsFile)
                     {
                         // Ignore directories
@@ -273,6 +273,7 @@ namespace SolvaLin.Droid
                         continue;
                     }
 
+                    Directory.CreateDirectory(Path.GetDirectoryName(fullZipToPath));
                     byte[] buffer = new byte[4096];     // 4K is optimum
                     Stream zipStream = zf.GetInputStream(zipEntry);
 
@@ -1224,12 +1225,12 @@ namespace SolvaLin.Droid
 				// find each finished folder and delete it
 					System.IO.DirectoryInfo di = new DirectoryInfo(SelteTia.SelteTia.GetMobileDataFolder());
 
-					// A folder is removed when any file in it has ".FIN" in its name.
+					// A folder is removed when it holds <job>.FIN, as IsJobFinshed tells a finished job.
 					foreach (DirectoryInfo dir in di.GetDirectories())
 					{
 						foreach (FileInfo file in dir.GetFiles())
 						{
-							if(file.FullName.Contains(".FIN"))
+							if(file.Name == dir.Name + ".FIN")
 								dir.Delete(true);
 						}
 					}

@@ -143,7 +143,8 @@ namespace Android.App
         }
 
         public void OverridePendingTransition(int enterAnim, int exitAnim) { }
-        public void RunOnUiThread(Action action) => ActivityThread.Post(action);
+        /// <summary>On the UI thread the action runs at once, as Android's does; from another thread it is posted.</summary>
+        public void RunOnUiThread(Action action) { if (System.Threading.Thread.CurrentThread == ActivityThread.Looper.Thread) action(); else ActivityThread.Post(action); }
     }
 
     public class FragmentManager : Java.Lang.Object
