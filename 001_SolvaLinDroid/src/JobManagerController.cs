@@ -231,7 +231,7 @@ namespace SolvaLin.Droid
         public void ExtractZMPFile(string archiveFilenameIn)
         {
             // must be set to encoding in effect when file zipped
-            ZipConstants.DefaultCodePage = 0;
+            ZipStrings.CodePage = 0;
 
             // Directories named in the archive are deleted first, so old map tiles under the same
             // names do not mix with the new ones.
@@ -247,8 +247,8 @@ namespace SolvaLin.Droid
                 zf = new ZipFile(fs);
                 foreach (ZipEntry zipEntry in zf)
                 {
-                    // Directory entries are only created here. The root entry "/" is skipped and
-                    // so is any path that resolves outside the output folder.
+                    // Directory entries are created here (a file's own folder also below). The root
+                    // entry "/" is skipped and so is any path that resolves outside the output folder.
                     if (!zipEntry.IsFile)
                     {
                         // Ignore directories
@@ -273,6 +273,7 @@ namespace SolvaLin.Droid
                         continue;
                     }
 
+                    Directory.CreateDirectory(Path.GetDirectoryName(fullZipToPath));
                     byte[] buffer = new byte[4096];     // 4K is optimum
                     Stream zipStream = zf.GetInputStream(zipEntry);
 
@@ -652,8 +653,9 @@ namespace SolvaLin.Droid
                 if (File.Exists(JFL))
                 {
                     // The first JFL line is kept as the row's FieldDefinition. Its JobDesc field
-                    // is shown as a toast when the row is tapped.
-                    sJobDesc = File.ReadLines(JFL).First();
+                    // is shown as a toast when the row is tapped. An empty JFL (a CSV with only a
+                    // header makes one) gives an empty description.
+                    sJobDesc = File.ReadLines(JFL).FirstOrDefault() ?? "";
                 }
 
                 DateTime creationDate = File.GetCreationTime(dir);
@@ -701,7 +703,8 @@ namespace SolvaLin.Droid
             AddJob = FindViewById<ImageButton>(Resource.Id.bJobManAddJob);
             AddJob.Click += (c, d) =>
             {
-                var nextScreen = new Intent(this, typeof(DataEntryController));
+                // typeof(DataEntryController) once that screen is in the build; until then nothing is found and the intent is only printed.
+                var nextScreen = new Intent(this, Type.GetType("SolvaLin.Droid.DataEntryController"));
 
                 // IsSetting 2 and the NewJob flag tell the data entry screen to create a job.
                 // Request code 1 returns here through OnActivityResult.
@@ -1222,12 +1225,12 @@ namespace SolvaLin.Droid
 				// find each finished folder and delete it
 					System.IO.DirectoryInfo di = new DirectoryInfo(SelteTia.SelteTia.GetMobileDataFolder());
 
-					// A folder is removed when any file in it has ".FIN" in its name.
+					// A folder is removed when it holds <job>.FIN, as IsJobFinshed tells a finished job.
 					foreach (DirectoryInfo dir in di.GetDirectories())
 					{
 						foreach (FileInfo file in dir.GetFiles())
 						{
-							if(file.FullName.Contains(".FIN"))
+							if(file.Name == dir.Name + ".FIN")
 								dir.Delete(true);
 						}
 					}
