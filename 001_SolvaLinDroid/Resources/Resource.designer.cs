@@ -139,6 +139,16 @@ namespace SolvaLin.Droid
                 global::Android.Runtime.ResourceIdManager.UpdateIdValues();
             }
         }
+
+        public partial class Raw
+        {
+            public const int beep = 2131492864;
+
+            static Raw()
+            {
+                global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+            }
+        }
     }
 }
 #pragma warning restore 1591

@@ -15,7 +15,7 @@ using Android.Content.Res;
 using RD8KManager;
 
 
-namespace SolvaLin.Droid
+namespace SolvaLin.Droid.Class
 {
     /// <summary>
     /// Holds a single shared laser connection and the latest shot for the whole app. Modes: 1 shows

@@ -46,6 +46,12 @@ namespace SolvaLin.Droid
             string sJob = GetSharedPreferences("Job.preferences", FileCreationMode.Private).GetString("CurrentJob", "");
             _txtCurrentJob.Text = "Job: " + (sJob == "" ? "none" : sJob);
             ShowGpsState(prefs);
+            // A laser or RD8K named by MISCPORT: a shot asks for the form (mode 1). Each return here
+            // takes the link back, so the next shot asks again.
+            if (SelteTia.SelteTia.GetConfigSetting("MISCPORT") != "")
+            {
+                Bluetooth_Connector.InitialiseBluetooh(this, 1);
+            }
         }
 
         protected override void OnPause()

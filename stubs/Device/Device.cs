@@ -154,6 +154,8 @@ namespace Device
                         var tag = new Android.Nfc.Tech.Tag(Android.Nfc.NdefMessage.TextRecord(string.Join(" ", a)));
                         return Android.Nfc.NfcAdapter.Discover(tag) ? null : "no screen is reading NFC tags";
                     }
+                case "serial":
+                    return Android.Bluetooth.BluetoothAdapter.Receive(string.Join(" ", a) + "\r\n") ? null : "no app is connected to the paired Bluetooth device";
                 default:
                     return "unknown command " + cmd;
             }

@@ -91,6 +91,7 @@ namespace Android.App
             SharedPreferences.Reset();
             Android.Locations.LocationManager.Reset();
             Android.Nfc.NfcAdapter.Reset();
+            Android.Bluetooth.BluetoothAdapter.Reset();
             Android.Runtime.AndroidEnvironment.Reset();
             Java.Interop.TypeManager.Reset();
             Looper = new UiLooper();
