@@ -14,9 +14,12 @@ namespace SolvaLin.Tests
         public Device.Device Device { get; }
         public string Screen { get; private set; }
 
-        public Phone(params string[] config)
+        public Phone(params string[] config) : this(null, config) { }
+
+        /// <summary>A phone paired with the Bluetooth device of this name.</summary>
+        public Phone(string paired, string[] config)
         {
-            Device = new Device.Device(Storage);
+            Device = new Device.Device(Storage, pairedDevice: paired);
             if (config.Length > 0) Configure(config);
         }
 
