@@ -16,7 +16,7 @@ namespace Android.Bluetooth
 {
     public class BluetoothAdapter : Java.Lang.Object
     {
-        public const int HoldMs = 5000;
+        const int HoldMs = 5000;
         static readonly object Link = new object();
         static BluetoothSocket _client;
         static BluetoothServerSocket _server;
