@@ -158,6 +158,8 @@ namespace Device
                 case "scan":
                     ZXing.Mobile.MobileBarcodeScanner.Sees(string.Join(" ", a));
                     return null;
+                case "serial":
+                    return Android.Bluetooth.BluetoothAdapter.Receive(string.Join(" ", a) + "\r\n") ? null : "no app is connected to the paired Bluetooth device";
                 default:
                     return "unknown command " + cmd;
             }
