@@ -37,6 +37,16 @@ namespace SolvaLin.Droid
         {
             public const int Daldarix_Logo_White_BK_colour = 2130837504;
             public const int mgis_logo = 2130837505;
+            public const int ArrowBack = 2130837506;
+            public const int ArrowForward = 2130837507;
+            public const int ArrowLeft = 2130837508;
+            public const int ArrowRight = 2130837509;
+            public const int AutoRecordOff = 2130837510;
+            public const int AutoRecordOn = 2130837511;
+            public const int LocateMeOff = 2130837512;
+            public const int LocateMeOn = 2130837513;
+            public const int SyncMapsOff = 2130837514;
+            public const int SyncMapsOn = 2130837515;
 
             static Drawable()
             {
@@ -100,6 +110,44 @@ namespace SolvaLin.Droid
             public const int bJobManAddJob = 2131230771;
             public const int txtJobHeading = 2131230772;
             public const int txtJobFieldValue = 2131230773;
+            public const int mapView1 = 2131230774;
+            public const int m_bZoomIn = 2131230775;
+            public const int m_bZoomOut = 2131230776;
+            public const int bTools = 2131230777;
+            public const int bRecord = 2131230778;
+            public const int bPen = 2131230779;
+            public const int bCancel = 2131230780;
+            public const int syncMaps = 2131230781;
+            public const int bTabular = 2131230782;
+            public const int bCentreLocation = 2131230783;
+            public const int tableFragment = 2131230784;
+            public const int bCancelLoc = 2131230785;
+            public const int bEnterPos = 2131230786;
+            public const int btnOK = 2131230787;
+            public const int bLineTools = 2131230788;
+            public const int bRemLastPoint = 2131230789;
+            public const int bLinTools = 2131230790;
+            public const int bAutoRecord = 2131230791;
+            public const int bSegmentate = 2131230792;
+            public const int inputTxt = 2131230793;
+            public const int btnYes = 2131230794;
+            public const int btnNo = 2131230795;
+            public const int llTabularWrapper = 2131230796;
+            public const int MainLeft = 2131230797;
+            public const int TabBorderLeft = 2131230798;
+            public const int TabBorderTop = 2131230799;
+            public const int TabBorderBottom = 2131230800;
+            public const int BlankLeft = 2131230801;
+            public const int ConditionLeft = 2131230802;
+            public const int XRPLeft = 2131230803;
+            public const int MaterialLeft = 2131230804;
+            public const int DefectsLeft = 2131230805;
+            public const int btnIsolate = 2131230806;
+            public const int btnRefresh = 2131230807;
+            public const int btnDisplayAll = 2131230808;
+            public const int btnDisplayFiltered = 2131230809;
+            public const int lstOverlays = 2131230810;
+            public const int btnOverlaysSave = 2131230811;
 
             static Id()
             {
@@ -124,6 +172,18 @@ namespace SolvaLin.Droid
             public const int EditImage = 2130903052;
             public const int JobManager = 2130903053;
             public const int JobManagerRow = 2130903054;
+            public const int NavMap = 2130903055;
+            public const int NavMap2 = 2130903056;
+            public const int NavMapAutoRecord = 2130903057;
+            public const int NavMapAutoRecordShort = 2130903058;
+            public const int LengthSelector = 2130903059;
+            public const int TabularWrap = 2130903060;
+            public const int LineTools = 2130903061;
+            public const int LinearFeatures = 2130903062;
+            public const int Tools = 2130903063;
+            public const int ToolsPolygon = 2130903064;
+            public const int ToolsDuplicateSelect = 2130903065;
+            public const int MapManager = 2130903066;
 
             static Layout()
             {
@@ -155,6 +215,7 @@ namespace SolvaLin.Droid
         public partial class Raw
         {
             public const int beep = 2131492864;
+            public const int AlertSlow = 2131492865;
 
             static Raw()
             {

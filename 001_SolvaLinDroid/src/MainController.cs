@@ -25,6 +25,7 @@ namespace SolvaLin.Droid
             SetContentView(Resource.Layout.MainController);
             _txtCurrentJob = FindViewById<TextView>(Resource.Id.txtCurrentJob);
             _txtGpsState = FindViewById<TextView>(Resource.Id.txtGpsState);
+            FindViewById<Button>(Resource.Id.btnMap).Click += delegate { OpenMap(); };
             FindViewById<Button>(Resource.Id.btnRecord).Click += delegate
             {
                 StartActivityForResult(typeof(FormSelectionController), 1);
@@ -34,6 +35,11 @@ namespace SolvaLin.Droid
             {
                 StartActivity(typeof(JobManagerController));
             };
+
+            if (Intent.GetBooleanExtra("IsMap", false))
+            {
+                OpenMap();
+            }
 
             string sSpeechVer = Intent.GetStringExtra("SpeechVer");
             if (!string.IsNullOrEmpty(sSpeechVer))
@@ -62,6 +68,13 @@ namespace SolvaLin.Droid
         {
             base.OnPause();
             GetSharedPreferences("Location.preferences", FileCreationMode.Private).UnregisterOnSharedPreferenceChangeListener(this);
+        }
+
+        void OpenMap()
+        {
+            Intent map = new Intent(this, typeof(MapControllerV2));
+            map.PutExtra("MapType", 0);
+            StartActivityForResult(map, 2);
         }
 
         public void OnSharedPreferenceChanged(ISharedPreferences sharedPreferences, string key)

@@ -208,6 +208,7 @@ namespace Device
         {
             if (name == "dialog") return ActivityThread.Dialogs.LastOrDefault()?.View?.Descendants().FirstOrDefault(v => v is EditText || v is DatePicker || v is TimePicker);
             int id = ActivityThread.ResourceId("Id", name);
+            if (id == 0) id = LayoutInflater.FrameworkId(name);
             return id == 0 ? null : Views().FirstOrDefault(v => v.Id == id);
         }
 
@@ -224,7 +225,7 @@ namespace Device
                 if (!string.IsNullOrEmpty(d.Message)) sb.Append(": ").Append(d.Message.Replace("\n", " / "));
                 sb.AppendLine();
                 if (d.View != null) foreach (var v in d.View.Descendants()) Describe(sb, v, true);
-                if (d.Items != null) sb.AppendLine("  items: " + string.Join(" | ", d.Items));
+                if (d.Items != null) sb.AppendLine("  items: " + string.Join(" | ", d.Items.Select((t, i) => (i == d.CheckedItem ? "*" : "") + (d.CheckedItems == null ? "" : d.CheckedItems[i] ? "[x] " : "[ ] ") + t)));
                 if (d.Buttons.Count > 0) sb.AppendLine("  buttons: " + string.Join(" ", d.Buttons.Select(b => "[" + b.Text + "]")));
             }
             foreach (var line in ActivityThread.TakeOutput()) { _printed.Add(line); sb.AppendLine(line); }
@@ -233,7 +234,7 @@ namespace Device
 
         static void Describe(StringBuilder sb, View v, bool always = false)
         {
-            string name = v.Id > 0 ? ActivityThread.ResourceName("Id", v.Id) : null;
+            string name = v.Id > 0 ? ActivityThread.ResourceName("Id", v.Id) ?? LayoutInflater.FrameworkIdName(v.Id) : null;
             if (name == null && !(always && v is TextView)) return;
             sb.Append("  ").Append(name ?? "dialog").Append(' ').Append(v.GetType().Name);
             if (v.Visibility != ViewStates.Visible) sb.Append(" (").Append(v.Visibility.ToString().ToLowerInvariant()).Append(')');

@@ -151,11 +151,73 @@ namespace Android.App
     {
         internal FragmentManager(Activity activity) { Activity = activity; }
         internal Activity Activity { get; }
+        public FragmentTransaction BeginTransaction() => new FragmentTransaction(Activity);
+    }
+
+    /// <summary>Places fragments' views into their containers in the activity's view tree on Commit.</summary>
+    public class FragmentTransaction : Java.Lang.Object
+    {
+        readonly Activity _activity;
+        readonly List<Action> _steps = new List<Action>();
+        internal FragmentTransaction(Activity activity) { _activity = activity; }
+
+        public FragmentTransaction Add(int containerViewId, Fragment fragment)
+        {
+            _steps.Add(() =>
+            {
+                var container = _activity.FindViewById<ViewGroup>(containerViewId);
+                fragment.Activity = _activity;
+                fragment.OnCreate(null);
+                fragment.View = fragment.OnCreateView(_activity.LayoutInflater, container, null);
+                if (fragment.View != null)
+                {
+                    container.AddView(fragment.View);
+                    ActivityThread.Post(() => fragment.View.ViewTreeObserver.DispatchGlobalLayout());
+                }
+                fragment.OnResume();
+            });
+            return this;
+        }
+
+        public FragmentTransaction Remove(Fragment fragment)
+        {
+            _steps.Add(() =>
+            {
+                fragment.OnPause();
+                fragment.View?.Parent?.RemoveView(fragment.View);
+                fragment.OnDestroyView();
+                fragment.View = null;
+            });
+            return this;
+        }
+
+        public FragmentTransaction AddToBackStack(string name) => this;
+        public int Commit() { foreach (var s in _steps) s(); return 0; }
     }
 
     public class Fragment : Java.Lang.Object
     {
         public Activity Activity { get; internal set; }
+        public Context Context => Activity;
+        public View View { get; internal set; }
+        public Android.Content.Res.Resources Resources => Activity.Resources;
+        public virtual void OnCreate(Bundle savedInstanceState) { }
+        public virtual View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState) => null;
+        public virtual void OnResume() { }
+        public virtual void OnPause() { }
+        public virtual void OnDestroyView() { }
+    }
+
+    /// <summary>A "please wait" dialog.</summary>
+    public class ProgressDialog : AlertDialog
+    {
+        public ProgressDialog(Context context) : base(context) { }
+        public static ProgressDialog Show(Context context, string title, string message)
+        {
+            var d = new ProgressDialog(context) { Title = title, Message = message, Cancelable = false };
+            d.Show();
+            return d;
+        }
     }
 
     public class DialogFragment : Fragment
@@ -197,8 +259,13 @@ namespace Android.App
         public bool Cancelable { get; set; } = true;
         public bool IsShowing => ActivityThread.Dialogs.Contains(this);
         internal IDialogInterfaceOnDismissListener DismissListener;
+        internal IDialogInterfaceOnCancelListener CancelListener;
         public readonly List<(string Text, int Which, EventHandler<DialogClickEventArgs> Handler)> Buttons = new List<(string, int, EventHandler<DialogClickEventArgs>)>();
         public string[] Items;
+        public bool SingleChoice;
+        public int CheckedItem = -1;
+        public bool[] CheckedItems;
+        internal EventHandler<DialogMultiChoiceClickEventArgs> MultiChoiceHandler;
         internal EventHandler<DialogClickEventArgs> ItemHandler;
 
         public virtual void SetContentView(int layoutResID) => View = new LayoutInflater(Owner).Inflate(layoutResID, null);
@@ -218,7 +285,12 @@ namespace Android.App
             DismissListener?.OnDismiss(this);
         }
 
-        public void Cancel() => Dismiss();
+        public void Cancel()
+        {
+            if (!IsShowing) return;
+            CancelListener?.OnCancel(this);
+            Dismiss();
+        }
         public void Hide() => Dismiss();
 
         /// <summary>The user presses a button: the dialog closes and the button's handler runs.</summary>
@@ -235,7 +307,16 @@ namespace Android.App
         {
             int i = Items == null ? -1 : Array.FindIndex(Items, x => string.Equals(x, text, StringComparison.OrdinalIgnoreCase));
             if (i < 0) return false;
-            Dismiss();
+            if (CheckedItems != null)
+            {
+                // A multi-choice list ticks or clears the item; its buttons close the dialog.
+                CheckedItems[i] = !CheckedItems[i];
+                MultiChoiceHandler?.Invoke(this, new DialogMultiChoiceClickEventArgs(i, CheckedItems[i]));
+                return true;
+            }
+            // A single-choice list only marks the choice; its buttons close the dialog.
+            if (SingleChoice) CheckedItem = i;
+            else Dismiss();
             ItemHandler?.Invoke(this, new DialogClickEventArgs(i));
             return true;
         }
@@ -257,7 +338,16 @@ namespace Android.App
             public Builder SetNegativeButton(string text, EventHandler<DialogClickEventArgs> handler) => Button(text, -2, handler);
             public Builder SetNeutralButton(string text, EventHandler<DialogClickEventArgs> handler) => Button(text, -3, handler);
             public Builder SetItems(string[] items, EventHandler<DialogClickEventArgs> handler) { _d.Items = items; _d.ItemHandler = handler; return this; }
+            public Builder SetMultiChoiceItems(string[] items, bool[] checkedItems, EventHandler<DialogMultiChoiceClickEventArgs> handler)
+            {
+                _d.Items = items;
+                _d.CheckedItems = checkedItems ?? new bool[items.Length];
+                _d.MultiChoiceHandler = handler;
+                return this;
+            }
+            public Builder SetSingleChoiceItems(string[] items, int checkedItem, EventHandler<DialogClickEventArgs> handler) { SetItems(items, handler); _d.SingleChoice = true; _d.CheckedItem = checkedItem; return this; }
             public Builder SetOnDismissListener(IDialogInterfaceOnDismissListener listener) { _d.DismissListener = listener; return this; }
+            public Builder SetOnCancelListener(IDialogInterfaceOnCancelListener listener) { _d.CancelListener = listener; return this; }
 
             Builder Button(string text, int which, EventHandler<DialogClickEventArgs> handler)
             {

@@ -32,6 +32,7 @@ namespace Android.Content
             {
                 case InputMethodService: return new Android.Views.InputMethods.InputMethodManager();
                 case LocationService: return Android.Locations.LocationManager.Instance;
+                case SensorService: return new Android.Hardware.SensorManager();
                 default: return null;
             }
         }
@@ -95,6 +96,8 @@ namespace Android.Content
         public Intent SetFlags(ActivityFlags flags) { Flags = flags; return this; }
         public Intent SetPackage(string package) { Package = package; return this; }
         public Intent SetAction(string action) { Action = action; return this; }
+        /// <summary>The phone has an app for every intent; the device prints what it is sent.</summary>
+        public ComponentName ResolveActivity(Android.Content.PM.PackageManager pm) => new ComponentName(Package ?? "android", ComponentType?.FullName ?? Action);
 
         public string GetStringExtra(string key) => _extras?.GetString(key);
         public bool GetBooleanExtra(string key, bool def) => _extras == null ? def : _extras.GetBoolean(key, def);
@@ -134,6 +137,14 @@ namespace Android.Content
 
     public interface IDialogInterface { void Dismiss(); void Cancel(); }
     public interface IDialogInterfaceOnDismissListener { void OnDismiss(IDialogInterface dialog); }
+    public interface IDialogInterfaceOnCancelListener { void OnCancel(IDialogInterface dialog); }
+
+    public class DialogMultiChoiceClickEventArgs : EventArgs
+    {
+        public DialogMultiChoiceClickEventArgs(int which, bool isChecked) { Which = which; IsChecked = isChecked; }
+        public int Which { get; }
+        public bool IsChecked { get; }
+    }
 
     public interface ISharedPreferencesOnSharedPreferenceChangeListener
     {

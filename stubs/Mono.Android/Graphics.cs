@@ -191,6 +191,8 @@ namespace Android.Graphics
         public void SetARGB(int a, int r, int g, int b) => Color = new Color(r, g, b, a);
         public float MeasureText(string text) { using var f = Font(); return f.MeasureText(text); }
         internal SKFont Font() => new SKFont { Size = TextSize };
+        public float Ascent() { using var f = Font(); return f.Metrics.Ascent; }
+        public float Descent() { using var f = Font(); return f.Metrics.Descent; }
         internal SKTextAlign SkAlign => TextAlign == Align.Center ? SKTextAlign.Center : TextAlign == Align.Right ? SKTextAlign.Right : SKTextAlign.Left;
 
         internal SKPaint Sk()

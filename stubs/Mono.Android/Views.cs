@@ -33,6 +33,8 @@ namespace Android.Views
 
         public Context Context { get; }
         public int Id { get; set; } = -1;
+        public ViewGroup.LayoutParams LayoutParameters { get; set; } = new ViewGroup.LayoutParams(-1, -2);
+        public ViewTreeObserver ViewTreeObserver { get; } = new ViewTreeObserver();
         public ViewGroup Parent { get; internal set; }
         public ViewStates Visibility { get; set; }
         public bool Enabled { get; set; } = true;
@@ -106,7 +108,8 @@ namespace Android.Views
         }
     }
 
-    public enum MotionEventActions { Down = 0, Up = 1, Move = 2, Cancel = 3, PointerDown = 5, PointerUp = 6, Mask = 255 }
+    public enum MotionEventActions { Down = 0, Up = 1, Move = 2, Cancel = 3, Outside = 4, PointerDown = 5, PointerUp = 6, Pointer2Down = 261, Mask = 255 }
+    [Flags] public enum GravityFlags { NoGravity = 0, Left = 3, Right = 5, Top = 48, Bottom = 80, CenterVertical = 16, CenterHorizontal = 1, Center = 17 }
 
     public class MotionEvent : Java.Lang.Object
     {
@@ -123,8 +126,30 @@ namespace Android.Views
         public float RawY => _y;
     }
 
+    public class ViewTreeObserver : Java.Lang.Object
+    {
+        public event EventHandler GlobalLayout;
+        public void DispatchGlobalLayout() => GlobalLayout?.Invoke(this, EventArgs.Empty);
+    }
+
     public class ViewGroup : View
     {
+        public class LayoutParams : Java.Lang.Object
+        {
+            public const int MatchParent = -1;
+            public const int WrapContent = -2;
+            public LayoutParams(int width, int height) { Width = width; Height = height; }
+            public int Width { get; set; }
+            public int Height { get; set; }
+        }
+
+        public class MarginLayoutParams : LayoutParams
+        {
+            public MarginLayoutParams(int width, int height) : base(width, height) { }
+            public int LeftMargin, TopMargin, RightMargin, BottomMargin;
+            public void SetMargins(int left, int top, int right, int bottom) { LeftMargin = left; TopMargin = top; RightMargin = right; BottomMargin = bottom; }
+        }
+
         readonly List<View> _children = new List<View>();
         public ViewGroup(Context context) : base(context) { }
         public ViewGroup(Context context, Android.Util.IAttributeSet attrs) : base(context) { }
@@ -184,7 +209,7 @@ namespace Android.Views
             Type t = WidgetType(e.Name.LocalName);
             View v = (View)Activator.CreateInstance(t, _context);
             string id = (string)e.Attribute(A + "id");
-            if (id != null) v.Id = ActivityThread.ResourceId("Id", id.Substring(id.IndexOf('/') + 1));
+            if (id != null) v.Id = id.StartsWith("@android:id/") ? FrameworkId(id.Substring(12)) : ActivityThread.ResourceId("Id", id.Substring(id.IndexOf('/') + 1));
             switch ((string)e.Attribute(A + "visibility"))
             {
                 case "gone": v.Visibility = ViewStates.Gone; break;
@@ -215,6 +240,15 @@ namespace Android.Views
                 ?? (element.EndsWith("Layout") ? typeof(ViewGroup) : typeof(View));
         }
 
+        /// <summary>A framework id such as @android:id/list (Android.Resource.Id.List), or 0.</summary>
+        public static int FrameworkId(string name)
+        {
+            var f = typeof(Android.Resource.Id).GetFields().FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
+            return f == null ? 0 : (int)f.GetValue(null);
+        }
+
+        public static string FrameworkIdName(int id) => typeof(Android.Resource.Id).GetFields().FirstOrDefault(x => (int)x.GetValue(null) == id)?.Name.ToLowerInvariant();
+
         /// <summary>A string from Resources/values/strings.xml, or null.</summary>
         public static string ResourceString(string name)
         {
@@ -226,6 +260,7 @@ namespace Android.Views
 
     public interface IMenuItem
     {
+        IMenuItem SetTitle(string title);
         int ItemId { get; }
         string TitleFormatted { get; }
         string Title { get; }
@@ -242,7 +277,8 @@ namespace Android.Views
     {
         public MenuItem(int id, string title) { ItemId = id; Title = title; }
         public int ItemId { get; }
-        public string Title { get; }
+        public string Title { get; private set; }
+        public IMenuItem SetTitle(string title) { Title = title; return this; }
         public string TitleFormatted => Title;
         public override string ToString() => Title;
     }

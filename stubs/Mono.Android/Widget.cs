@@ -23,12 +23,23 @@ namespace Android.Widget
     public class LinearLayout : ViewGroup
     {
         public LinearLayout(Context context) : base(context) { }
+        public new class LayoutParams : MarginLayoutParams
+        {
+            public LayoutParams(int width, int height) : base(width, height) { }
+            public LayoutParams(int width, int height, float weight) : base(width, height) { Weight = weight; }
+            public float Weight { get; set; }
+        }
         public Orientation Orientation { get; set; }
     }
     public enum Orientation { Horizontal = 0, Vertical = 1 }
     public class RelativeLayout : ViewGroup { public RelativeLayout(Context context) : base(context) { } }
     public class FrameLayout : ViewGroup { public FrameLayout(Context context) : base(context) { } }
-    public class ScrollView : FrameLayout { public ScrollView(Context context) : base(context) { } }
+    public class ScrollView : FrameLayout
+    {
+        public ScrollView(Context context) : base(context) { }
+        public bool FillViewport { get; set; }
+    }
+    public class HorizontalScrollView : FrameLayout { public HorizontalScrollView(Context context) : base(context) { } }
     public class TableLayout : LinearLayout { public TableLayout(Context context) : base(context) { } }
     public class TableRow : LinearLayout { public TableRow(Context context) : base(context) { } }
 
@@ -39,6 +50,7 @@ namespace Android.Widget
         public string Hint { get; set; }
         public Color? TextColor { get; private set; }
         public float TextSize { get; set; }
+        public GravityFlags Gravity { get; set; }
         public Android.Text.InputTypes InputType { get; set; }
         public void SetText(string text, BufferType type) => Text = text;
         public void SetTextColor(Color color) => TextColor = color;
@@ -162,7 +174,7 @@ namespace Android.Widget
         public Java.Lang.Object GetItemAtPosition(int position) => RawAdapter?.GetItem(position);
         public int Count => RawAdapter?.Count ?? 0;
 
-        public bool PerformItemClick(View view, int position, long id)
+        public virtual bool PerformItemClick(View view, int position, long id)
         {
             if (ItemClick == null) return false;
             ItemClick(this, new ItemClickEventArgs(this, view, position, id));

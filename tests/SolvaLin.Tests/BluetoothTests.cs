@@ -40,7 +40,7 @@ namespace SolvaLin.Tests
             Directory.CreateDirectory(Path.Combine(phone.DaldaRix, "Forms"));
             File.WriteAllText(Path.Combine(phone.DaldaRix, "Forms", "Tree.JSN"), "");
             phone.Start();
-            phone.Do("tap btnlogin", Shot, Shot, "tap lstForms 0");
+            phone.Do("tap btnlogin", Shot, Shot, "tap lstForms 2");
             Assert.Contains("Result of FormSelectionController: Ok FormName=Tree", phone.Screen);
             Assert.Equal("MainController", phone.Activity);
             phone.Do(Shot);
