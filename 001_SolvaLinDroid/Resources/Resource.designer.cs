@@ -26,6 +26,10 @@ namespace SolvaLin.Droid
             public const int slide_out_left = 2130968577;
             public const int fadeup = 2130968578;
             public const int fadedown = 2130968579;
+            public const int activity_open_translate = 2130968580;
+            public const int activity_close_scale = 2130968581;
+            public const int activity_open_scale = 2130968582;
+            public const int activity_close_translate = 2130968583;
 
             static Animation()
             {
@@ -47,6 +51,8 @@ namespace SolvaLin.Droid
             public const int LocateMeOn = 2130837513;
             public const int SyncMapsOff = 2130837514;
             public const int SyncMapsOn = 2130837515;
+            public const int ic_up_arrow_zalnoto_thick = 2130837516;
+            public const int ic_down_arrow_zalnoto_thick = 2130837517;
 
             static Drawable()
             {
@@ -148,6 +154,16 @@ namespace SolvaLin.Droid
             public const int btnDisplayFiltered = 2131230809;
             public const int lstOverlays = 2131230810;
             public const int btnOverlaysSave = 2131230811;
+            public const int PasteFormButton = 2131230812;
+            public const int SaveFormButton = 2131230813;
+            public const int CancelFormButton = 2131230814;
+            public const int TextView_Instructions = 2131230815;
+            public const int TextView_AvgMessage = 2131230816;
+            public const int CancelAvgButton = 2131230817;
+            public const int LandscapeFieldName = 2131230818;
+            public const int FieldName = 2131230819;
+            public const int FieldValue = 2131230820;
+            public const int imgIndicator = 2131230821;
 
             static Id()
             {
@@ -184,6 +200,12 @@ namespace SolvaLin.Droid
             public const int ToolsPolygon = 2130903064;
             public const int ToolsDuplicateSelect = 2130903065;
             public const int MapManager = 2130903066;
+            public const int DataEntry = 2130903067;
+            public const int AverageCapture = 2130903068;
+            public const int MapRecordedPopup = 2130903069;
+            public const int CustomExpandableListGroupItem = 2130903070;
+            public const int CustomExpandableListChildItem = 2130903071;
+            public const int BlankLayout = 2130903072;
 
             static Layout()
             {
@@ -216,6 +238,7 @@ namespace SolvaLin.Droid
         {
             public const int beep = 2131492864;
             public const int AlertSlow = 2131492865;
+            public const int sucess = 2131492866;
 
             static Raw()
             {

@@ -19,7 +19,6 @@ using Android.Media;
 using System.Threading.Tasks;
 using ZXing;
 using ZXing.Mobile;
-using KMTCoordSys;
 using SelteTia;
 using Android.Runtime;
 using Android.InputMethodServices;
@@ -4570,7 +4569,7 @@ namespace SolvaLin.Droid
 
                     string folderName = SelteTia.SelteTia.GetMobileDataFolder() + "/" + _sCurrentJob;
 
-                    if (folderName == null)
+                    if (!System.IO.Directory.Exists(folderName))
                     {
                         System.IO.Directory.CreateDirectory(folderName);
                     }
@@ -6267,7 +6266,7 @@ namespace SolvaLin.Droid
 
             foreach (var dirPath in new DirectoryInfo(sMobileDataFolder).GetDirectories())
             {
-                if (sMobileDataFolder + jobName == dirPath.ToString())
+                if (sMobileDataFolder + "/" + jobName == dirPath.ToString())
                 {
                     bExists = true;
                 }

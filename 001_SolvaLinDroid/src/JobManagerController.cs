@@ -703,8 +703,7 @@ namespace SolvaLin.Droid
             AddJob = FindViewById<ImageButton>(Resource.Id.bJobManAddJob);
             AddJob.Click += (c, d) =>
             {
-                // typeof(DataEntryController) once that screen is in the build; until then nothing is found and the intent is only printed.
-                var nextScreen = new Intent(this, Type.GetType("SolvaLin.Droid.DataEntryController"));
+                var nextScreen = new Intent(this, typeof(DataEntryController));
 
                 // IsSetting 2 and the NewJob flag tell the data entry screen to create a job.
                 // Request code 1 returns here through OnActivityResult.

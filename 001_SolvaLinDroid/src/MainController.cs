@@ -15,7 +15,10 @@ namespace SolvaLin.Droid
     [Activity(Label = "SolvaLin")]
     public class MainController : Activity, ISharedPreferencesOnSharedPreferenceChangeListener
     {
+        const int RECORD = 1;
+        const int MAP = 2;
         TextToSpeechImplementation _speech = new TextToSpeechImplementation();
+        bool _bRecordFromMap;
         TextView _txtCurrentJob;
         TextView _txtGpsState;
 
@@ -28,7 +31,15 @@ namespace SolvaLin.Droid
             FindViewById<Button>(Resource.Id.btnMap).Click += delegate { OpenMap(); };
             FindViewById<Button>(Resource.Id.btnRecord).Click += delegate
             {
-                StartActivityForResult(typeof(FormSelectionController), 1);
+                _bRecordFromMap = false;
+                StartActivityForResult(typeof(FormSelectionController), RECORD);
+            };
+            FindViewById<Button>(Resource.Id.btnSettings).Click += delegate
+            {
+                Intent settings = new Intent(this, typeof(DataEntryController));
+                settings.PutExtra("IsSetting", 1);
+                settings.PutExtra("FormName", "settingsa");
+                StartActivity(settings);
             };
             FindViewById<Button>(Resource.Id.btnSync).Click += BtnSync_Click;
             FindViewById<Button>(Resource.Id.btnJobs).Click += delegate
@@ -74,7 +85,45 @@ namespace SolvaLin.Droid
         {
             Intent map = new Intent(this, typeof(MapControllerV2));
             map.PutExtra("MapType", 0);
-            StartActivityForResult(map, 2);
+            StartActivityForResult(map, MAP);
+        }
+
+        /// <summary>
+        /// A chosen form opens the form screen; the map's Record asks for the form first, and its
+        /// pen edit opens the selected feature's form with its line from the job file.
+        /// </summary>
+        protected override void OnActivityResult(int requestCode, Result resultCode, Intent data)
+        {
+            base.OnActivityResult(requestCode, resultCode, data);
+            if (resultCode != Result.Ok || data == null)
+            {
+                return;
+            }
+            Intent form = new Intent(this, typeof(DataEntryController));
+            if (data.GetBooleanExtra("bPenEdit", false))
+            {
+                string sJob = GetSharedPreferences("Job.preferences", FileCreationMode.Private).GetString("CurrentJob", "");
+                form.PutExtra("FormName", data.GetStringExtra("Class"));
+                form.PutExtra("bPenEdit", true);
+                form.PutExtra("Foid", data.GetStringExtra("Foid"));
+                form.PutExtra("ExistingData", SelteTia.SelteTia.ReturnExisitingData(data.GetStringExtra("Foid"), sJob));
+                StartActivity(form);
+                return;
+            }
+            string sFormName = data.GetStringExtra("FormName") ?? "";
+            if (requestCode == MAP && sFormName == "")
+            {
+                _bRecordFromMap = true;
+                StartActivityForResult(typeof(FormSelectionController), RECORD);
+                return;
+            }
+            if (sFormName == "")
+            {
+                return;
+            }
+            form.PutExtra("FormName", sFormName);
+            form.PutExtra("RecordNewMap", requestCode == MAP || _bRecordFromMap);
+            StartActivity(form);
         }
 
         public void OnSharedPreferenceChanged(ISharedPreferences sharedPreferences, string key)

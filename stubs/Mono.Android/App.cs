@@ -63,6 +63,7 @@ namespace Android.App
     public class ActionBar : Java.Lang.Object
     {
         public bool IsShowing { get; private set; } = true;
+        public string Title { get; set; }
         public void Hide() => IsShowing = false;
         public void Show() => IsShowing = true;
     }
@@ -91,6 +92,7 @@ namespace Android.App
         public View ContentView => _content;
         public LayoutInflater LayoutInflater => new LayoutInflater(this);
         public FragmentManager FragmentManager => new FragmentManager(this);
+        public Application Application => ActivityThread.App;
         public virtual MenuInflater MenuInflater => new MenuInflater(this);
         public Android.Content.PM.ScreenOrientation RequestedOrientation { get; set; }
 
@@ -272,6 +274,7 @@ namespace Android.App
         public virtual void SetContentView(View view) => View = view;
         public void SetTitle(string title) => Title = title;
         public void SetCancelable(bool flag) => Cancelable = flag;
+        public void SetCanceledOnTouchOutside(bool cancel) { }
         public T FindViewById<T>(int id) where T : View => View?.FindViewById<T>(id);
 
         public void Show()

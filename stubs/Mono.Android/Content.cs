@@ -18,6 +18,8 @@ namespace Android.Content
         public const string LocationService = "location";
         public const string SensorService = "sensor";
         public const string VibratorService = "vibrator";
+        public const string ClipboardService = "clipboard";
+        public virtual ContentResolver ContentResolver { get; } = new ContentResolver();
 
         public virtual Res.AssetManager Assets { get; } = new Res.AssetManager();
         public virtual Res.Resources Resources { get; } = new Res.Resources();
@@ -33,6 +35,7 @@ namespace Android.Content
                 case InputMethodService: return new Android.Views.InputMethods.InputMethodManager();
                 case LocationService: return Android.Locations.LocationManager.Instance;
                 case SensorService: return new Android.Hardware.SensorManager();
+                case ClipboardService: return ClipboardManager.Instance;
                 default: return null;
             }
         }
@@ -48,6 +51,23 @@ namespace Android.Content
     }
 
     public class ContextWrapper : Context { }
+
+    public class ContentResolver : Java.Lang.Object { }
+
+    /// <summary>The phone's clipboard; the device prints what is copied.</summary>
+    public class ClipboardManager : Java.Lang.Object
+    {
+        internal static ClipboardManager Instance { get; } = new ClipboardManager();
+        public ClipData PrimaryClip { get; set; }
+    }
+
+    public class ClipData : Java.Lang.Object
+    {
+        ClipData(string label, string text) { Label = label; Text = text; }
+        public string Label { get; }
+        public string Text { get; }
+        public static ClipData NewPlainText(string label, string text) { Android.App.ActivityThread.Print("Clipboard: " + text); return new ClipData(label, text); }
+    }
 
     public class ComponentName : Java.Lang.Object
     {

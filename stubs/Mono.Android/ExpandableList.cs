@@ -114,3 +114,4 @@ namespace Android.Widget
 }
 
 namespace Android.Database { internal static class NamespaceHolder { } }
+namespace Android.InputMethodServices { internal static class NamespaceHolder { } }

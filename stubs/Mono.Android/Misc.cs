@@ -137,6 +137,18 @@ namespace Android.Support.V7.App { internal static class NamespaceHolder { } }
 
 namespace Android.Provider
 {
+    /// <summary>The phone's system settings: developer options are off.</summary>
+    public static class Settings
+    {
+        public const string ActionApplicationDevelopmentSettings = "android.settings.APPLICATION_DEVELOPMENT_SETTINGS";
+        public const string ActionDeviceInfoSettings = "android.settings.DEVICE_INFO_SETTINGS";
+        public static class Secure
+        {
+            public const string DevelopmentSettingsEnabled = "development_settings_enabled";
+            public static int GetInt(Android.Content.ContentResolver resolver, string name, int def) => def;
+        }
+    }
+
     public static class MediaStore
     {
         public const string ActionImageCapture = "android.media.action.IMAGE_CAPTURE";

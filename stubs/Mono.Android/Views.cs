@@ -11,7 +11,7 @@ using Android.Graphics;
 namespace Android.Views
 {
     public enum ViewStates { Visible = 0, Invisible = 4, Gone = 8 }
-    public enum SoftInput { StateAlwaysHidden = 3, StateHidden = 2, AdjustPan = 32, AdjustResize = 16 }
+    public enum SoftInput { StateVisible = 4, StateAlwaysHidden = 3, StateHidden = 2, AdjustPan = 32, AdjustResize = 16 }
     [Flags] public enum WindowManagerFlags { KeepScreenOn = 128, Fullscreen = 1024 }
 
     public class Window : Java.Lang.Object

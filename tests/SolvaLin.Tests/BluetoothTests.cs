@@ -33,18 +33,19 @@ namespace SolvaLin.Tests
             Assert.Equal("FormSelectionController", phone.Activity);
         }
 
+        const string Form = "{FeatureType:\"Point\"},\r\n{FieldName:\"Note\",FieldType:\"Text\"},\r\n";
+
         [Fact]
-        public void OneFormScreenAtATimeAndTheNextShotFromHomeAsksAgain()
+        public void OneFormScreenAtATimeAndTheChosenFormOpens()
         {
             using var phone = Laser();
             Directory.CreateDirectory(Path.Combine(phone.DaldaRix, "Forms"));
-            File.WriteAllText(Path.Combine(phone.DaldaRix, "Forms", "Tree.JSN"), "");
+            File.WriteAllText(Path.Combine(phone.DaldaRix, "Forms", "Tree.JSN"), Form);
             phone.Start();
             phone.Do("tap btnlogin", Shot, Shot, "tap lstForms 2");
+            Assert.Single(phone.Device.Printed, l => l.StartsWith("Result of FormSelectionController"));
             Assert.Contains("Result of FormSelectionController: Ok FormName=Tree", phone.Screen);
-            Assert.Equal("MainController", phone.Activity);
-            phone.Do(Shot);
-            Assert.Equal("FormSelectionController", phone.Activity);
+            Assert.Equal("DataEntryController", phone.Activity);
         }
 
         [Fact]
@@ -56,10 +57,10 @@ namespace SolvaLin.Tests
             Assert.Contains("Toast: RD8K form doesn't exist", phone.Screen);
             Assert.Equal("RD8K,1.23,4.56", Nema(phone));
 
-            File.WriteAllText(Path.Combine(SelteTia.SelteTia.GetFormsFolder(), "RD8K.JSN"), "");
+            File.WriteAllText(Path.Combine(SelteTia.SelteTia.GetFormsFolder(), "RD8K.JSN"), Form);
             phone.Do("serial RD8K,7.89");
             Assert.Contains("Result of FormSelectionController: Ok FormName=RD8K", phone.Screen);
-            Assert.Equal("MainController", phone.Activity);
+            Assert.Equal("DataEntryController", phone.Activity);
         }
 
         [Fact]

@@ -50,10 +50,17 @@ namespace SolvaLin.Tests
 
         /// <summary>Until DataEntryController is in the build, the data entry screen's intent is only printed.</summary>
         [Fact]
-        public void AddAsksTheDataEntryScreenForANewJob()
+        public void AddMakesANewJobThroughTheJobCard()
         {
             using var phone = JobManager(new string[0]);
-            Assert.Contains("Intent: NewJob=True IsSetting=2", phone.Do("tap bJobManAddJob"));
+            phone.Do("tap bJobManAddJob", "tap list 0", "type edtEditValue J9", "tap btnEditOk", "tap SaveFormButton");
+            Assert.Equal("JobManagerController", phone.Activity);
+            Assert.StartsWith("{_FOID:", File.ReadAllText(JobFile(phone, "J9", ".JFL")));
+            Assert.Contains("J9: Ongoing", phone.Screen);
+
+            // The same name again is refused.
+            phone.Do("tap bJobManAddJob", "tap list 0", "type edtEditValue J9", "tap btnEditOk", "tap SaveFormButton");
+            Assert.Contains("Name cannot empty or duplicate", phone.Screen);
         }
 
         /// <summary>The map pack names its folder only in its file's path, as many zip tools write it.</summary>
