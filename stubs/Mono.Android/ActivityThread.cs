@@ -110,6 +110,13 @@ namespace Android.App
 
         public static void Post(Action a) => Looper.Post(_ => a(), null);
 
+        /// <summary>Runs at once on the UI thread, or is posted to it from another thread.</summary>
+        public static void OnUiThread(Action a)
+        {
+            if (Thread.CurrentThread == Looper.Thread) a();
+            else Post(a);
+        }
+
         /// <summary>An exception that escapes the app's code is raised as Android does, then printed.</summary>
         public static void Guard(Action a)
         {
@@ -197,6 +204,8 @@ namespace Android.App
             Post(() =>
             {
                 a.CallDestroy();
+                // A dialog shown while the activity was finishing goes with its window.
+                Dialogs.RemoveAll(d => d.Owner == a);
                 var caller = a.Caller;
                 if (caller != null && BackStack.Contains(caller))
                     caller.CallActivityResult(a.RequestCode, a.ResultCode, a.ResultData);

@@ -135,7 +135,7 @@ namespace Android.App
         {
             if (IsFinishing) return;
             IsFinishing = true;
-            ActivityThread.Finished(this);
+            ActivityThread.OnUiThread(() => ActivityThread.Finished(this));
         }
 
         public void FinishAffinity()
@@ -146,7 +146,7 @@ namespace Android.App
 
         public void OverridePendingTransition(int enterAnim, int exitAnim) { }
         /// <summary>On the UI thread the action runs at once, as Android's does; from another thread it is posted.</summary>
-        public void RunOnUiThread(Action action) { if (System.Threading.Thread.CurrentThread == ActivityThread.Looper.Thread) action(); else ActivityThread.Post(action); }
+        public void RunOnUiThread(Action action) => ActivityThread.OnUiThread(action);
     }
 
     public class FragmentManager : Java.Lang.Object
@@ -254,7 +254,7 @@ namespace Android.App
     public class Dialog : Java.Lang.Object, IDialogInterface
     {
         public Dialog(Context context) { Owner = context as Activity; }
-        internal Activity Owner;
+        public Activity Owner { get; internal set; }
         public string Title { get; set; }
         public string Message { get; set; }
         public View View { get; set; }
@@ -277,16 +277,16 @@ namespace Android.App
         public void SetCanceledOnTouchOutside(bool cancel) { }
         public T FindViewById<T>(int id) where T : View => View?.FindViewById<T>(id);
 
-        public void Show()
+        public void Show() => ActivityThread.OnUiThread(() =>
         {
             if (!IsShowing) ActivityThread.Dialogs.Add(this);
-        }
+        });
 
-        public void Dismiss()
+        public void Dismiss() => ActivityThread.OnUiThread(() =>
         {
             if (!ActivityThread.Dialogs.Remove(this)) return;
             DismissListener?.OnDismiss(this);
-        }
+        });
 
         public void Cancel()
         {
