@@ -2692,7 +2692,7 @@ namespace SolvaLin.Droid
 
             string Dir = "/cache/" + SelteTia.SelteTia.GetConfigSetting("USERNAME");
             await client.ConnectAsync("ie1.hostedftp.com", 22);
-            await client.LoginAsync("K-" + SelteTia.SelteTia.GetConfigSetting("COMPANY"), "YOUR_SFTP_PASSWORD");
+            await client.LoginAsync("K-" + SelteTia.SelteTia.GetConfigSetting("COMPANY"), "<SFTP_PASSWORD>");
 
 
             if (await client.DirectoryExistsAsync(Dir) == false)

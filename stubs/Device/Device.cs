@@ -196,8 +196,12 @@ namespace Device
             }
         }
 
-        /// <summary>The dialogs on screen: those of the activity on top. One of a screen below stays hidden with it.</summary>
-        static List<Dialog> Shown() => ActivityThread.Dialogs.Where(d => d.Owner == null || d.Owner == ActivityThread.Current).ToList();
+        /// <summary>
+        /// The dialogs on screen: those of the activity on top. One of a screen below stays hidden with
+        /// it; one of an activity object that was never started (used only as a context) shows on top.
+        /// </summary>
+        static List<Dialog> Shown() => ActivityThread.Dialogs.Where(d => d.Owner == null || d.Owner == ActivityThread.Current
+            || !ActivityThread.BackStack.Contains(d.Owner) && !d.Owner.IsFinishing).ToList();
 
         IEnumerable<View> Views()
         {

@@ -126,6 +126,7 @@ namespace Android.App
                 if (e is TargetInvocationException && e.InnerException != null) e = e.InnerException;
                 Android.Runtime.AndroidEnvironment.RaiseUnhandled(e);
                 Print("FATAL EXCEPTION: " + e.GetType().FullName + ": " + e.Message);
+                Console.Error.WriteLine(e);
             }
         }
 

@@ -35,6 +35,24 @@ namespace SolvaLin.Tests
 
         public string Config(string name) => SelteTia.SelteTia.GetConfigSetting(name);
 
+        /// <summary>A job chosen earlier in the Job Manager: its job file, and the current job in Job.preferences.</summary>
+        public string Job(string job)
+        {
+            Directory.CreateDirectory(Path.Combine(DaldaRix, "MobileData", job));
+            Directory.CreateDirectory(Path.Combine(Storage, ".device-data", "shared_prefs"));
+            File.WriteAllText(Path.Combine(Storage, ".device-data", "shared_prefs", "Job.preferences.json"), "{\"CurrentJob\":[\"string\",\"" + job + "\"]}");
+            string jfl = Path.Combine(DaldaRix, "MobileData", job, job + ".JFL");
+            File.AppendAllText(jfl, "");
+            return jfl;
+        }
+
+        /// <summary>A form in Forms/, one field line a line.</summary>
+        public void Form(string name, params string[] lines)
+        {
+            Directory.CreateDirectory(Path.Combine(DaldaRix, "Forms"));
+            File.WriteAllText(Path.Combine(DaldaRix, "Forms", name + ".JSN"), string.Concat(lines.Select(l => l + ",\r\n")));
+        }
+
         public string Start() => Screen = Device.Start();
 
         public string Do(params string[] commands)
