@@ -53,6 +53,8 @@ namespace SolvaLin.Droid
             public const int SyncMapsOn = 2130837515;
             public const int ic_up_arrow_zalnoto_thick = 2130837516;
             public const int ic_down_arrow_zalnoto_thick = 2130837517;
+            public const int iconCentreGps = 2130837518;
+            public const int iconCentreGpsGreen = 2130837519;
 
             static Drawable()
             {
@@ -164,6 +166,19 @@ namespace SolvaLin.Droid
             public const int FieldName = 2131230819;
             public const int FieldValue = 2131230820;
             public const int imgIndicator = 2131230821;
+            public const int picMap = 2131230822;
+            public const int btnZoomIn = 2131230823;
+            public const int btnZoomOut = 2131230824;
+            public const int btnGPSCenter = 2131230825;
+            public const int btnMapTools = 2131230826;
+            public const int btnMapManager = 2131230827;
+            public const int btnEdit = 2131230828;
+            public const int btnCancelRecord = 2131230829;
+            public const int btnExitLocationPen = 2131230830;
+            public const int btnSaveLocation = 2131230831;
+            public const int btnLocationSave = 2131230832;
+            public const int btnGPSNext = 2131230833;
+            public const int btnRemPoint = 2131230834;
 
             static Id()
             {
@@ -206,6 +221,9 @@ namespace SolvaLin.Droid
             public const int CustomExpandableListGroupItem = 2130903070;
             public const int CustomExpandableListChildItem = 2130903071;
             public const int BlankLayout = 2130903072;
+            public const int MapPenAndRecordToolbar = 2130903073;
+            public const int MapLocationToolbar = 2130903074;
+            public const int MapLineToolbar = 2130903075;
 
             static Layout()
             {
@@ -227,6 +245,8 @@ namespace SolvaLin.Droid
         {
             public const int EditImageMenu = 2131165184;
             public const int popdown_menu = 2131165185;
+            public const int lineartoolsmenu = 2131165186;
+            public const int menumaptools = 2131165187;
 
             static Menu()
             {

@@ -13,7 +13,6 @@ using Android.OS;
 using Android.Provider;
 using Android.Graphics.Drawables;
 
-using kmt;
 using SelteTia;
 
 using Android.Views;
@@ -532,9 +531,9 @@ namespace SolvaLin.Droid
         public void OnSharedPreferenceChanged(ISharedPreferences sharedPreferences, string key)
         {
             Console.WriteLine("Preference Changed: " + key);
-            // Only a change to "Count" triggers a reload. This assumes the location writer bumps
-            // Count after it has written Easting and Northing.
-            if (key == "Count")
+            // Only a change to "GPSTime" triggers a reload: the location writer puts it with each
+            // fix, together with Easting and Northing.
+            if (key == "GPSTime")
             {
                 LoadPreferences();
             }
@@ -1256,15 +1255,14 @@ namespace SolvaLin.Droid
             }
 
             PT3D outPt3 = SelteTia.SelteTia.WKTtoPT(sGeom);
-            kmt.UKCoordSys coordSystem = new kmt.UKCoordSys();
-            // Unknown or missing PROJECTION settings fall back to 1, the same code used for
-            // "UKOSTN".
-            coordSystem.SetCoordSystem(ProjectionValue(), SelteTia.SelteTia.GetResourcesFolder() + "/OSTN02.TRN");
+            SelteTia.UKCoordSys coordSystem = new SelteTia.UKCoordSys();
+            // Unknown or missing PROJECTION settings fall back to "UKOSTN".
+            coordSystem.SetCoordSystem(SelteTia.SelteTia.GetConfigSetting("PROJECTION"), SelteTia.SelteTia.GetResourcesFolder() + "/OSTN02.TRN");
 
-            coordSystem.ENZToLatLngAlt(outPt3.x, outPt3.y, outPt3.z, ref latitude, ref longitude, ref altitude);
+            coordSystem.ENZToLatLngAlt(outPt3.x, outPt3.y, outPt3.z, out latitude, out longitude, out altitude, SelteTia.SelteTia.GetConfigSetting("HEMCODE"));
 
             // ********get current position
-            coordSystem.ENZToLatLngAlt(SelteTia.SelteTia.ToDouble(sCurEasting), SelteTia.SelteTia.ToDouble(sCurNorthing), SelteTia.SelteTia.ToDouble(sCurAlt), ref sLatitude, ref sLongitude, ref sAltitude);
+            coordSystem.ENZToLatLngAlt(SelteTia.SelteTia.ToDouble(sCurEasting), SelteTia.SelteTia.ToDouble(sCurNorthing), SelteTia.SelteTia.ToDouble(sCurAlt), out sLatitude, out sLongitude, out sAltitude, SelteTia.SelteTia.GetConfigSetting("HEMCODE"));
 
             // The route starts at the last stored GPS position and ends at the selected feature,
             // both converted to latitude/longitude. The intent is only started if the Maps app is

@@ -256,3 +256,5 @@ namespace Android.Graphics
         public override void Dispose() { _c.Dispose(); }
     }
 }
+
+namespace Android.Graphics.Drawables { internal static class NamespaceHolder { } }

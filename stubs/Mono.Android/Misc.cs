@@ -89,6 +89,9 @@ namespace Android.Text
     }
 }
 
+namespace Android.Text.Style { internal static class NamespaceHolder { } }
+namespace Android.Text.Method { internal static class NamespaceHolder { } }
+
 namespace Android.Views.InputMethods
 {
     public enum ShowFlags { Implicit = 1, Forced = 2 }

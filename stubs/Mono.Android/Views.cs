@@ -319,3 +319,5 @@ namespace Android.Content.Res
         public ResourcesNotFoundException(string message) : base(message) { }
     }
 }
+
+namespace Android.Gestures { internal static class NamespaceHolder { } }
