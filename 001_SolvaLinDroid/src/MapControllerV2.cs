@@ -2864,6 +2864,7 @@ namespace SolvaLin.Droid
                 saveAlert.Show();
                 return;
             }
+            SolvaLin.Droid.Class.Bluetooth_Connector.SetAddingNodes(false);
             this.GetSharedPreferences("MapSync.preferences", FileCreationMode.Private).UnregisterOnSharedPreferenceChangeListener(this);
             this.GetSharedPreferences("Location.preferences", FileCreationMode.Private).UnregisterOnSharedPreferenceChangeListener(this);
             Intent intent = new Intent();
@@ -2902,8 +2903,9 @@ namespace SolvaLin.Droid
 
 
             // The location listener is removed before finishing so no further GPS updates reach
-            // this closing screen.
+            // this closing screen, and Bluetooth shots stop being taken as nodes.
             this.GetSharedPreferences("Location.preferences", FileCreationMode.Private).UnregisterOnSharedPreferenceChangeListener(this);
+            SolvaLin.Droid.Class.Bluetooth_Connector.SetAddingNodes(false);
             intent.PutExtra("startGEOM", Convert.ToString(this._jobRender.getStartGeom()));
             intent.PutExtra("endGEOM", Convert.ToString(this._jobRender.getEndGeom()));
             intent.PutExtra("ReturnedGEOM", sNodeList);

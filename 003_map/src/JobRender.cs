@@ -208,10 +208,14 @@ namespace map
 
             Canvas c = new Canvas(bmp);
 
+            // The map's filter (SelteTia.GetFilterFile): lines of class names to show, or "All".
+            string sFilterFile = SelteTia.SelteTia.GetFilterFile();
+            string[] sShown = File.Exists(sFilterFile) ? File.ReadAllText(sFilterFile).Split(new[] { ',', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries) : new[] { "All" };
+
             //features
             foreach (kmtFeature jobfeature in _lKMTFeatures.OrderBy(f => bInspectionMode && f.featureColour.ToArgb() != Color.Gray.ToArgb()))
             {
-                if (jobfeature.nodeList == null || jobfeature.nodeList.Count == 0)
+                if (jobfeature.nodeList == null || jobfeature.nodeList.Count == 0 || !(sShown.Contains("All") || sShown.Contains(jobfeature.sClass)))
                 {
                     continue;
                 }

@@ -85,6 +85,11 @@ namespace Device
                             }
                             else av.PerformItemLongClick(n);
                         }
+                        else if (a.Length > 1 && v is ViewGroup g)
+                        {
+                            var child = g.GetChildAt(int.Parse(a[1]));
+                            if (cmd == "tap") child.PerformClick(); else child.PerformLongClick();
+                        }
                         else if (!v.Enabled) return a[0] + " is disabled";
                         else if (cmd == "tap") v.PerformClick();
                         else v.PerformLongClick();
@@ -251,6 +256,9 @@ namespace Device
                 int sel = v is Spinner sp ? sp.SelectedItemPosition : -1;
                 sb.Append(" [").Append(string.Join(" | ", Enumerable.Range(0, av.Count).Select(i => (i == sel ? "*" : "") + (v is ListView lv && lv.IsItemChecked(i) ? "[x] " : "") + av.GetItemAtPosition(i)))).Append(']');
             }
+            // A layout that the app fills with views of no id (the map's table) shows each child's texts, like a list's items.
+            if (v is ViewGroup g && !(v is AdapterView) && g.ChildCount > 0 && g.Descendants().Skip(1).All(d => d.Id <= 0))
+                sb.Append(" [").Append(string.Join(" | ", Enumerable.Range(0, g.ChildCount).Select(i => string.Join(" ", g.GetChildAt(i).Descendants().OfType<TextView>().Select(t => t.Text))))).Append(']');
             if (v is DatePicker date) sb.Append(' ').Append(new DateTime(date.Year, date.Month + 1, date.DayOfMonth).ToString("yyyy-MM-dd"));
             if (v is TimePicker time) sb.Append(' ').Append(time.Hour.ToString("00")).Append(':').Append(time.Minute.ToString("00"));
             sb.AppendLine();

@@ -47,6 +47,16 @@ namespace SolvaLin.Tests
             Assert.Equal("FormSelectionController", phone.Activity);
         }
 
+        /// <summary>The map takes shots as nodes while it captures a point; its OK ends that.</summary>
+        [Fact]
+        public void AfterAPointIsTakenOnTheMapTheNextShotAsksForTheFormAgain()
+        {
+            using var phone = Laser();
+            phone.Start();
+            phone.Do("tap btnlogin", "start MapControllerV2 MapType=1", "gps 52.1 -1.5 0 3", "tap bEnterPos", "tap btnOK", Shot);
+            Assert.Equal("FormSelectionController", phone.Activity);
+        }
+
         [Fact]
         public void AnRD8KLineOpensItsFormOrSaysTheFormIsMissing()
         {

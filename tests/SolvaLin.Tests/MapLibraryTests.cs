@@ -29,9 +29,9 @@ namespace SolvaLin.Tests
             return (phone, render, bmp);
         }
 
-        static string Rgb(Bitmap bmp, int x, int y) { var c = bmp.GetPixel(x, y); return $"{c.R},{c.G},{c.B}"; }
+        internal static string Rgb(Bitmap bmp, int x, int y) { var c = bmp.GetPixel(x, y); return $"{c.R},{c.G},{c.B}"; }
 
-        static void SavePng(Bitmap bmp, string file) { using var fs = File.Create(file); bmp.Compress(Bitmap.CompressFormat.Png, 100, fs); }
+        internal static void SavePng(Bitmap bmp, string file) { using var fs = File.Create(file); bmp.Compress(Bitmap.CompressFormat.Png, 100, fs); }
 
         [Fact]
         public void JobFeaturesAreDrawnInTheirStyleColoursAtTheirPlaces()
@@ -141,10 +141,10 @@ namespace SolvaLin.Tests
             for (int i = 2; i < xy.Length; i++) w.Write((short)Math.Round((xy[i] - xy[i - 2]) * 100));
         }
 
-        /// <summary>OS/Roads/Roads/Roads.GRP: a red 5-wide road along y 520 (line 1 of Roads.LAY) and a water area (470..500)², and OS/Raster: one blue tile over the whole window.</summary>
-        static Phone MapPhone()
+        /// <summary>OS/Roads/Roads/Roads.GRP: a red 5-wide road along y 520 (line 1 of Roads.LAY) and a water area (470..500)², and OS/Raster: one blue tile over (450..550)²; K-Config.txt holds the NAME=value settings given.</summary>
+        internal static Phone MapPhone(params string[] config)
         {
-            var phone = new Phone();
+            var phone = new Phone(config);
             phone.Start();
             string os = Path.Combine(phone.DaldaRix, "OS Data"), roads = Path.Combine(os, "Roads", "Roads"), raster = Path.Combine(os, "Raster");
             Directory.CreateDirectory(roads); Directory.CreateDirectory(raster);
