@@ -56,6 +56,8 @@ namespace Device
             string[] w = Split(line);
             if (w.Length == 0) return Screen();
             string error = null;
+            // As on a phone, the command waits behind what the app posted to the UI thread before it.
+            Settle();
             ActivityThread.Guard(() => error = Execute(w[0].ToLowerInvariant(), w.Skip(1).ToArray()));
             Settle();
             return (error != null ? "! " + error + "\n" : "") + Screen();
