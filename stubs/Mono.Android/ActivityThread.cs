@@ -34,7 +34,7 @@ namespace Android.App
         public override void OperationCompleted() { Interlocked.Decrement(ref _outstanding); lock (_queue) Monitor.PulseAll(_queue); }
         public override SynchronizationContext CreateCopy() => this;
 
-        /// <summary>Runs queued work until the queue is empty and no async work is outstanding or a dialog waits on the user, or the time is up.</summary>
+        /// <summary>Runs queued work until the queue is empty and no async work is outstanding or a dialog asks the user, or the time is up.</summary>
         public void Pump(int timeoutMs)
         {
             var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
@@ -45,8 +45,8 @@ namespace Android.App
                 {
                     while (_queue.Count == 0)
                     {
-                        // An open dialog (not a progress one) is the app waiting on the user, as an awaited dialog's answer is.
-                        if (Volatile.Read(ref _outstanding) <= 0 || ActivityThread.Dialogs.Any(d => !(d is ProgressDialog))) return;
+                        // A dialog with buttons or items is the app waiting on the user, as an awaited dialog's answer is.
+                        if (Volatile.Read(ref _outstanding) <= 0 || ActivityThread.Dialogs.Any(d => d.Buttons.Count > 0 || d.Items != null)) return;
                         var left = end - DateTime.UtcNow;
                         if (left <= TimeSpan.Zero) return;
                         Monitor.Wait(_queue, left);

@@ -83,8 +83,11 @@ namespace SolvaLin.Tests
             Assert.Contains("Toast: Oak Tree/P1", Do(phone, "tap btnMap", Fix, Tap(Tree)));
             Assert.Equal("255,165,0", At(phone, Tree));
             Assert.Contains("Result of MapControllerV2: Ok bPenEdit=True Class=Tree Foid=P1 PenOrRecord=2", phone.Do("tap bPen"));
-            Assert.Contains("Result of MapControllerV2: Ok FormName= bRecord=True PenOrRecord=1", phone.Do("tap btnMap", "tap bRecord"));
-            phone.Do("tap btnMap", "tap bCancel");
+            Assert.Equal("DataEntryController", phone.Activity);
+            // Cancelling the form goes back to the map, whose Record asks the home screen for a form.
+            Assert.Contains("Result of MapControllerV2: Ok FormName= bRecord=True PenOrRecord=1", phone.Do("tap CancelFormButton", "press Yes", "tap bRecord"));
+            Assert.Equal("FormSelectionController", phone.Activity);
+            phone.Do("back", "tap btnMap", "tap bCancel");
             Assert.Equal("MainController", phone.Activity);
         }
 
