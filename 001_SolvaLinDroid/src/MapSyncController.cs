@@ -46,6 +46,7 @@ namespace SolvaLin.Droid
             progress.Dismiss();
             if (iTiles < 0)
             {
+                Finish();
                 return;
             }
             ISharedPreferences prefs = GetSharedPreferences("MapSync.preferences", FileCreationMode.Private);
@@ -67,6 +68,11 @@ namespace SolvaLin.Droid
                 string sIndex = SelteTia.SelteTia.GetKMTFolder() + "/" + sFolder + "/Index.INX";
                 if (!File.Exists(sIndex))
                 {
+                    // A layer the office has no tiles for keeps no empty tile folder, which the map would draw in its place.
+                    if (Directory.Exists(Path.GetDirectoryName(sIndex)) && !Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(sIndex)).Any())
+                    {
+                        Directory.Delete(Path.GetDirectoryName(sIndex));
+                    }
                     continue;
                 }
                 List<string> sTiles = new List<string>();

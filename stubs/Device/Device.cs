@@ -131,6 +131,7 @@ namespace Device
                         foreach (var kv in a.Skip(1))
                         {
                             int i = kv.IndexOf('=');
+                            if (i < 1) return "extras are KEY=VALUE: " + kv;
                             string key = kv.Substring(0, i), value = kv.Substring(i + 1);
                             if (value.Length > 1 && value.StartsWith("\"") && value.EndsWith("\"")) intent.PutExtra(key, value.Substring(1, value.Length - 2));
                             else if (bool.TryParse(value, out bool b)) intent.PutExtra(key, b);

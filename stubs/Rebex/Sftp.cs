@@ -70,12 +70,21 @@ namespace Rebex.Net
             }
         }
 
+        /// <summary>Downloads a file; a failed download leaves no local file behind.</summary>
         public long GetFile(string remotePath, string localPath)
         {
-            using (var s = File.Create(localPath))
+            try
             {
-                Run(() => Client.DownloadFile(remotePath, s));
-                return s.Length;
+                using (var s = File.Create(localPath))
+                {
+                    Run(() => Client.DownloadFile(remotePath, s));
+                    return s.Length;
+                }
+            }
+            catch
+            {
+                File.Delete(localPath);
+                throw;
             }
         }
 
