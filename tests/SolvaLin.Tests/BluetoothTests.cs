@@ -20,6 +20,8 @@ namespace SolvaLin.Tests
         {
             if (RD8KManager.RD8KManager.Busy) RD8KManager.RD8KManager.Busy = false;
             else Bluetooth_Connector.CloseConnection();
+            // The last shot too, which would offset the next phone's first record.
+            Bluetooth_Connector.ClearLaserData();
         }
 
         [Fact]

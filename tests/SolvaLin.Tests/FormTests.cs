@@ -159,6 +159,7 @@ namespace SolvaLin.Tests
             finally
             {
                 Bluetooth_Connector.CloseConnection();
+                Bluetooth_Connector.ClearLaserData();
             }
         }
 
