@@ -65,7 +65,7 @@ namespace Device
 
         string Execute(string cmd, string[] a)
         {
-            Dialog dialog = Shown().LastOrDefault();
+            Dialog dialog = ActivityThread.Shown().LastOrDefault();
             if (dialog != null && (cmd == "tap" || cmd == "hold" || cmd == "type" || cmd == "touch")
                 && (dialog.View == null || !dialog.View.Descendants().Contains(FindView(a[0]))))
                 return "a dialog is open: press one of its buttons first";
@@ -204,16 +204,9 @@ namespace Device
             }
         }
 
-        /// <summary>
-        /// The dialogs on screen: those of the activity on top. One of a screen below stays hidden with
-        /// it; one of an activity object that was never started (used only as a context) shows on top.
-        /// </summary>
-        static List<Dialog> Shown() => ActivityThread.Dialogs.Where(d => d.Owner == null || d.Owner == ActivityThread.Current
-            || !ActivityThread.BackStack.Contains(d.Owner) && !d.Owner.IsFinishing).ToList();
-
         IEnumerable<View> Views()
         {
-            foreach (var d in Shown().AsEnumerable().Reverse())
+            foreach (var d in ActivityThread.Shown().AsEnumerable().Reverse())
                 if (d.View != null) foreach (var v in d.View.Descendants()) yield return v;
             if (Current?.ContentView != null) foreach (var v in Current.ContentView.Descendants()) yield return v;
         }
@@ -221,7 +214,7 @@ namespace Device
         /// <summary>A view by its Resource.Id name; "dialog" is the open dialog's edit box.</summary>
         public View FindView(string name)
         {
-            if (name == "dialog") return Shown().LastOrDefault()?.View?.Descendants().FirstOrDefault(v => v is EditText || v is DatePicker || v is TimePicker);
+            if (name == "dialog") return ActivityThread.Shown().LastOrDefault()?.View?.Descendants().FirstOrDefault(v => v is EditText || v is DatePicker || v is TimePicker);
             int id = ActivityThread.ResourceId("Id", name);
             if (id == 0) id = LayoutInflater.FrameworkId(name);
             return id == 0 ? null : Views().FirstOrDefault(v => v.Id == id);
@@ -234,7 +227,7 @@ namespace Device
             sb.AppendLine("== " + (top == null ? "(no activity)" : top.GetType().Name) + " ==");
             if (top?.ContentView != null)
                 foreach (var v in top.ContentView.Descendants()) Describe(sb, v);
-            foreach (var d in Shown())
+            foreach (var d in ActivityThread.Shown())
             {
                 sb.Append("[dialog] ").Append(d.Title);
                 if (!string.IsNullOrEmpty(d.Message)) sb.Append(": ").Append(d.Message.Replace("\n", " / "));

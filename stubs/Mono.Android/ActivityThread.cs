@@ -45,8 +45,8 @@ namespace Android.App
                 {
                     while (_queue.Count == 0)
                     {
-                        // A dialog with buttons or items is the app waiting on the user, as an awaited dialog's answer is.
-                        if (Volatile.Read(ref _outstanding) <= 0 || ActivityThread.Dialogs.Any(d => d.Buttons.Count > 0 || d.Items != null)) return;
+                        // A dialog on screen with buttons or items is the app waiting on the user, as an awaited dialog's answer is.
+                        if (Volatile.Read(ref _outstanding) <= 0 || ActivityThread.Shown().Any(d => d.Buttons.Count > 0 || d.Items != null)) return;
                         var left = end - DateTime.UtcNow;
                         if (left <= TimeSpan.Zero) return;
                         Monitor.Wait(_queue, left);
@@ -75,6 +75,13 @@ namespace Android.App
         static readonly List<string> _output = new List<string>();
 
         public static Activity Current => BackStack.LastOrDefault();
+
+        /// <summary>
+        /// The dialogs on screen: those of the activity on top. One of a screen below stays hidden with
+        /// it; one of an activity object that was never started (used only as a context) shows on top.
+        /// </summary>
+        public static List<Dialog> Shown() => Dialogs.Where(d => d.Owner == null || d.Owner == Current
+            || !BackStack.Contains(d.Owner) && !d.Owner.IsFinishing).ToList();
 
         /// <summary>Sets up a new device for the app assembly, on the calling thread as UI thread.</summary>
         public static void Init(Assembly app, string storage, string data)
@@ -202,7 +209,6 @@ namespace Android.App
             if (a.ResultCode != Result.Canceled || a.ResultData?.Extras != null)
                 Print("Result of " + a.GetType().Name + ": " + a.ResultCode + (a.ResultData?.Extras == null ? "" : " " + a.ResultData.Describe()));
             BackStack.Remove(a);
-            foreach (var d in Dialogs.Where(d => d.Owner == a).ToList()) Dialogs.Remove(d);
             Post(() =>
             {
                 a.CallDestroy();

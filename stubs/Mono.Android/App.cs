@@ -57,7 +57,6 @@ namespace Android.App
         public virtual StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId) => StartCommandResult.Sticky;
         public virtual void OnDestroy() { }
         public abstract IBinder OnBind(Intent intent);
-        public void StopSelf() => ActivityThread.StopService(new Intent(this, GetType()));
     }
 
     public class ActionBar : Java.Lang.Object
@@ -99,8 +98,8 @@ namespace Android.App
         protected virtual void OnCreate(Bundle savedInstanceState) { }
         protected virtual void OnStart() { }
         protected virtual void OnRestart() { }
-        protected virtual void OnResume() { Resumed = true; }
-        protected virtual void OnPause() { Resumed = false; }
+        protected virtual void OnResume() { }
+        protected virtual void OnPause() { }
         protected virtual void OnStop() { }
         protected virtual void OnDestroy() { }
         protected virtual void OnNewIntent(Intent intent) { }
@@ -294,7 +293,6 @@ namespace Android.App
             CancelListener?.OnCancel(this);
             Dismiss();
         }
-        public void Hide() => Dismiss();
 
         /// <summary>The user presses a button: the dialog closes and the button's handler runs.</summary>
         public bool Press(string text)

@@ -80,10 +80,8 @@ namespace Android.Content
     {
         public const string ActionView = "android.intent.action.VIEW";
         public const string ActionMain = "android.intent.action.MAIN";
-        public const string ActionSend = "android.intent.action.SEND";
         public const string CategoryDefault = "android.intent.category.DEFAULT";
         public const string CategoryBrowsable = "android.intent.category.BROWSABLE";
-        public const string CategoryLauncher = "android.intent.category.LAUNCHER";
 
         Bundle _extras;
         public Intent() { }
@@ -111,9 +109,7 @@ namespace Android.Content
         public Intent PutExtra(string key, double value) => Put(key, value);
         public Intent PutExtra(string key, string[] value) => Put(key, value);
         public Intent PutExtra(string key, Java.Lang.Object value) => Put(key, value);
-        public Intent PutExtras(Bundle extras) { foreach (var kv in extras.Values) E.Values[kv.Key] = kv.Value; return this; }
         public Intent AddFlags(ActivityFlags flags) { Flags |= flags; return this; }
-        public Intent SetFlags(ActivityFlags flags) { Flags = flags; return this; }
         public Intent SetPackage(string package) { Package = package; return this; }
         public Intent SetAction(string action) { Action = action; return this; }
         /// <summary>The phone has an app for every intent; the device prints what it is sent.</summary>
@@ -122,10 +118,7 @@ namespace Android.Content
         public string GetStringExtra(string key) => _extras?.GetString(key);
         public bool GetBooleanExtra(string key, bool def) => _extras == null ? def : _extras.GetBoolean(key, def);
         public int GetIntExtra(string key, int def) => _extras == null ? def : _extras.GetInt(key, def);
-        public long GetLongExtra(string key, long def) => _extras == null ? def : _extras.GetLong(key, def);
         public double GetDoubleExtra(string key, double def) => _extras == null ? def : _extras.GetDouble(key, def);
-        public float GetFloatExtra(string key, float def) => _extras == null ? def : _extras.GetFloat(key, def);
-        public string[] GetStringArrayExtra(string key) => _extras?.GetStringArray(key);
         public Java.Lang.Object GetParcelableExtra(string key) => _extras?.Get(key) as Java.Lang.Object;
         public bool HasExtra(string key) => _extras != null && _extras.ContainsKey(key);
 
@@ -300,7 +293,6 @@ namespace Android.OS
         public void PutString(string key, string value) => Values[key] = value;
         public void PutBoolean(string key, bool value) => Values[key] = value;
         public void PutInt(string key, int value) => Values[key] = value;
-        public ICollection<string> KeySet() => Values.Keys;
         public object Get(string key) => Values.TryGetValue(key, out var v) ? v : null;
         public int Size() => Values.Count;
     }

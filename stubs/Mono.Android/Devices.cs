@@ -113,18 +113,13 @@ namespace Android.Locations
         public const string NetworkProvider = "network";
         public static LocationManager Instance { get; private set; } = new LocationManager();
         readonly List<ILocationListener> _listeners = new List<ILocationListener>();
-        Location _last;
         internal static void Reset() => Instance = new LocationManager();
 
-        public bool IsProviderEnabled(string provider) => true;
-        public Location GetLastKnownLocation(string provider) => _last;
         public void RequestLocationUpdates(string provider, long minTime, float minDistance, ILocationListener listener) { lock (_listeners) if (!_listeners.Contains(listener)) _listeners.Add(listener); }
         public void RemoveUpdates(ILocationListener listener) { lock (_listeners) _listeners.Remove(listener); }
-        public int ListenerCount { get { lock (_listeners) return _listeners.Count; } }
 
         public void Fix(Location location)
         {
-            _last = location;
             List<ILocationListener> ls;
             lock (_listeners) ls = _listeners.ToList();
             foreach (var l in ls) ActivityThread.Post(() => l.OnLocationChanged(location));

@@ -109,12 +109,11 @@ namespace Android.Graphics
                     options.OutHeight = codec.Info.Height / sample;
                     if (options.InJustDecodeBounds) return null;
                 }
+                var sk = SKBitmap.Decode(codec);
+                if (sk == null) return null;
+                if (sample > 1) { var small = sk.Resize(new SKImageInfo(Math.Max(1, sk.Width / sample), Math.Max(1, sk.Height / sample)), SKSamplingOptions.Default); sk.Dispose(); sk = small; }
+                return new Bitmap(sk);
             }
-            var sk = SKBitmap.Decode(path);
-            if (sk == null) return null;
-            int s2 = Math.Max(1, options?.InSampleSize ?? 1);
-            if (s2 > 1) { var small = sk.Resize(new SKImageInfo(Math.Max(1, sk.Width / s2), Math.Max(1, sk.Height / s2)), SKSamplingOptions.Default); sk.Dispose(); sk = small; }
-            return new Bitmap(sk);
         }
 
         public static Bitmap DecodeResource(Android.Content.Res.Resources res, int id)
@@ -148,7 +147,6 @@ namespace Android.Graphics
         public int Left, Top, Right, Bottom;
         public int Width() => Right - Left;
         public int Height() => Bottom - Top;
-        public bool Contains(int x, int y) => x >= Left && x < Right && y >= Top && y < Bottom;
         internal SKRect Sk => new SKRect(Left, Top, Right, Bottom);
     }
 
@@ -212,7 +210,6 @@ namespace Android.Graphics
         internal readonly SKPath Sk = new SKPath();
         public void MoveTo(float x, float y) => Sk.MoveTo(x, y);
         public void LineTo(float x, float y) => Sk.LineTo(x, y);
-        public void QuadTo(float x1, float y1, float x2, float y2) => Sk.QuadTo(x1, y1, x2, y2);
         public void Close() => Sk.Close();
         public void Reset() => Sk.Reset();
         public override void Dispose() => Sk.Dispose();
@@ -229,7 +226,6 @@ namespace Android.Graphics
         static T With<T>(Paint p, Func<SKPaint, T> f) { using var sk = (p ?? new Paint()).Sk(); return f(sk); }
         void Draw(Paint p, Action<SKPaint> a) { With(p, sk => { a(sk); return 0; }); _c.Flush(); }
 
-        public void DrawColor(Color color) { _c.Clear(color.Sk); _c.Flush(); }
         public void DrawARGB(int a, int r, int g, int b) { using var sk = new SKPaint { Color = new SKColor((byte)r, (byte)g, (byte)b, (byte)a) }; _c.DrawPaint(sk); _c.Flush(); }
         public void DrawLine(float x1, float y1, float x2, float y2, Paint paint) => Draw(paint, sk => _c.DrawLine(x1, y1, x2, y2, sk));
         public void DrawCircle(float cx, float cy, float radius, Paint paint) => Draw(paint, sk => _c.DrawCircle(cx, cy, radius, sk));
@@ -250,9 +246,6 @@ namespace Android.Graphics
         }
         public bool ClipRect(Rect r) => ClipRect(r, Region.Op.Intersect);
         public bool ClipRect(RectF r, Region.Op op) => ClipRect(new Rect((int)r.Left, (int)r.Top, (int)r.Right, (int)r.Bottom), op);
-        public bool ClipRect(float left, float top, float right, float bottom) { _c.ClipRect(new SKRect(left, top, right, bottom)); return true; }
-        public int Save() => _c.Save();
-        public void Restore() => _c.Restore();
         public override void Dispose() { _c.Dispose(); }
     }
 }

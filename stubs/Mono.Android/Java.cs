@@ -42,7 +42,6 @@ namespace Java.IO
     {
         public File(string path) { Path = path; }
         public string Path { get; }
-        public string AbsolutePath => System.IO.Path.GetFullPath(Path);
         public override string ToString() => Path;
     }
 }
@@ -54,7 +53,6 @@ namespace Java.Util
         Locale(string tag) { Tag = tag; }
         public string Tag { get; }
         public static Locale Uk { get; } = new Locale("en_GB");
-        public static Locale Default { get; } = new Locale("en_GB");
     }
 }
 

@@ -46,22 +46,14 @@ namespace Android
 namespace Android.OS
 {
     public interface IBinder { }
-    public class Binder : Java.Lang.Object, IBinder { }
 
     public static class Environment
     {
         /// <summary>The device's storage folder (Device --storage DIR).</summary>
         public static Java.IO.File ExternalStorageDirectory => new Java.IO.File(ActivityThread.StorageDirectory);
         public static string DirectoryDownloads = "Download";
-        public static Java.IO.File GetExternalStoragePublicDirectory(string type) => new Java.IO.File(Path.Combine(ActivityThread.StorageDirectory, type));
     }
 
-    public static class Build
-    {
-        public static string Model => "Device";
-        public static string Manufacturer => "Stand-in";
-        public static class VERSION { public static int SdkInt => 28; }
-    }
 }
 
 namespace Android.Net
@@ -101,7 +93,6 @@ namespace Android.Views.InputMethods
     {
         public void ToggleSoftInput(ShowFlags showFlags, HideSoftInputFlags hideFlags) { }
         public bool HideSoftInputFromWindow(Android.OS.IBinder windowToken, HideSoftInputFlags flags) => true;
-        public bool ShowSoftInput(Android.Views.View view, ShowFlags flags) => true;
     }
 
     public class CompletionInfo : Java.Lang.Object { }
@@ -113,7 +104,6 @@ namespace Android.Util
     public static class Log
     {
         public static int Debug(string tag, string msg) { Console.Error.WriteLine(tag + ": " + msg); return 0; }
-        public static int Error(string tag, string msg) { Console.Error.WriteLine(tag + ": " + msg); return 0; }
     }
 }
 

@@ -12,14 +12,11 @@ namespace Android.Views
 {
     public enum ViewStates { Visible = 0, Invisible = 4, Gone = 8 }
     public enum SoftInput { StateVisible = 4, StateAlwaysHidden = 3, StateHidden = 2, AdjustPan = 32, AdjustResize = 16 }
-    [Flags] public enum WindowManagerFlags { KeepScreenOn = 128, Fullscreen = 1024 }
 
     public class Window : Java.Lang.Object
     {
         public SoftInput SoftInputMode { get; private set; }
         public void SetSoftInputMode(SoftInput mode) => SoftInputMode = mode;
-        public void AddFlags(WindowManagerFlags flags) { }
-        public void ClearFlags(WindowManagerFlags flags) { }
     }
 
 
@@ -28,7 +25,6 @@ namespace Android.Views
         public View(Context context) { Context = context; }
         public View(Context context, Android.Util.IAttributeSet attrs) : this(context) { }
 
-        public interface IOnClickListener { void OnClick(View v); }
         public interface IOnTouchListener { bool OnTouch(View v, MotionEvent e); }
 
         public Context Context { get; }
@@ -58,7 +54,6 @@ namespace Android.Views
         public void ClearFocus() { }
         public virtual void Invalidate() { }
         public void RefreshDrawableState() { }
-        public void SetOnClickListener(IOnClickListener l) { Click += (s, e) => l.OnClick(this); }
         public void SetOnTouchListener(IOnTouchListener l) { Touch += (s, e) => e.Handled = l.OnTouch(this, e.Event); }
         public void Layout(int l, int t, int r, int b) { Width = r - l; Height = b - t; }
         public void BuildDrawingCache() { }
@@ -195,17 +190,6 @@ namespace Android.Views
 
         View Build(XElement e)
         {
-            if (e.Name.LocalName == "merge" || e.Name.LocalName == "include")
-            {
-                var g = new ViewGroup(_context);
-                if (e.Name.LocalName == "include")
-                {
-                    string layout = (string)e.Attribute("layout");
-                    g.AddView(Inflate(ActivityThread.ResourceId("Layout", layout.Substring(layout.IndexOf('/') + 1)), null));
-                }
-                foreach (var c in e.Elements()) g.AddView(Build(c));
-                return g;
-            }
             Type t = WidgetType(e.Name.LocalName);
             View v = (View)Activator.CreateInstance(t, _context);
             string id = (string)e.Attribute(A + "id");
