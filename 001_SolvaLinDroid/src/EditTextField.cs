@@ -10,7 +10,7 @@ namespace SolvaLin.Droid
     /// <summary>
     /// Edits one text or numeric form field and hands the value back as EditedData. A numeric
     /// value must lie within Min and Max (when a range is set), and any value must fit FieldLength
-    /// and hold the Contains text.
+    /// and hold the Contains text. A list's &lt;Other&gt; value comes back with List set.
     /// </summary>
     [Activity(Label = "EditTextField")]
     public class EditTextField : Activity
@@ -51,6 +51,7 @@ namespace SolvaLin.Droid
             Intent result = new Intent();
             result.PutExtra("EditedData", sValue);
             result.PutExtra("SelectedCell", Intent.GetIntExtra("SelectedCell", 0));
+            result.PutExtra("List", Intent.GetBooleanExtra("IsOther", false));
             SetResult(Result.Ok, result);
             Finish();
         }

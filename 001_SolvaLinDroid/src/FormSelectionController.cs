@@ -9,7 +9,8 @@ using Android.Widget;
 namespace SolvaLin.Droid
 {
     /// <summary>
-    /// Chooses the form to record with from Forms/*.JSN and hands back its FormName; with
+    /// Chooses the form to record with from Forms/*.JSN, leaving out the system forms JobCard (Jobs)
+    /// and settingsa (Settings), and hands back its FormName; with
     /// AutoLoadForm the given FormName returns at once.
     /// </summary>
     [Activity(Label = "FormSelectionController")]
@@ -24,7 +25,8 @@ namespace SolvaLin.Droid
                 return;
             }
             SetContentView(Resource.Layout.FormSelectionController);
-            string[] sForms = Directory.GetFiles(SelteTia.SelteTia.GetFormsFolder(), "*.JSN").Select(Path.GetFileNameWithoutExtension).OrderBy(s => s).ToArray();
+            string[] sForms = Directory.GetFiles(SelteTia.SelteTia.GetFormsFolder(), "*.JSN").Select(Path.GetFileNameWithoutExtension)
+                .Where(s => !s.Equals("JobCard", StringComparison.OrdinalIgnoreCase) && !s.Equals("settingsa", StringComparison.OrdinalIgnoreCase)).OrderBy(s => s).ToArray();
             ListView lstForms = FindViewById<ListView>(Resource.Id.lstForms);
             lstForms.Adapter = new ArrayAdapter<string>(this, Android.Resource.Layout.SimpleListItem1, sForms);
             lstForms.ItemClick += (sender, e) => ReturnForm(sForms[e.Position]);

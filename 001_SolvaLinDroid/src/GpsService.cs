@@ -7,7 +7,7 @@ using Android.OS;
 namespace SolvaLin.Droid
 {
     /// <summary>
-    /// Starts the GPS service; LoadingController calls it at start-up unless an external GNSS
+    /// Starts the GPS service; LoadingController and MainController call it unless an external GNSS
     /// driver is chosen or GPS is turned off.
     /// </summary>
     public static class LocationServiceHandler

@@ -212,7 +212,7 @@ namespace SolvaLin.Droid
                         }
                         else
                         {
-                            ValidUsers.SetSelection(1);
+                            ValidUsers.SetSelection(0);
                         }
                     }
                 }
@@ -492,24 +492,30 @@ namespace SolvaLin.Droid
             }
             else
             {
-                if (ValidUsers != null)
+                sUsername = LoginUser();
+            }
+            SelteTia.SelteTia.SetConfigSetting("USERNAME", sUsername.Trim());
+            StartUp();
+        }
+        protected string LoginUser()
+        {
+            string sUsername = "";
+            if (ValidUsers != null)
+            {
+                if (ValidUsers.Visibility == ViewStates.Visible)
                 {
-                    if (ValidUsers.Visibility == ViewStates.Visible)
-                    {
-                        sUsername = (string)ValidUsers.SelectedItem;
-                    }
-                    else if (currentUser != null)
-                    {
-                        sUsername = currentUser.Text;
-                    }
+                    sUsername = (string)ValidUsers.SelectedItem;
                 }
-                else
+                else if (currentUser != null)
                 {
                     sUsername = currentUser.Text;
                 }
             }
-            SelteTia.SelteTia.SetConfigSetting("USERNAME", sUsername.Trim());
-            StartUp();
+            else
+            {
+                sUsername = currentUser.Text;
+            }
+            return sUsername;
         }
         protected void SetOSMapsLocation()
         {
@@ -695,7 +701,7 @@ namespace SolvaLin.Droid
                                 break;
                             case "JSN":
                                 sExportPath = SelteTia.SelteTia.GetFormsFolder() + "/" + fileNameExt[0] + "." + fileNameExt[1];
-                                if (sExportPath.Contains("Settingsa.JSN"))
+                                if (sExportPath.Contains("settingsa.JSN"))
                                 {
                                     if (System.IO.File.Exists(sExportPath))
                                     {
@@ -820,7 +826,7 @@ namespace SolvaLin.Droid
 
         private void CheckPinAuthentication(string pin, AlertDialog.Builder alert, InputMethodManager imm, EditText input)
         {
-            if (pin != GeneratePIN(_sCompany, _sCurrentUser))
+            if (pin != GeneratePIN(_sCompany, LoginUser().Trim()))
             {
                 AlertDialog.Builder alertpin = new AlertDialog.Builder(this);
                 alertpin.SetTitle("Pin attempt failed");

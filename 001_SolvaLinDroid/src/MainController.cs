@@ -28,6 +28,10 @@ namespace SolvaLin.Droid
             SetContentView(Resource.Layout.MainController);
             _txtCurrentJob = FindViewById<TextView>(Resource.Id.txtCurrentJob);
             _txtGpsState = FindViewById<TextView>(Resource.Id.txtGpsState);
+            if (SelteTia.SelteTia.GetConfigSetting("GPSDRIVER") != "TrimbleSDK" && SelteTia.SelteTia.GetConfigSetting("GPSACTIVE") != "No")
+            {
+                LocationServiceHandler.StartLocationService();
+            }
             FindViewById<Button>(Resource.Id.btnMap).Click += delegate { OpenMap(); };
             FindViewById<Button>(Resource.Id.btnRecord).Click += delegate
             {

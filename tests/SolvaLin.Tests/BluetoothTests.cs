@@ -44,7 +44,7 @@ namespace SolvaLin.Tests
             Directory.CreateDirectory(Path.Combine(phone.DaldaRix, "Forms"));
             File.WriteAllText(Path.Combine(phone.DaldaRix, "Forms", "Tree.JSN"), Form);
             phone.Start();
-            phone.Do("tap btnlogin", Shot, Shot, "tap lstForms 2");
+            phone.Do("tap btnlogin", Shot, Shot, "tap lstForms 0");
             Assert.Single(phone.Device.Printed, l => l.StartsWith("Result of FormSelectionController"));
             Assert.Contains("Result of FormSelectionController: Ok FormName=Tree", phone.Screen);
             Assert.Equal("DataEntryController", phone.Activity);

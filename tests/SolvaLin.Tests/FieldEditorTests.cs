@@ -21,11 +21,11 @@ namespace SolvaLin.Tests
             phone.Do("press Okay", "type edtEditValue abc", "tap btnEditOk");
             Assert.Contains("Please enter a number", phone.Screen);
             phone.Do("press Okay", "type edtEditValue 7.5", "tap btnEditOk");
-            Assert.Equal("Result of EditTextField: Ok EditedData=7.5 SelectedCell=0", Result(phone));
+            Assert.Equal("Result of EditTextField: Ok EditedData=7.5 SelectedCell=0 List=False", Result(phone));
 
             // A TEXT field takes any text within its length.
             phone.Do("start EditTextField MyData=\"\" cellName=Notes IsNeumeric=true Min=\"1\" Max=\"10\" Contains=\"-\"", "type edtEditValue A-12", "tap btnEditOk");
-            Assert.Equal("Result of EditTextField: Ok EditedData=A-12 SelectedCell=0", Result(phone));
+            Assert.Equal("Result of EditTextField: Ok EditedData=A-12 SelectedCell=0 List=False", Result(phone));
         }
 
         [Fact]
@@ -87,8 +87,8 @@ namespace SolvaLin.Tests
             File.WriteAllText(Path.Combine(phone.DaldaRix, "Forms", "Wall.JSN"), "");
             File.WriteAllText(Path.Combine(phone.DaldaRix, "Forms", "Tree.JSN"), "");
             phone.Start();
-            Assert.Contains("lstForms ListView [JobCard | settingsa | Tree | Wall]", phone.Do("start FormSelectionController"));
-            phone.Do("tap lstForms 3");
+            Assert.Contains("lstForms ListView [Tree | Wall]", phone.Do("start FormSelectionController"));
+            phone.Do("tap lstForms 1");
             Assert.Equal("Result of FormSelectionController: Ok FormName=Wall", Result(phone));
             phone.Do("start FormSelectionController AutoLoadForm=true FormName=RD8K");
             Assert.Equal("Result of FormSelectionController: Ok FormName=RD8K", Result(phone));

@@ -126,6 +126,16 @@ namespace SolvaLin.Tests
         }
 
         [Fact]
+        public void AListsOtherEntryTakesATypedValue()
+        {
+            using var phone = Home(new string[0], p => p.Form("Hedge", "{FeatureType:\"Point\"}", "{FieldName:\"Species\",FieldType:\"List\",ListEntries:\"Oak,<Other>\"}"));
+            phone.Do("tap btnRecord");
+            Record(phone, "Hedge");
+            phone.Do("tap list 1", "tap lstEntries 1", "type edtEditValue Hornbeam", "tap btnEditOk", "tap SaveFormButton");
+            Assert.EndsWith(",Species:\"Hornbeam\"},", Lines(phone).Single());
+        }
+
+        [Fact]
         public void ADefectFormChainsFromItsParentAndReturnsToIt()
         {
             using var phone = Home(new string[0], p =>
@@ -168,7 +178,9 @@ namespace SolvaLin.Tests
         {
             const string Cache = "/srv/solvalin-sftp/K-Acme/cache/bob";
             if (Directory.Exists(Cache)) Directory.Delete(Cache, true);
-            using var phone = Home(new string[0], p => p.Form("settingsa", "{FieldName:\"CLEARCACHE\",FieldType:\"List\",ListEntries:\"Clear and queue messages,Send to FTP\"}"));
+            using var phone = Home(new string[0]);
+            // A settings form from the office, put in place after start-up has installed the bundled one.
+            phone.Form("settingsa", "{FieldName:\"CLEARCACHE\",FieldType:\"List\",ListEntries:\"Clear and queue messages,Send to FTP\"}");
             File.WriteAllText(Path.Combine(phone.DaldaRix, "Cache", "A1.MSG"), "message");
             phone.Do("tap btnSettings", "tap list 0", "tap lstEntries 1");
             // The upload runs on while the form's alert waits on the user.

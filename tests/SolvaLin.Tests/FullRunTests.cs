@@ -27,8 +27,8 @@ namespace SolvaLin.Tests
                     "tap SaveFormButton", "tap bJobManContinue");
                 Assert.Contains("Job: Site1", phone.Screen);
 
-                phone.Do("tap btnRecord", "tap lstForms 2", "tap list 1", "type edtEditValue Oak", "tap btnEditOk", "tap SaveFormButton");
-                phone.Do("tap btnMap", Fix, "tap bCentreLocation", "tap bRecord", "tap lstForms 3", "tap list 0",
+                phone.Do("tap btnRecord", "tap lstForms 0", "tap list 1", "type edtEditValue Oak", "tap btnEditOk", "tap SaveFormButton");
+                phone.Do("tap btnMap", Fix, "tap bCentreLocation", "tap bRecord", "tap lstForms 1", "tap list 0",
                     "touch mapView1 DOWN 300 900", "touch mapView1 UP 300 900", "touch mapView1 DOWN 700 900", "touch mapView1 UP 700 900", "tap btnOK", "tap SaveFormButton");
                 phone.Do("touch mapView1 DOWN 540 960", "touch mapView1 UP 540 960", "tap bPen", "tap list 1", "type edtEditValue Old oak", "tap btnEditOk", "tap SaveFormButton");
                 string shot = Path.Combine(phone.Storage, "map.png");

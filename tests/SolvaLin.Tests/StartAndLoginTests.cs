@@ -26,6 +26,7 @@ namespace SolvaLin.Tests
             Assert.Equal("bob", phone.Config("USERNAME"));
             Assert.Equal(6, phone.Config("DEVICE").Length);
             Assert.Equal("bob@example.com", File.ReadAllText(Path.Combine(phone.DaldaRix, "Cache", "emailto.txt")));
+            Assert.Contains("Lat 51.5007000 Lon -0.1246000", phone.Do("gps 51.5007 -0.1246 35 5"));
         }
 
         [Fact]
@@ -69,6 +70,11 @@ namespace SolvaLin.Tests
             phone.Do("tap spnUsersList 2", "tap btnlogin");
             Assert.Equal("MainController", phone.Activity);
             Assert.Equal("carol", phone.Config("USERNAME"));
+
+            // A saved user who is not in the list gets the first name.
+            using var other = new Phone("COMPANY=Acme", "USERNAME=dave", "VALIDUSERS=alice");
+            Assert.Contains("spnUsersList Spinner [*alice]", other.Start());
+            Assert.Equal("alice", other.Config("USERNAME"));
         }
 
         [Fact]
@@ -76,13 +82,15 @@ namespace SolvaLin.Tests
         {
             using var phone = new Phone("COMPANY=Acme", "USERNAME=bob", "PINAUTH=PIN");
             phone.Start();
-            string pin = SolvaLin.Droid.LoadingController.GeneratePIN("Acme", "bob");
-            string wrong = ((int.Parse(pin) + 1) % 10000).ToString("0000");
-            phone.Do("tap btnlogin", "type dialog " + wrong, "press Okay");
+            string pin = SolvaLin.Droid.LoadingController.GeneratePIN("Acme", "alice");
+            // The saved user's PIN does not log in another user.
+            string wrong = SolvaLin.Droid.LoadingController.GeneratePIN("Acme", "bob");
+            phone.Do("type edtCurrentUser alice", "tap btnlogin", "type dialog " + wrong, "press Okay");
             Assert.Contains("Pin attempt failed", phone.Screen);
             Assert.Equal("LoadingController", phone.Activity);
             phone.Do("press Okay", "tap btnlogin", "type dialog " + pin, "press Okay");
             Assert.Equal("MainController", phone.Activity);
+            Assert.Equal("alice", phone.Config("USERNAME"));
         }
 
         [Fact]
@@ -127,6 +135,7 @@ namespace SolvaLin.Tests
         public void StartUpPreparesTheFoldersAndInstallsTheAssets()
         {
             using var phone = new Phone("COMPANY=Acme", "USERNAME=bob", "PROJECTION=ITM");
+            phone.Form("settingsa", "{FieldName:\"PROJECTION\",FieldType:\"List\",ListEntries:\"ITM\"}");
             phone.Start();
             foreach (var dir in new[] { "Cache", "MobileData", "Forms", "Outbox", "Resources", "OS Data", "Logs", "Legacy", "GlobalSync" })
                 Assert.True(Directory.Exists(Path.Combine(phone.DaldaRix, dir)), dir);
@@ -134,6 +143,7 @@ namespace SolvaLin.Tests
             Assert.StartsWith("OSi,", File.ReadAllText(Path.Combine(phone.DaldaRix, "MapManager.txt")));
             Assert.True(File.Exists(Path.Combine(phone.DaldaRix, "Resources", "OSTN02.TRN")));
             Assert.True(File.Exists(Path.Combine(phone.DaldaRix, ".nomedia")));
+            Assert.Contains("VALIDUSERS", File.ReadAllText(Path.Combine(phone.DaldaRix, "Forms", "settingsa.JSN")));
             Assert.True(Java.Interop.TypeManager.IsRegistered("com/brimeto/mcs/gnssdirect"));
             Assert.Null(Java.Interop.TypeManager.GetJavaToManagedType("com/brimeto/mcs/gnssdirect/IGNSSDirectService$Stub"));
 
