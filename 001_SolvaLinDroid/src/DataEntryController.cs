@@ -262,8 +262,8 @@ namespace SolvaLin.Droid
             {
                 string jsonLine;
 
-                System.IO.StreamReader file =
-                    new System.IO.StreamReader(_sFormPath);
+                using (System.IO.StreamReader file =
+                    new System.IO.StreamReader(_sFormPath))
                 while ((jsonLine = file.ReadLine()) != null)
                 {
 
@@ -2669,13 +2669,13 @@ namespace SolvaLin.Droid
 
                         }
                     }
-                    else
-                    {
-                        Alert("Error", "No files to clear");
-                    }
 
                     returnList = "";
 
+                }
+                else
+                {
+                    Alert("Error", "No files to clear");
                 }
 
                 if (ftp)

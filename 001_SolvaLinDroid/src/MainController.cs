@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
@@ -139,7 +140,8 @@ namespace SolvaLin.Droid
         }
 
         /// <summary>
-        /// Sends the Outbox to the office, then fetches the company's forms and the user's jobs. The
+        /// Sends the Outbox to the office, with the job file of each finished job, then fetches the
+        /// company's forms and the user's jobs, which become jobs on the phone. The
         /// SFTP calls block, so they run off the UI thread; SFTPContoller shows its own connect errors.
         /// </summary>
         async void BtnSync_Click(object sender, EventArgs e)
@@ -158,9 +160,25 @@ namespace SolvaLin.Droid
                     }
                     try
                     {
+                        // A finished job's marker in the Outbox takes the job file with it.
+                        foreach (string sMarker in Directory.GetFiles(SelteTia.SelteTia.GetOutBoxFolder(), "*.MRK"))
+                        {
+                            string sJobFile = SelteTia.SelteTia.GetMobileDataFolder() + "/" + Path.GetFileNameWithoutExtension(sMarker) + "/" + Path.GetFileNameWithoutExtension(sMarker) + ".JFL";
+                            if (File.Exists(sJobFile))
+                            {
+                                File.Copy(sJobFile, Path.ChangeExtension(sMarker, ".JFL"), true);
+                            }
+                        }
                         sftp.SendJobs(out iSentJobs, out iSentPhotos);
                         sftp.RetrieveFormsFolder(out iForms);
                         sftp.RetrieveJobs(sUser, out iJobs);
+                        // Each fetched job file becomes a job, where every screen reads it.
+                        foreach (string sFetched in Directory.GetFiles(SelteTia.SelteTia.GetCacheFolder(false), "*.JFL"))
+                        {
+                            string sJobFolder = SelteTia.SelteTia.GetMobileDataFolder() + "/" + Path.GetFileNameWithoutExtension(sFetched);
+                            Directory.CreateDirectory(sJobFolder);
+                            File.Move(sFetched, sJobFolder + "/" + Path.GetFileName(sFetched), true);
+                        }
                     }
                     finally
                     {

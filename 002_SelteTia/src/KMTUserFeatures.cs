@@ -109,12 +109,14 @@ namespace SelteTia
 
         /// <summary>
         /// A finished job's summary: a "JobSummary" point where the job was finished, with the
-        /// user, the time and how many features the job holds, appended to the job file.
+        /// user, the time and how many recorded features the job holds (not its job card or an
+        /// earlier summary), appended to the job file.
         /// </summary>
         public static string CompileJsonDataOfJobSummary(string sJob, string sWKT)
         {
             string sJFL = JobFile(sJob);
-            int iFeatures = File.Exists(sJFL) ? File.ReadLines(sJFL).Count(l => SelteTia.ExtractJSONfield("_FOID", l) != string.Empty) : 0;
+            int iFeatures = File.Exists(sJFL) ? File.ReadLines(sJFL).Count(l => SelteTia.ExtractJSONfield("_FOID", l) != string.Empty
+                && SelteTia.ExtractJSONfield("_CLASS", l) != string.Empty && SelteTia.ExtractJSONfield("_CLASS", l) != "JobSummary") : 0;
             string sLine = "{" + SelteTia.MKJsonPair("_FOID", NewFoid()) + "," + SelteTia.MKJsonPair("_CLASS", "JobSummary") + "," + SelteTia.MKJsonPair("_STYLE", "Blue,3") + ","
                 + SelteTia.MKJsonPair("_GEOM", sWKT) + "," + SelteTia.MKJsonPair("USERNAME", SelteTia.GetConfigSetting("USERNAME")) + ","
                 + SelteTia.MKJsonPair("FinishedTime", SelteTia.StandardDateAndTime()) + "," + SelteTia.MKJsonPair("Features", iFeatures.ToString()) + "},";

@@ -70,12 +70,13 @@ namespace Rebex.Net
             }
         }
 
-        /// <summary>Downloads a file; a failed download leaves no local file behind.</summary>
+        /// <summary>Downloads a file; a failed download leaves no local file behind, and a file it could not create is left alone.</summary>
         public long GetFile(string remotePath, string localPath)
         {
+            var created = File.Create(localPath);
             try
             {
-                using (var s = File.Create(localPath))
+                using (var s = created)
                 {
                     Run(() => Client.DownloadFile(remotePath, s));
                     return s.Length;

@@ -182,8 +182,8 @@ namespace SolvaLin.Tests
             // A settings form from the office, put in place after start-up has installed the bundled one.
             phone.Form("settingsa", "{FieldName:\"CLEARCACHE\",FieldType:\"List\",ListEntries:\"Clear and queue messages,Send to FTP\"}");
             File.WriteAllText(Path.Combine(phone.DaldaRix, "Cache", "A1.MSG"), "message");
-            phone.Do("tap btnSettings", "tap list 0", "tap lstEntries 1");
-            // The upload runs on while the form's alert waits on the user.
+            Assert.DoesNotContain("No files to clear", phone.Do("tap btnSettings", "tap list 0", "tap lstEntries 1"));
+            // The upload runs on after the form is back.
             for (int i = 0; i < 100 && !File.Exists(Path.Combine(Cache, "K-Config.txt")); i++) { System.Threading.Thread.Sleep(100); phone.Device.Settle(); }
             Assert.Equal("message", File.ReadAllText(Path.Combine(Cache, "A1.MSG")));
             Assert.True(File.Exists(Path.Combine(Cache, "K-Config.txt")));

@@ -13,7 +13,8 @@ namespace SolvaLin.Tests
         [Fact]
         public void RegisterLoginRecordEditMapFinishAndSync()
         {
-            foreach (var f in Directory.GetFiles(Path.Combine(Server, "MobileSends"))) File.Delete(f);
+            foreach (var dir in new[] { "MobileSends", "Forms" })
+                foreach (var f in Directory.GetFiles(Path.Combine(Server, dir))) File.Delete(f);
             File.WriteAllText(Path.Combine(Server, "Forms", "Tree.JSN"), "{FeatureType:\"Point\",FeatureStyling:\"Red,1\"},\r\n{FieldName:\"Name\",FieldType:\"Text\"},\r\n");
             File.WriteAllText(Path.Combine(Server, "Forms", "Wall.JSN"), "{FeatureType:\"Linear\",FeatureStyling:\"Blue,1\"},\r\n{FieldName:\"Length\",FieldType:\"Numeric\",Default:\"!LENGTH\"},\r\n");
             using var phone = new Phone();
@@ -40,7 +41,9 @@ namespace SolvaLin.Tests
                 Assert.Equal(new[] { ":Site1", "Wall:", "Tree:Old oak" }, classes);
 
                 phone.Do("tap bCancel", "tap btnJobs", "tap bJobManFinish", "press Yes", "back", "tap btnSync");
+                Assert.Contains("Toast: Sent 1 jobs", phone.Screen);
                 Assert.Equal("Post Me", File.ReadAllText(Path.Combine(Server, "MobileSends", "Site1.MRK")).Trim());
+                Assert.Equal(File.ReadAllText(jfl), File.ReadAllText(Path.Combine(Server, "MobileSends", "Site1.JFL")));
                 Assert.DoesNotContain(phone.Device.Printed, l => l.StartsWith("FATAL"));
             }
             finally

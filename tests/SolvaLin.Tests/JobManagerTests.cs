@@ -94,14 +94,16 @@ namespace SolvaLin.Tests
         [Fact]
         public void FinishMarksQueuesAndSummarisesTheJobAndAFinishedJobCanBeReopened()
         {
-            using var phone = JobManager(new[] { "JOBSUM=Yes" }, MobileData + "J1/J1.JFL", "{_FOID:\"1\"},\r\n");
+            using var phone = JobManager(new[] { "JOBSUM=Yes" }, MobileData + "J1/J1.JFL", "{_FOID:\"0\",_CLASS:\"\",Name:\"J1\"},\r\n{_FOID:\"1\",_CLASS:\"Tree\"},\r\n");
             phone.Do("tap listView 0", "tap bJobManFinish", "press Yes");
 
             Assert.True(File.Exists(JobFile(phone, "J1", ".FIN")));
             Assert.Equal("Post Me\n", File.ReadAllText(Path.Combine(phone.DaldaRix, "Outbox", "J1.MRK")));
             string[] lines = File.ReadAllLines(JobFile(phone, "J1", ".JFL"));
-            Assert.StartsWith("FinishedTime:\"", lines[1]);
-            Assert.Contains("_CLASS:\"JobSummary\"", lines[2]);
+            Assert.StartsWith("FinishedTime:\"", lines[2]);
+            // The summary counts the recorded feature, not the job card.
+            Assert.Contains("_CLASS:\"JobSummary\"", lines[3]);
+            Assert.EndsWith("Features:\"1\"},", lines[3]);
             Assert.Contains("listView ListView\n", phone.Screen.Replace("\r", ""));
 
             phone.Do("tap MenuJobManager", "choose Show all/ Hide finished", "tap listView 0", "tap bJobManFinish");

@@ -41,7 +41,10 @@ namespace SolvaLin.Tests
         [Fact]
         public void SyncSendsTheOutboxAndFetchesFormsAndJobs()
         {
-            using var phone = HomeScreen("bob", "J1.JFL", "J1_1.jpg", "J1.MRK");
+            using var phone = HomeScreen("bob", "J1_1.jpg", "J1.MRK");
+            // A finished job's marker takes its job file along.
+            Directory.CreateDirectory(Path.Combine(phone.DaldaRix, "MobileData", "J1"));
+            File.WriteAllText(Path.Combine(phone.DaldaRix, "MobileData", "J1", "J1.JFL"), "data of J1.JFL");
             File.WriteAllText(Path.Combine(Root, "Forms", "X.JSN"), "{\"Name\":\"A\"}");
             File.WriteAllText(Path.Combine(Root, "bob", "job.JFL"), "{_FOID:\"1\"},");
 
@@ -51,8 +54,21 @@ namespace SolvaLin.Tests
             Assert.Equal(3, Directory.GetFiles(Path.Combine(Root, "MobileSends")).Length);
             Assert.Empty(Directory.GetFiles(Path.Combine(phone.DaldaRix, "Outbox")));
             Assert.Equal("{\"Name\":\"A\"}", File.ReadAllText(Path.Combine(phone.DaldaRix, "Forms", "X.JSN")));
-            Assert.Equal("{_FOID:\"1\"},", File.ReadAllText(Path.Combine(phone.DaldaRix, "Cache", "job.JFL")));
+            Assert.Equal("{_FOID:\"1\"},", File.ReadAllText(Path.Combine(phone.DaldaRix, "MobileData", "job", "job.JFL")));
             Assert.False(File.Exists(Path.Combine(Root, "bob", "job.JFL")));
+            Assert.Contains("listView ListView [J1: ", phone.Do("tap btnJobs"));
+            Assert.Contains("| job: Ongoing", phone.Screen);
+        }
+
+        [Fact]
+        public void AReSyncReplacesAFormThatWasUsedAndKeepsIt()
+        {
+            using var phone = HomeScreen("bob");
+            File.WriteAllText(Path.Combine(Root, "Forms", "Hydrant.JSN"), "{FeatureType:\"Point\"},\r\n{FieldName:\"Number\",FieldType:\"Text\"},\r\n");
+            phone.Do("tap btnSync", "tap btnRecord", "tap lstForms 0", "tap CancelFormButton", "press Yes", "tap btnSync");
+            Assert.Contains("Toast: Sent 0 jobs and 0 photos, received 1 forms", phone.Screen);
+            Assert.DoesNotContain("[dialog]", phone.Screen);
+            Assert.True(File.Exists(Path.Combine(phone.DaldaRix, "Forms", "Hydrant.JSN")));
         }
 
         [Fact]
