@@ -180,12 +180,12 @@ namespace SolvaLin.Droid
 
             ImageButton zoomIN_Button = FindViewById<ImageButton>(Resource.Id.btnZoomIn);
             zoomIN_Button.Click += delegate {
-                MapZoom(2.0);
+                MapZoom(0.5);
             };
 
             ImageButton zoomOUT_Button = FindViewById<ImageButton>(Resource.Id.btnZoomOut);
             zoomOUT_Button.Click += delegate {
-                MapZoom(0.5);
+                MapZoom(2.0);
             };
 
             try
@@ -621,9 +621,6 @@ namespace SolvaLin.Droid
 
        protected void MapZoom(double Scale)
        {
-           // The scale is in map metres per screen pixel, so the zoom-in button (2.0) actually
-           // doubles the metres per pixel and the zoom-out button (0.5) halves them. MapZoom(1.0)
-           // just redraws at the current scale.
            _dMapScale *= Scale;
 
            double reso = 0.5;

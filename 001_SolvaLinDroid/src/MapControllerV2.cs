@@ -387,7 +387,7 @@ namespace SolvaLin.Droid
                 {
                     CentreCurrentLocation();
                 }
-                MapZoom(2);
+                MapZoom(0.5);
                 StoreNewMapCentre();
                 if (_bDynamicWMSEnabled) { MapTileDownload(); }
             };
@@ -396,7 +396,7 @@ namespace SolvaLin.Droid
                 {
                     CentreCurrentLocation();
                 }
-                MapZoom(0.5);
+                MapZoom(2);
                 StoreNewMapCentre();
                 if (_bDynamicWMSEnabled){ MapTileDownload(); }
             };

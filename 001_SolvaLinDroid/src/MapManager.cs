@@ -11,7 +11,7 @@ namespace SolvaLin.Droid
 {
     /// <summary>
     /// Lists the map layers of MapManager.txt with their five zoom-level switches and saves them
-    /// back. Asking to zoom to a layer returns its folder as ZoomExtents.
+    /// back. Asking to zoom to a layer returns the folder that holds its .GRP or .INX as ZoomExtents.
     /// </summary>
     [Activity(Label = "MapManager")]
     public class MapManager : Activity
@@ -64,7 +64,10 @@ namespace SolvaLin.Droid
             });
             alert.SetNeutralButton("Zoom to layer", (sender, e) =>
             {
-                _sZoomExtents = SelteTia.SelteTia.GetOSFolder() + "/" + o.Heading;
+                // A vector layer keeps its .GRP files one folder down; hand back the folder that holds them.
+                string sLayer = SelteTia.SelteTia.GetOSFolder() + "/" + o.Heading;
+                _sZoomExtents = (Directory.Exists(sLayer) ? Directory.GetFiles(sLayer, "*", SearchOption.AllDirectories)
+                    .Where(f => f.ToUpper().Contains(".GRP") || f.ToUpper().Contains(".INX")).Select(Path.GetDirectoryName).FirstOrDefault() : null) ?? sLayer;
                 SaveAndReturn();
             });
             alert.Show();

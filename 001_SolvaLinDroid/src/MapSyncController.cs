@@ -28,21 +28,30 @@ namespace SolvaLin.Droid
 
             SFTPContoller sftp = new SFTPContoller();
             string sCompany = "K-" + SelteTia.SelteTia.GetConfigSetting("COMPANY");
-            int iTiles = await Task.Run(() =>
+            int iTiles;
+            try
             {
-                if (!sftp.Connect(sCompany))
+                iTiles = await Task.Run(() =>
                 {
-                    return -1;
-                }
-                try
-                {
-                    return SyncTiles(sftp, dX, dY, iLevel);
-                }
-                finally
-                {
-                    sftp.Disconect();
-                }
-            });
+                    if (!sftp.Connect(sCompany))
+                    {
+                        return -1;
+                    }
+                    try
+                    {
+                        return SyncTiles(sftp, dX, dY, iLevel);
+                    }
+                    finally
+                    {
+                        sftp.Disconect();
+                    }
+                });
+            }
+            catch (Exception) when (sftp.IsFinishing)
+            {
+                // Ok on one of SFTPContoller's error dialogs ends its session while the sync still runs.
+                iTiles = -1;
+            }
             progress.Dismiss();
             if (iTiles < 0)
             {
@@ -64,11 +73,16 @@ namespace SolvaLin.Droid
             foreach (string sLayer in LayersAtLevel(iLevel))
             {
                 string sFolder = sOSFolder + "/" + sLayer + "/WMS" + (iLevel * 2);
+                if (!sftp.FileExists(sFolder + "/Index.INX"))
+                {
+                    // The office has no tiles for this layer, such as a vector layer kept on the phone.
+                    continue;
+                }
                 sftp.RetrieveMaps(new List<string>() { sFolder + "/Index.INX" });
                 string sIndex = SelteTia.SelteTia.GetKMTFolder() + "/" + sFolder + "/Index.INX";
                 if (!File.Exists(sIndex))
                 {
-                    // A layer the office has no tiles for keeps no empty tile folder, which the map would draw in its place.
+                    // A failed download keeps no empty tile folder, which the map would draw in its place.
                     if (Directory.Exists(Path.GetDirectoryName(sIndex)) && !Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(sIndex)).Any())
                     {
                         Directory.Delete(Path.GetDirectoryName(sIndex));

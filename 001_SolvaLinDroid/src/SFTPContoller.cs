@@ -149,6 +149,11 @@ namespace SolvaLin.Droid
             }
         }
 
+        public bool FileExists(string sPath)
+        {
+            return _client.FileExists(sPath);
+        }
+
         public void RetrieveJobs(string sUser, out int iJobCount)
         {
             string sUserfolder = "/" + sUser;

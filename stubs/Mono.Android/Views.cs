@@ -149,7 +149,7 @@ namespace Android.Views
         public ViewGroup(Context context) : base(context) { }
         public ViewGroup(Context context, Android.Util.IAttributeSet attrs) : base(context) { }
         public int ChildCount => _children.Count;
-        public View GetChildAt(int i) => _children[i];
+        public View GetChildAt(int i) => i >= 0 && i < _children.Count ? _children[i] : null;
         public virtual void AddView(View child) { child.Parent = this; _children.Add(child); }
         public virtual void RemoveView(View child) { _children.Remove(child); child.Parent = null; }
         public virtual void RemoveAllViews() { foreach (var c in _children) c.Parent = null; _children.Clear(); }

@@ -35,6 +35,7 @@ namespace Rebex.Net
         string _host;
         int _port;
         SftpClient _client;
+        bool _disposed;
 
         public void Connect(string serverName, int serverPort)
         {
@@ -89,6 +90,8 @@ namespace Rebex.Net
             }
         }
 
+        public bool FileExists(string remotePath) => Run(() => Client.Exists(remotePath) && !Client.GetAttributes(remotePath).IsDirectory);
+
         public long GetFileLength(string remotePath) => Run(() => Client.GetAttributes(remotePath).Size);
 
         public void Rename(string fromPath, string toPath) => Run(() => Client.RenameFile(fromPath, toPath));
@@ -99,6 +102,7 @@ namespace Rebex.Net
 
         public void Dispose()
         {
+            _disposed = true;
             _client?.Dispose();
             _client = null;
         }
@@ -111,11 +115,13 @@ namespace Rebex.Net
 
         SftpClient Client => _client != null && _client.IsConnected ? _client : throw new InvalidOperationException("Not connected to the server.");
 
-        static void Run(Action a) => Run(() => { a(); return 0; });
+        void Run(Action a) => Run(() => { a(); return 0; });
 
-        static T Run<T>(Func<T> f)
+        /// <summary>SSH.NET's errors as Rebex's; any call on a client disposed before or during it throws ObjectDisposedException.</summary>
+        T Run<T>(Func<T> f)
         {
             try { return f(); }
+            catch (Exception ex) when (_disposed && !(ex is ObjectDisposedException)) { throw new ObjectDisposedException("The SFTP client was disposed.", ex); }
             catch (SshException ex) { throw new NetworkSessionException(ex.Message, NetworkSessionExceptionStatus.ProtocolError, ex); }
             catch (SocketException ex) { throw new NetworkSessionException(ex.Message, NetworkSessionExceptionStatus.ConnectFailure, ex); }
         }

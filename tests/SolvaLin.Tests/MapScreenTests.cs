@@ -66,6 +66,8 @@ namespace SolvaLin.Tests
             using var phone = Home();
             Assert.Contains("[dialog] Currently No GPS Fix", phone.Do("tap btnMap", "tap bCentreLocation"));
             phone.Do("press Ok", Fix, "tap m_bZoomIn");
+            Assert.Equal("0.0625", Pref(phone, "PreviousZoom"));
+            phone.Do("tap m_bZoomOut", "tap m_bZoomOut");
             Assert.Equal("0.25", Pref(phone, "PreviousZoom"));
             // the slider: a press on the indicator at the right edge, dragged up to the top band (level 1), zooms in four times
             Do(phone, "touch mapView1 DOWN 1013 960", "touch mapView1 MOVE 1013 320", "touch mapView1 UP 1013 320");
@@ -128,6 +130,15 @@ namespace SolvaLin.Tests
         }
 
         [Fact]
+        public void ZoomToAVectorLayerTakesItsExtentsFromTheFolderBelow()
+        {
+            using var phone = Home();
+            // Roads keeps its .GRP in Roads/Roads: the map moves to its centre (500, 500) at 4 m a pixel, where the tile's corner is empty.
+            Do(phone, "tap btnMap", Fix, "tap bTools", "choose Map overlays", "tap lstOverlays 0", "press 'Zoom to layer'");
+            Assert.Equal("255,255,255", At(phone, Tile));
+        }
+
+        [Fact]
         public void PointCaptureReturnsTheTappedOrTheGpsPosition()
         {
             using var phone = Home();
@@ -178,7 +189,8 @@ namespace SolvaLin.Tests
             Do(phone, "tap btnMap", Fix, "tap bTabular");
             // the table is filled once its fragment, committed on a worker thread, is in
             Assert.True(SpinWait.SpinUntil(() => { phone.Device.Settle(); return phone.Do("").Contains("llTabularWrapper LinearLayout [Kerb L1 Granite 3 Crack]"); }, 10000));
-            Do(phone, "tap llTabularWrapper 0", "tap btnIsolate", "choose Kerb Assets", "press Okay");
+            Assert.DoesNotContain("FATAL", phone.Do("tap llTabularWrapper 0"));
+            Do(phone, "tap btnIsolate", "choose Kerb Assets", "press Okay");
             Assert.Equal(("Kerb", "0,0,255", "0,0,200"), (File.ReadAllText(SelteTia.SelteTia.GetFilterFile()).Trim(), At(phone, Kerb), At(phone, Tree)));
             phone.Do("tap btnDisplayAll");
             Assert.Equal(("All", "255,0,0"), (File.ReadAllText(SelteTia.SelteTia.GetFilterFile()).Trim(), At(phone, Tree)));
@@ -199,9 +211,10 @@ namespace SolvaLin.Tests
                 tile.EraseColor(Color.Rgb(0, 200, 0));
                 MapLibraryTests.SavePng(tile, Path.Combine(server, "Sat", "WMS0", "sat.png"));
                 File.WriteAllText(Path.Combine(server, "Sat", "WMS0", "Index.INX"), "sat.png,500,520,520,500\nfar.png,9000,9100,9100,9000\n");
-                File.WriteAllText(Path.Combine(phone.DaldaRix, "MapManager.txt"), "Sat,True,True,True,True,True\n");
+                // Roads is a vector layer kept on the phone: the office has no tiles for it, and it is skipped.
+                File.WriteAllText(Path.Combine(phone.DaldaRix, "MapManager.txt"), "Sat,True,True,True,True,True\nRoads,True,True,True,True,True\n");
 
-                Do(phone, "tap btnMap", Fix, "tap syncMaps");
+                Assert.DoesNotContain("[dialog]", Do(phone, "tap btnMap", Fix, "tap syncMaps"));
                 Assert.Equal("MapControllerV2", phone.Activity);
                 Assert.Equal("0,200,0", At(phone, "580,840")); // (510, 510)
                 Assert.Equal(new[] { "Index.INX", "sat.png" }, Directory.GetFiles(Path.Combine(phone.DaldaRix, "OS Data", "Sat", "WMS0")).Select(Path.GetFileName).OrderBy(f => f));

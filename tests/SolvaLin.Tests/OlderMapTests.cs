@@ -21,6 +21,10 @@ namespace SolvaLin.Tests
             var map = Android.Graphics.BitmapFactory.DecodeFile(shot);
             Assert.Equal(Android.Graphics.Color.Red, map.GetPixel(450, 805));
             Assert.Equal(Android.Graphics.Color.Blue, map.GetPixel(370, 880));
+            // Zoom in halves the metres a pixel: P1 moves twice as far from the centre.
+            phone.Do("tap btnZoomIn", "shot picMap '" + shot + "'");
+            Assert.Equal(Android.Graphics.Color.Red, Android.Graphics.BitmapFactory.DecodeFile(shot).GetPixel(360, 650));
+            phone.Do("tap btnZoomOut");
 
             Assert.Contains("Toast: Tree/P1", phone.Do("touch picMap DOWN 450 805", "touch picMap UP 450 805"));
             phone.Do("tap btnEdit");
