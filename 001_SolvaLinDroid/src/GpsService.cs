@@ -7,13 +7,17 @@ using Android.OS;
 namespace SolvaLin.Droid
 {
     /// <summary>
-    /// Starts the GPS service; LoadingController and MainController call it unless an external GNSS
+    /// Starts the GPS service for LoadingController and MainController, unless an external GNSS
     /// driver is chosen or GPS is turned off.
     /// </summary>
     public static class LocationServiceHandler
     {
         public static void StartLocationService()
         {
+            if (SelteTia.SelteTia.GetConfigSetting("GPSDRIVER") == "TrimbleSDK" || SelteTia.SelteTia.GetConfigSetting("GPSACTIVE") == "No")
+            {
+                return;
+            }
             Context context = Application.Context;
             context.StartService(new Intent(context, typeof(GpsService)));
         }

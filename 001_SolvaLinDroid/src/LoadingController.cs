@@ -580,10 +580,7 @@ namespace SolvaLin.Droid
                 SelteTia.SelteTia.SetConfigSetting("TRACKERSERVER", "https://portal.example");
                 SelteTia.SelteTia.SetConfigSetting("MEDIASERVER", "https://store.example/admin/asset");
             }
-            if (SelteTia.SelteTia.GetConfigSetting("GPSDRIVER") != "TrimbleSDK" && SelteTia.SelteTia.GetConfigSetting("GPSACTIVE") != "No")
-            {
-                LocationServiceHandler.StartLocationService();
-            }
+            LocationServiceHandler.StartLocationService();
             String responseString = "";  
             if (responseString != "")
             {

@@ -29,10 +29,7 @@ namespace SolvaLin.Droid
             SetContentView(Resource.Layout.MainController);
             _txtCurrentJob = FindViewById<TextView>(Resource.Id.txtCurrentJob);
             _txtGpsState = FindViewById<TextView>(Resource.Id.txtGpsState);
-            if (SelteTia.SelteTia.GetConfigSetting("GPSDRIVER") != "TrimbleSDK" && SelteTia.SelteTia.GetConfigSetting("GPSACTIVE") != "No")
-            {
-                LocationServiceHandler.StartLocationService();
-            }
+            LocationServiceHandler.StartLocationService();
             FindViewById<Button>(Resource.Id.btnMap).Click += delegate { OpenMap(); };
             FindViewById<Button>(Resource.Id.btnRecord).Click += delegate
             {
@@ -163,7 +160,8 @@ namespace SolvaLin.Droid
                         // A finished job's marker in the Outbox takes the job file with it.
                         foreach (string sMarker in Directory.GetFiles(SelteTia.SelteTia.GetOutBoxFolder(), "*.MRK"))
                         {
-                            string sJobFile = SelteTia.SelteTia.GetMobileDataFolder() + "/" + Path.GetFileNameWithoutExtension(sMarker) + "/" + Path.GetFileNameWithoutExtension(sMarker) + ".JFL";
+                            string sJob = Path.GetFileNameWithoutExtension(sMarker);
+                            string sJobFile = SelteTia.SelteTia.GetMobileDataFolder() + "/" + sJob + "/" + sJob + ".JFL";
                             if (File.Exists(sJobFile))
                             {
                                 File.Copy(sJobFile, Path.ChangeExtension(sMarker, ".JFL"), true);

@@ -116,7 +116,7 @@ namespace SelteTia
         {
             string sJFL = JobFile(sJob);
             int iFeatures = File.Exists(sJFL) ? File.ReadLines(sJFL).Count(l => SelteTia.ExtractJSONfield("_FOID", l) != string.Empty
-                && SelteTia.ExtractJSONfield("_CLASS", l) != string.Empty && SelteTia.ExtractJSONfield("_CLASS", l) != "JobSummary") : 0;
+                && !new[] { string.Empty, "JobSummary" }.Contains(SelteTia.ExtractJSONfield("_CLASS", l))) : 0;
             string sLine = "{" + SelteTia.MKJsonPair("_FOID", NewFoid()) + "," + SelteTia.MKJsonPair("_CLASS", "JobSummary") + "," + SelteTia.MKJsonPair("_STYLE", "Blue,3") + ","
                 + SelteTia.MKJsonPair("_GEOM", sWKT) + "," + SelteTia.MKJsonPair("USERNAME", SelteTia.GetConfigSetting("USERNAME")) + ","
                 + SelteTia.MKJsonPair("FinishedTime", SelteTia.StandardDateAndTime()) + "," + SelteTia.MKJsonPair("Features", iFeatures.ToString()) + "},";
