@@ -151,6 +151,12 @@ namespace map
         {
             string lineOfData;
 
+            // A job file that does not exist yet (nothing recorded) is a job with no features.
+            if (!File.Exists(sCurrentJob))
+            {
+                return;
+            }
+
             System.IO.StreamReader srNTF = new System.IO.StreamReader(sCurrentJob);
 
             while ((lineOfData = srNTF.ReadLine()) != null)

@@ -61,6 +61,15 @@ namespace SolvaLin.Tests
         }
 
         [Fact]
+        public void WithNoJobYetTheMapDrawsAndZooms()
+        {
+            using var phone = MapLibraryTests.MapPhone("COMPANY=Acme", "USERNAME=bob", "PROJECTION=UKOSTN");
+            phone.Do("tap btnlogin", "tap btnMap", Fix, "tap m_bZoomIn");
+            Assert.NotNull(((ImageView)phone.Device.FindView("mapView1")).Bitmap);
+            Assert.DoesNotContain(phone.Device.Printed, l => l.StartsWith("FATAL"));
+        }
+
+        [Fact]
         public void ZoomButtonsSliderDragAndCentreOnTheFix()
         {
             using var phone = Home();
