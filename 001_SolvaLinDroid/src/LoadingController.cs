@@ -80,7 +80,11 @@ namespace SolvaLin.Droid
         }
         private void RequestLocationPermission()
         {
-            if (ContextCompat.CheckSelfPermission(this, Manifest.Permission.Camera) != (int)Permission.Granted)
+            if (!CheckPermissionGranted(Manifest.Permission.ReadExternalStorage)
+                || !CheckPermissionGranted(Manifest.Permission.WriteExternalStorage)
+                || !CheckPermissionGranted(Manifest.Permission.AccessCoarseLocation)
+                || !CheckPermissionGranted(Manifest.Permission.AccessFineLocation)
+                || !CheckPermissionGranted(Manifest.Permission.Camera))
             {
                 ActivityCompat.RequestPermissions(this, new String[] { Manifest.Permission.WriteExternalStorage,
                                                                    Manifest.Permission.ReadExternalStorage,
@@ -328,12 +332,13 @@ namespace SolvaLin.Droid
                 if (_pendingIntent == null)
                 {
                     _pendingIntent = PendingIntent.GetActivity(this, 0, new Intent(this, this.Class).AddFlags(ActivityFlags.SingleTop), 0);
-                    var filter = new IntentFilter(NfcAdapter.ActionTagDiscovered);
-                    var techList = new[] {"android.nfc.tech.NfcA", "android.nfc.tech.IsoDep"};
-                    if (nfcAdapter != null)
-                    {
-                        nfcAdapter.EnableForegroundDispatch(this, _pendingIntent, new[] { filter }, new[] { techList });
-                    }
+                }
+                // Android ends foreground dispatch when the activity pauses, so each resume asks for it again.
+                var filter = new IntentFilter(NfcAdapter.ActionTagDiscovered);
+                var techList = new[] {"android.nfc.tech.NfcA", "android.nfc.tech.IsoDep"};
+                if (nfcAdapter != null)
+                {
+                    nfcAdapter.EnableForegroundDispatch(this, _pendingIntent, new[] { filter }, new[] { techList });
                 }
             }
         }
@@ -376,11 +381,14 @@ namespace SolvaLin.Droid
                 {
                     ndef.Connect();
                     _nfcData = Encoding.UTF8.GetString(ndef.NdefMessage.ToByteArray());
-                    ndef.Close();
                     return true;
                 }
                 catch (Exception e)
                 {
+                }
+                finally
+                {
+                    ndef.Close();
                 }
             }
             return false;
@@ -542,7 +550,7 @@ namespace SolvaLin.Droid
         protected void SetExternalDir()
         {
             System.IO.Directory.CreateDirectory(SelteTia.SelteTia.GetTempFolder());
-            string sOSLocation = SelteTia.SelteTia.GetConfigSetting("");
+            string sOSLocation = SelteTia.SelteTia.GetConfigSetting("MAPSLOCATION");
             string sDevicePath = "";
             if (sOSLocation == "External")
             {
@@ -747,7 +755,7 @@ namespace SolvaLin.Droid
                                 sExportPath = SelteTia.SelteTia.GetKMTFolder() + "/" + fileNameExt[0] + "." + fileNameExt[1];
                                 if (!System.IO.File.Exists(sExportPath))
                                 {
-                                    System.IO.File.Create(sExportPath);
+                                    System.IO.File.Create(sExportPath).Dispose();
                                 }
                                 continue;
                         }
@@ -756,7 +764,7 @@ namespace SolvaLin.Droid
             }
             if (!System.IO.File.Exists(SelteTia.SelteTia.GetKMTFolder() + "/" + ".nomedia"))
             {
-                System.IO.File.Create(SelteTia.SelteTia.GetKMTFolder() + "/" + ".nomedia");
+                System.IO.File.Create(SelteTia.SelteTia.GetKMTFolder() + "/" + ".nomedia").Dispose();
             }
 
         }

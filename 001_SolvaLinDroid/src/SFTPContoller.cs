@@ -122,10 +122,9 @@ namespace SolvaLin.Droid
             {
                 foreach (FileSystemItem item in list)
                 {
-                    if (item.IsDirectory == false)
+                    if (item.IsDirectory == false && Download(item.Path, false))
                     {
                         iFormReceivedCount++;
-                        Download(item.Path, false);
                     }
                 }
 
@@ -163,10 +162,9 @@ namespace SolvaLin.Droid
 
             foreach (FileSystemItem item in list)
             {
-                if (item.IsDirectory == false)
+                if (item.IsDirectory == false && Download(item.Path, true))
                 {
-                    Download(item.Path, true);
-                    DeleteFromFTP(item.Path);
+                    DeleteFromFTP(item.Path); //only a job that reached the phone leaves the server
                     iJobCount++;
                 }
             }
@@ -194,7 +192,10 @@ namespace SolvaLin.Droid
 
                 //rename temp to true
                
-                    RenameFile(targetTempName, targetName); //rename temp to proper target name
+                    if (RenameFile(targetTempName, targetName) == false) //rename temp to proper target name
+                    {
+                        return false;
+                    }
                    
                 if (DeleteLocalOnSuccess == true)
                 {
@@ -217,6 +218,11 @@ namespace SolvaLin.Droid
             String[] sfiles = Directory.GetFiles(SelteTia.SelteTia.GetOutBoxFolder());
             foreach (string sfile in sfiles)
             {
+                string sTargetFile = "/MobileSends/" + Path.GetFileName(sfile);
+                if (Upload(sfile, sTargetFile, true) == false)
+                {
+                    continue;
+                }
                 if (sfile.Contains(".jpg"))
                 {
                     iSentPhotos = iSentPhotos + 1;
@@ -226,8 +232,6 @@ namespace SolvaLin.Droid
                 {
                     iSentJobs = iSentJobs + 1;
                 }
-                string sTargetFile = "/MobileSends/" + Path.GetFileName(sfile);
-                Upload(sfile, sTargetFile, true);
             }
         }
         protected bool RenameFile(string sourceFile, string NewFileName)
@@ -314,7 +318,7 @@ namespace SolvaLin.Droid
             }
         }
 
-        private void Download(string fileName, bool jobs)
+        private bool Download(string fileName, bool jobs)
         {
             if (jobs == true)
             {
@@ -343,12 +347,12 @@ namespace SolvaLin.Droid
                 {
                     DialogHelper.ShowError("Error while downloading the file.", ex, this);
                 }
-                return;
+                return false;
             }
             catch (IOException ex)
             {
                 DialogHelper.ShowError("There was an exception while saving the file.", ex, this);
-                return;
+                return false;
             }
             catch (ObjectDisposedException ex)
             {
@@ -356,13 +360,13 @@ namespace SolvaLin.Droid
                 {
                     FinishWithError("Error while downloading the file.", ex, Result.Ok);
                 }
-                return;
+                return false;
             }
             finally
             {
                 _isBusy = false;
             }
-
+            return true;
         }
 
     }

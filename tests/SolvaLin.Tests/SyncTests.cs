@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 namespace SolvaLin.Tests
@@ -81,6 +83,38 @@ namespace SolvaLin.Tests
             Assert.True(File.Exists(Path.Combine(Root, "MobileSends", "J1.JFL")));
             phone.Do("press Ok");
             Assert.Equal("MainController", phone.Activity);
+        }
+
+        /// <summary>
+        /// A file that does not get across stays where it was: an Outbox job whose name the office's folder
+        /// already holds as a folder (the rename after the upload fails) stays in the Outbox, and a job the
+        /// account may not read stays on the server.
+        /// </summary>
+        [Fact, System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
+        public void AFileThatFailsToSyncIsKeptWhereItWas()
+        {
+            using var phone = HomeScreen("bob", "J1.JFL", "J2.JFL");
+            string inTheWay = Path.Combine(Root, "MobileSends", "J2.JFL"), locked = Path.Combine(Root, "bob", "locked.JFL");
+            Directory.CreateDirectory(inTheWay);
+            File.WriteAllText(Path.Combine(inTheWay, "office.txt"), "");
+            File.WriteAllText(Path.Combine(Root, "bob", "job.JFL"), "{_FOID:\"1\"},");
+            File.WriteAllText(locked, "{_FOID:\"2\"},");
+            File.SetUnixFileMode(locked, UnixFileMode.None);
+            try
+            {
+                Assert.Contains("[dialog] Error while downloading the file.: Permission denied", phone.Do("tap btnSync"));
+                // The dialog does not hold up the sync, which goes on to its end.
+                Assert.True(SpinWait.SpinUntil(() => { phone.Device.Settle(); phone.Do(""); return phone.Device.Printed.Any(p => p.StartsWith("Toast: Sent")); }, 30000));
+                Assert.Equal(new[] { "J2.JFL" }, Directory.GetFiles(Path.Combine(phone.DaldaRix, "Outbox")).Select(Path.GetFileName));
+                Assert.Equal("data of J1.JFL", File.ReadAllText(Path.Combine(Root, "MobileSends", "J1.JFL")));
+                Assert.True(File.Exists(locked));
+                Assert.False(File.Exists(Path.Combine(Root, "bob", "job.JFL")));
+                Assert.True(File.Exists(Path.Combine(phone.DaldaRix, "MobileData", "job", "job.JFL")));
+            }
+            finally
+            {
+                Directory.Delete(inTheWay, true);
+            }
         }
 
         /// <summary>
