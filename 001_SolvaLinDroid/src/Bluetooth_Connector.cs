@@ -75,7 +75,9 @@ namespace SolvaLin.Droid.Class
             _Context = context;
             _iBluetoothMode = iMode;
             _bIsBusy = false;
-            // The beep player is rebuilt for each new context, because it is tied to that context.
+            // The beep player is rebuilt for each new context, because it is tied to that context;
+            // the previous one is released.
+            _mediaPlayer?.Release();
             _mediaPlayer = MediaPlayer.Create(_Context, Resource.Raw.beep);
 
             // Mode 2 starts a new opening measurement, so the shot count and stored height are
@@ -110,13 +112,22 @@ namespace SolvaLin.Droid.Class
                     List<string> deviceList = new List<string>();
 
                     // Matches on a substring of the paired name. If several paired devices match,
-                    // the last one wins.
+                    // the last one wins. If none does, the adapter is dropped so the next call
+                    // looks again.
+                    _bluetoothDevice = null;
                     foreach (BluetoothDevice device in pairedDevices)
                     {
                         if (device.Name.Contains(_sBluetoothDevice))
                         {
                             _bluetoothDevice = device;
                         }
+                    }
+
+                    if (_bluetoothDevice == null)
+                    {
+                        _bluetoothAdapter = null;
+                        Toast.MakeText(_Context, "Failed to connect to laser", ToastLength.Short).Show();
+                        return;
                     }
 
                     // This is the standard Serial Port Profile UUID, used for an RFCOMM serial
@@ -245,16 +256,16 @@ namespace SolvaLin.Droid.Class
             {
                 if (_bluetoothSocket.InputStream.IsDataAvailable())
                 {
-                    await _bluetoothSocket.InputStream.ReadAsync(aBuffer, 0, aBuffer.Length);
-                    // The whole 256-byte buffer is decoded, so bytes past the read length are zero
-                    // characters and the string is never empty.
-                    _sLazerData = Encoding.Default.GetString(aBuffer);
+                    int iRead = await _bluetoothSocket.InputStream.ReadAsync(aBuffer, 0, aBuffer.Length);
+                    _sLazerData = Encoding.Default.GetString(aBuffer, 0, iRead);
 
                     if (_sLazerData != "")
                     {
                         // Beeps on every read, even when the parse below finds no usable sentence.
                         _mediaPlayer.Start();
-                        ParseBufferData(_sLazerData);
+                        // A read that holds no whole sentence is no shot.
+                        if (!ParseBufferData(_sLazerData))
+                            return;
                         // Node capture takes priority over the mode handling.
                         if (_BAddingNodes)
                         {
@@ -318,6 +329,8 @@ namespace SolvaLin.Droid.Class
             double dNorthing = SelteTia.SelteTia.ToDouble(sPreferences.GetString("Northing", ""));
 
             string wkt = CalcLaserOffSetPosition(new PT3D(dEasting, dNorthing, 0));
+            if (wkt == "")
+                return;
             
             ((Activity)_Context).RunOnUiThread(() => {
                 Toast.MakeText(_Context, "Node Added", ToastLength.Short).Show();
@@ -334,9 +347,9 @@ namespace SolvaLin.Droid.Class
 
         /// <summary>
         /// Only Trimble $PLTIT sentences are understood. Anything else leaves the previous shot
-        /// values unchanged.
+        /// values unchanged and returns false.
         /// </summary>
-        private static void ParseBufferData(string sLazerData)
+        private static bool ParseBufferData(string sLazerData)
         {
             double dVa;
             double dSd;
@@ -345,7 +358,7 @@ namespace SolvaLin.Droid.Class
             {
                 string[] aValues = sLazerData.Split(',');
                 if (aValues.Length < 10)
-                    return;
+                    return false;
 
                 _sBearing = aValues[4];
                 _sInc = aValues[6];
@@ -360,7 +373,9 @@ namespace SolvaLin.Droid.Class
                 _sNemaBearing = _sBearing;
 
                 SelteTia.SelteTia.WriteNEMAFile(sLazerData);
+                return true;
             }
+            return false;
         }
 
         public static void CloseConnection()
@@ -419,6 +434,8 @@ namespace SolvaLin.Droid.Class
                         Console.WriteLine(e.Message);
                     }
                 }
+
+                _bIsEnabled = false;
             }            
         }       
     }

@@ -265,6 +265,7 @@ namespace Android.Media
         }
 
         public void Start() => ActivityThread.Print("Sound: " + _name);
+        public void Release() { }
     }
 }
 

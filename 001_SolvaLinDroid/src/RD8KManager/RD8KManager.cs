@@ -24,15 +24,14 @@ namespace RD8KManager
         public static int _NavMode = 1; // default to take to form select screen
 
         /// <summary>
-        /// Returns true on a null adapter after re-reading the default, without checking whether it
-        /// is enabled.
+        /// A null adapter is re-read from the default and then checked in the same way.
         /// </summary>
         public static bool CheckAdapter()
         {
             if (mBluetoothAdapter == null)
             {
                 mBluetoothAdapter = BluetoothAdapter.DefaultAdapter;
-                return true;
+                return mBluetoothAdapter != null && CheckAdapter();
             }
             else
             {
@@ -49,12 +48,14 @@ namespace RD8KManager
             try
             {
                 
-                CheckAdapter();
                 _context = context;
-                // A new server socket replaces the previous one on every call, while the running
-                // accept loop reads whichever socket the field holds when it next calls Accept.
+                if (!CheckAdapter())
+                    return;
+                // A new server socket replaces the previous one, which is closed first; the accept
+                // loop reads whichever socket the field holds when it next calls Accept.
+                mmServerSocket?.Close();
                 mmServerSocket = mBluetoothAdapter.ListenUsingRfcommWithServiceRecord("MYYAPP", MY_UUID_SECURE);
-                // Busy is set and never cleared, so only the first call starts the accept loop.
+                // Busy is set while the accept loop runs, so only one loop is started.
                 if (!Busy)
                 {
                     GetDataFromDevice();
@@ -65,6 +66,7 @@ namespace RD8KManager
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                Toast.MakeText(_context, "Bluetooth is not available", ToastLength.Long).Show();
             }
         }
 
@@ -77,7 +79,8 @@ namespace RD8KManager
                 if (!Busy)
                 {
                     Busy = true;
-                    System.Threading.Tasks.Task.Run(() => RunSocketTask(socket));
+                    // The loop ends only on an error; Busy is then cleared so the next call listens again.
+                    System.Threading.Tasks.Task.Run(() => RunSocketTask(socket)).ContinueWith(t => Busy = false);
                 }
             }
             catch (Exception ee)
@@ -98,8 +101,8 @@ namespace RD8KManager
             _NavMode = iNavMode; 
         }
         /// <summary>
-        /// Runs on a worker thread and never exits; each pass blocks in Accept until a device
-        /// connects, so one connection is served at a time.
+        /// Runs on a worker thread until an error ends it, such as the server socket closing; each
+        /// pass blocks in Accept until a device connects, so one connection is served at a time.
         /// </summary>
         static void RunSocketTask(BluetoothSocket socket)
         {
@@ -107,8 +110,8 @@ namespace RD8KManager
             {
                 socket = mmServerSocket.Accept();
                 
-                // Only the first line of each connection is read; any later lines sent on the same
-                // socket are not consumed.
+                // Only the first line of each connection is read; the socket is closed once it is
+                // handled, so any later lines sent on it are not consumed.
                 BufferedReader iss = new BufferedReader(new InputStreamReader(socket.InputStream, "ASCII"));
 
                 string result = iss.ReadLine();
@@ -126,10 +129,10 @@ namespace RD8KManager
                 }
                 else
                 {
-                    // This loop runs off the UI thread, so UI calls here and in NavigationHandler
-                    // depend on the context set by the caller.
-                    Toast.MakeText(_context, "RD8K form doesn't exist", ToastLength.Long).Show();
+                    // This loop runs off the UI thread, so the toast goes through the caller's activity.
+                    ((Android.App.Activity)_context).RunOnUiThread(() => Toast.MakeText(_context, "RD8K form doesn't exist", ToastLength.Long).Show());
                 }
+                socket.Close();
             }
         }
 
@@ -159,11 +162,13 @@ namespace RD8KManager
 
         }
         /// <summary>
-        /// Only drops the references; the socket argument and the server socket are not closed
-        /// here.
+        /// Closes the socket argument and the server socket, which ends the accept loop, and drops
+        /// the references.
         /// </summary>
         public static void CloseConnection(BluetoothSocket socket)
         {
+            socket?.Close();
+
             if (mBluetoothAdapter != null)
             {
                 try
@@ -179,6 +184,7 @@ namespace RD8KManager
             {
                 try
                 {
+                    mmServerSocket.Close();
                     mmServerSocket = null;
                 }
                 catch (Exception)
