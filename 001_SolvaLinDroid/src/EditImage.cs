@@ -175,7 +175,7 @@ namespace SolvaLin.Droid
             string originalImage = SelteTia.SelteTia.GetMobileDataFolder() + "/" + arr[arr.Length - 2]+ "/Original-" + arr[arr.Length - 1];
             // Save has to run before the bitmaps are recycled, because it reads the image view,
             // which still shows _bmp.
-            SaveEditImage(sImagePath, originalImage);
+            bool bSaved = SaveEditImage(sImagePath, originalImage);
             if (!_bmp.IsRecycled)
             {
                 _bmp.Recycle();
@@ -188,7 +188,9 @@ namespace SolvaLin.Droid
             }
             System.GC.Collect();
 
-            SetResult(Result.Ok, Intent);
+            if (!bSaved)
+                Toast.MakeText(this, "The edited image could not be saved", ToastLength.Long).Show();
+            SetResult(bSaved ? Result.Ok : Result.Canceled, Intent);
             Finish();
         }
 
@@ -279,9 +281,15 @@ namespace SolvaLin.Droid
                 if ((_bmp.Width != _ImageView.Width) || (_bmp.Height != _ImageView.Height))
                 {
                     _bmp.Dispose();
+                    _bitmapBackup.Dispose();
                     _bmp = null;
                 }
             }
+
+            // A bitmap of the view's size already holds the photo and what was drawn on it, so
+            // only a new one loads the photo.
+            if (_bmp != null)
+                return;
 
             // Create a new bitmap
             if (_bmp == null)
@@ -315,6 +323,7 @@ namespace SolvaLin.Droid
                     // Create the canvas
                     c = new Canvas(_bmp);
                     c.DrawBitmap(buffer, new Rect(0, 0, buffer.Width, buffer.Height), new Rect(0, 0, _bmp.Width, _bmp.Height), paint);
+                    buffer.Recycle();
 
                     // Set image view
                     _ImageView.SetImageBitmap(_bmp);
@@ -373,7 +382,7 @@ namespace SolvaLin.Droid
                         PenTouch_Up();
                     if (_isHighLight)
                     {
-                        HighLight_Draw(xMove, yMove, xDown, yDown);
+                        HighLight_Draw(e.GetX(), e.GetY(), xDown, yDown);
                         HXDown = 0;
                         HYDown = 0;
                     }
@@ -403,12 +412,13 @@ namespace SolvaLin.Droid
 
             // Dims everything outside the dragged rectangle; the area inside stays at full
             // brightness.
+            c.Save();
             c.ClipRect(area, Region.Op.Difference);
             c.DrawARGB(125, 0, 0, 0);
 
-            // Resets the clip to the whole canvas so later pen strokes and stamps are not limited
+            // Restores the clip to the whole canvas so later pen strokes and stamps are not limited
             // to the area outside the rectangle.
-            c.ClipRect(new Rect(0, 0, c.Width, c.Height), Region.Op.Replace);
+            c.Restore();
 
             // Update image
             SetImgToBitMap();
@@ -442,19 +452,22 @@ namespace SolvaLin.Droid
         }
 
 
-        // SaveImage
-        protected void SaveEditImage(string sSourceFile, string sTargetFile)
+        // SaveImage: false when the original copy or the edited image could not be written
+        protected bool SaveEditImage(string sSourceFile, string sTargetFile)
         {
-            // Load original image and save it 
-            try
+            // Load original image and save it, once: the copy takes the edited photo's time, so a
+            // later edit of that photo keeps the first copy, and a photo taken again gets a new one
+            if (!File.Exists(sTargetFile) || File.GetLastWriteTimeUtc(sTargetFile) != File.GetLastWriteTimeUtc(sSourceFile))
             {
-                BitmapFactory.Options options= new BitmapFactory.Options();
-                Bitmap bmp1 = Bitmap.CreateBitmap(BitmapFactory.DecodeFile(sSourceFile, options));
-                var fs1 = new FileStream(sTargetFile, FileMode.Create);
-                bmp1.Compress(Bitmap.CompressFormat.Jpeg, 85, fs1);
-                fs1.Close();
+                try
+                {
+                    BitmapFactory.Options options= new BitmapFactory.Options();
+                    Bitmap bmp1 = Bitmap.CreateBitmap(BitmapFactory.DecodeFile(sSourceFile, options));
+                    using (var fs1 = new FileStream(sTargetFile, FileMode.Create))
+                        bmp1.Compress(Bitmap.CompressFormat.Jpeg, 85, fs1);
+                }
+                catch { return false; }
             }
-            catch { }
 
             // Load from the image view and save it
 
@@ -465,15 +478,16 @@ namespace SolvaLin.Droid
 
                 if (bmp != null)
                     System.Diagnostics.Debug.WriteLine("got image");
+                else
+                    return false;
 
-                var fs = new FileStream(sSourceFile, FileMode.Create);
-
-                bmp.Compress(Bitmap.CompressFormat.Jpeg, 85, fs);
-                fs.Close();
+                using (var fs = new FileStream(sSourceFile, FileMode.Create))
+                    bmp.Compress(Bitmap.CompressFormat.Jpeg, 85, fs);
+                File.SetLastWriteTimeUtc(sTargetFile, File.GetLastWriteTimeUtc(sSourceFile));
                 bmp.Recycle();
             }
-            catch { }
-
+            catch { return false; }
+            return true;
         }
     }/* Class end */
 }

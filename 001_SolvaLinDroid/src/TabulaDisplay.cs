@@ -185,12 +185,14 @@ namespace SolvaLin.Droid
             var alert = new AlertDialog.Builder(context);
             string title = "Isolate Feature Types";
 
-            string sResult = "";
+            string sResult = "Cancel";
 
             alert.SetTitle(title);
+            // Only Okay or Cancel closes it, so the awaited task always completes.
+            alert.SetCancelable(false);
 
-            // If no item is picked, choice stays -1, and Okay then returns an empty string, which
-            // is written as the filter.
+            // If no item is picked, choice stays -1, and Okay then returns "Cancel" as sResult
+            // starts, so the filter is left as it was.
             int choice = -1;
 
             string[] arr = new string[] {   tabularCellModel.Class + " Assets",

@@ -245,6 +245,8 @@ namespace Android.Graphics
             return true;
         }
         public bool ClipRect(Rect r) => ClipRect(r, Region.Op.Intersect);
+        public int Save() => _c.Save();
+        public void Restore() => _c.Restore();
         public bool ClipRect(RectF r, Region.Op op) => ClipRect(new Rect((int)r.Left, (int)r.Top, (int)r.Right, (int)r.Bottom), op);
         public override void Dispose() { _c.Dispose(); }
     }

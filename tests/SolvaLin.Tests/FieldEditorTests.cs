@@ -115,5 +115,50 @@ namespace SolvaLin.Tests
             Assert.True(edited.GetPixel(5, 1900).G < 40, "the stamp's band");
             Assert.Equal(640, Android.Graphics.BitmapFactory.DecodeFile(Path.Combine(phone.DaldaRix, "MobileData", "J1", "Original-P1.jpg")).Width);
         }
+
+        [Fact]
+        public void EditImageKeepsThePenStrokesWhenTheUserComesBackToIt()
+        {
+            using var phone = new Phone("COMPANY=Acme", "USERNAME=bob");
+            phone.Start();
+            string photo = Path.Combine(phone.DaldaRix, "MobileData", "J1", "P1.jpg");
+            // The screen gets the window focus back, as after its tool menu or another screen closes.
+            phone.Do("start CameraField JPEGName=J1/P1.jpg", "start EditImage 'Image=" + photo + "'",
+                "touch EditImageView DOWN 100 100", "touch EditImageView MOVE 400 400", "touch EditImageView UP 400 400",
+                "start CameraField JPEGName=J1/P2.jpg", "tap accept");
+            Assert.StartsWith("Result of EditImage: Ok", Result(phone));
+            var pen = Android.Graphics.BitmapFactory.DecodeFile(photo).GetPixel(250, 250);
+            Assert.True(pen.R > 200 && pen.G < 50, pen.ToString());
+        }
+
+        [Fact]
+        public void EditImageKeepsTheFirstOriginalOfAPhotoEditedAgainAndTheNewOneOfAPhotoTakenAgain()
+        {
+            using var phone = new Phone("COMPANY=Acme", "USERNAME=bob");
+            phone.Start();
+            string photo = Path.Combine(phone.DaldaRix, "MobileData", "J1", "P1.jpg");
+            string original = Path.Combine(phone.DaldaRix, "MobileData", "J1", "Original-P1.jpg");
+            Directory.CreateDirectory(Path.GetDirectoryName(photo));
+            using (var f = File.Create(photo))
+                Android.Graphics.Bitmap.CreateBitmap(320, 240, Android.Graphics.Bitmap.Config.Argb8888).Compress(Android.Graphics.Bitmap.CompressFormat.Jpeg, 90, f);
+            string edit = "start EditImage 'Image=" + photo + "'";
+            phone.Do(edit, "tap accept", edit, "tap accept");
+            Assert.Equal(320, Android.Graphics.BitmapFactory.DecodeFile(original).Width);
+            phone.Do("start CameraField JPEGName=J1/P1.jpg", edit, "tap accept");
+            Assert.Equal(640, Android.Graphics.BitmapFactory.DecodeFile(original).Width);
+        }
+
+        [Fact]
+        public void EditImageThatCannotSaveSaysSoAndReturnsCanceled()
+        {
+            using var phone = new Phone("COMPANY=Acme", "USERNAME=bob");
+            phone.Start();
+            string gone = Path.Combine(phone.DaldaRix, "MobileData", "J1", "Gone.jpg");
+            Directory.CreateDirectory(Path.GetDirectoryName(gone));
+            phone.Do("start EditImage 'Image=" + gone + "'", "tap accept");
+            Assert.StartsWith("Result of EditImage: Canceled", Result(phone));
+            Assert.Contains("Toast: The edited image could not be saved", phone.Device.Printed);
+            Assert.False(File.Exists(gone));
+        }
     }
 }

@@ -203,6 +203,9 @@ namespace SolvaLin.Tests
             Assert.Equal(("Kerb", "0,0,255", "0,0,200"), (File.ReadAllText(SelteTia.SelteTia.GetFilterFile()).Trim(), At(phone, Kerb), At(phone, Tree)));
             phone.Do("tap btnDisplayAll");
             Assert.Equal(("All", "255,0,0"), (File.ReadAllText(SelteTia.SelteTia.GetFilterFile()).Trim(), At(phone, Tree)));
+            // Okay with no type picked leaves the filter as it was
+            Do(phone, "tap btnIsolate", "press Okay");
+            Assert.Equal(("All", "255,0,0"), (File.ReadAllText(SelteTia.SelteTia.GetFilterFile()).Trim(), At(phone, Tree)));
             Do(phone, "tap btnDisplayFiltered", "choose Tree");
             Assert.Equal(("255,0,0", "0,0,200"), (At(phone, Tree), At(phone, Kerb)));
         }
