@@ -528,6 +528,12 @@ namespace SolvaLin.Droid
             }
         }
 
+        protected override void OnDestroy()
+        {
+            base.OnDestroy();
+            GetSharedPreferences("Location.preferences", FileCreationMode.Private).UnregisterOnSharedPreferenceChangeListener(this);
+        }
+
         public void OnSharedPreferenceChanged(ISharedPreferences sharedPreferences, string key)
         {
             Console.WriteLine("Preference Changed: " + key);
@@ -738,12 +744,11 @@ namespace SolvaLin.Droid
                        SelteTia.SelteTia.WriteToDebug("MapZoom: " + ex.Message);
                    }
                }
-
-               // The job features and the screen refresh only happen when MapManager.txt exists.
-               // Without that file, the freshly erased bitmap is never pushed to the view.
-               _jobRender.DrawJob(_bmp, _dMapX, _dMapY, _dMapScale);
-               SetImgToBitMap();
            }
+
+           // The job features and the screen refresh happen whether or not MapManager.txt exists.
+           _jobRender.DrawJob(_bmp, _dMapX, _dMapY, _dMapScale);
+           SetImgToBitMap();
        }
 
        protected string GetFirstGrpFile(string sDir)
@@ -863,8 +868,9 @@ namespace SolvaLin.Droid
                mapView = FindViewById<ImageView>(Resource.Id.picMap);
                if (_mapRender == null)
                {
-                   // The renderer is created before the job renderer has loaded the density
-                   // preference, so on the first focus change it gets the initial value of 0.
+                   // The density preference is read first, so both renderers get it.
+                   var shared2 = GetSharedPreferences("DensityMetrics.preferences", FileCreationMode.Private);
+                   _fDen = shared2.GetFloat("Density", 1);
                    _mapRender = new map.MapRender.clsVectorRender(_fDen);
 
                    _sVectorGroup = SelteTia.SelteTia.GetOSFolder() + "/MasterMap";
@@ -883,9 +889,6 @@ namespace SolvaLin.Droid
                SelteTia.SelteTia.WriteToDebug("Receiving densitiy value and rendering current jobs");
                if (_jobRender == null)
                {
-                   var shared2 = GetSharedPreferences("DensityMetrics.preferences", FileCreationMode.Private);
-                   _fDen = shared2.GetFloat("Density", 1);
-                   
                    _jobRender = new JobRender(CurrentJob(), _fDen);
                    // A placeholder node of type 0 at (0, 0) is added first, and any existing
                    // geometry is then restored after it.
@@ -1014,13 +1017,13 @@ namespace SolvaLin.Droid
 
         protected void AddNextGpsPoint(double dNextPointX, double dNextPointY)
         {
-            // The GPS easting and northing are rounded to whole units and passed straight in as
-            // the node coordinates. The p2m result is not used.
+            // The GPS easting and northing are passed straight in as the node coordinates. The
+            // rounded point and its p2m result are not used.
             Point pt = new Point(Convert.ToInt32(dNextPointX), Convert.ToInt32(dNextPointY));
             
             PT3D pt3 = p2m(pt);
             
-            _jobRender.AddNewLineNode(1, pt.X, pt.Y);
+            _jobRender.AddNewLineNode(1, dNextPointX, dNextPointY);
             SetImgToBitMap();
 
             if(!_bAutoLinear)
@@ -1250,6 +1253,7 @@ namespace SolvaLin.Droid
                     sGeom = SelteTia.SelteTia.ExtractJSONfield("_GEOM", sLine);
                 }
             }
+            fileGDB.Close();
 
             PT3D outPt3 = SelteTia.SelteTia.WKTtoPT(sGeom);
             SelteTia.UKCoordSys coordSystem = new SelteTia.UKCoordSys();
@@ -1264,7 +1268,7 @@ namespace SolvaLin.Droid
             // The route starts at the last stored GPS position and ends at the selected feature,
             // both converted to latitude/longitude. The intent is only started if the Maps app is
             // installed.
-            Android.Net.Uri rts = Android.Net.Uri.Parse("http://maps.google.com/maps?saddr=" + sLatitude + "," + sLongitude + "&daddr=" + latitude + "," + longitude);
+            Android.Net.Uri rts = Android.Net.Uri.Parse(String.Format(System.Globalization.CultureInfo.InvariantCulture, "http://maps.google.com/maps?saddr={0},{1}&daddr={2},{3}", sLatitude, sLongitude, latitude, longitude));
             Intent mapIntent = new Intent(Intent.ActionView, rts);
             mapIntent.SetPackage("com.google.android.apps.maps");
             if (mapIntent.ResolveActivity(this.PackageManager) != null)
@@ -1326,6 +1330,7 @@ namespace SolvaLin.Droid
                     geom = SelteTia.SelteTia.ExtractJSONfield("_GEOM", sLine);
                 }
             }
+            fileGDB.Close();
 
 
             PT3D _nPoint = SelteTia.SelteTia.WKTtoPT(geom);
