@@ -1303,6 +1303,7 @@ namespace SolvaLin.Droid
                         if (_bZooming == true)
                         {
                             _bZooming = false; //zoom 
+                            _bDragging = false;
                             // Slider level 1 zooms in by four times (0.25 m per pixel scale
                             // factor), level 3 keeps the scale, and level 5 zooms out by four
                             // times.
@@ -1439,6 +1440,8 @@ namespace SolvaLin.Droid
                             //if the map type is Location GPS Pen
                             case 1:
                                 PT3D ptPenLocationEntry = p2m(ptClicked);
+                                // No map bitmap yet (the job still loading): the tap has no map position.
+                                if (ptPenLocationEntry == null) { break; }
                                 _jobRender.SnapToFeature(ref ptPenLocationEntry.x, ref ptPenLocationEntry.y, _bDuplicateRecord, 50);
                                 _jobRender.ClearSelectedFeatureList();
                                 StoreNewPosition(ptPenLocationEntry.x, ptPenLocationEntry.y, 0);
@@ -1450,6 +1453,7 @@ namespace SolvaLin.Droid
                                 if (!_bDisableLinearPenEntry)
                                 {
                                     PT3D linearMapPoint = p2m(ptClicked);
+                                    if (linearMapPoint == null) { break; }
                                     bool blnRecordSelected = false;
                                     if (linearMapPoint != null)
                                     {
@@ -1782,7 +1786,7 @@ namespace SolvaLin.Droid
                 else if (fieldName == "_FOID")
                 {
                     // The combined feature gets a new FOID, because both source features are
-                    // deleted before it is appended.
+                    // deleted once it is appended.
                     sFeature2Data = sFeature2Data + SelteTia.SelteTia.MKJsonPair("_FOID", SelteTia.SelteTia.RandomString(3) +"-"+ SelteTia.SelteTia.RandomNumber() + "-" + SelteTia.SelteTia.RandomString(3)) + ",";
                 }
                 else if (fieldName == "Length")
@@ -1926,7 +1930,7 @@ namespace SolvaLin.Droid
             lines += "," + SelteTia.SelteTia.MKJsonPair("_GEOM", p.AsWKT());
             // Each captured node is added as a child record to a growing newline-separated list in
             // NodeList.preferences. PARENTID links it to the feature being edited.
-            lines += "," + SelteTia.SelteTia.MKJsonPair("_ClASS", _sFeatureName + " Line_Node");
+            lines += "," + SelteTia.SelteTia.MKJsonPair("_CLASS", _sFeatureName + " Line_Node");
             lines += "," + SelteTia.SelteTia.MKJsonPair("_STYLE", "Red,3");
             lines += "," + SelteTia.SelteTia.MKJsonPair("PARENTID", _SFOID);
             lines += "," + SelteTia.SelteTia.MKJsonPair("CAPDATE", DateTime.Now.ToString());
@@ -1986,10 +1990,12 @@ namespace SolvaLin.Droid
         private void DisplaySelectedFeatures(List<kmtFeature> duplicatePosFeatures)
         {
             List<String> features = new List<string>();
+            List<int> positions = new List<int>();
             foreach (kmtFeature feature in duplicatePosFeatures)
             {
                 if (!SelteTia.SelteTia.IgnoreSelectedFeature(feature.sClass))//Ingore some features
                 {
+                    positions.Add(duplicatePosFeatures.IndexOf(feature));
                     //Access the file then add the feature to the features string list
                     String fullSourceData = feature.GetFullSourceData(CurrentJob());
                     string hotZone1Descriptio = _jobRender.GetMapAnnoText(1, feature.sClass, fullSourceData, true);
@@ -1998,13 +2004,12 @@ namespace SolvaLin.Droid
                 }
 
             }
-            // With a single remaining candidate, the entry at index 0 of the full list is the one
-            // selected.
+            // positions holds the index in the full list of each listed (non-ignored) feature.
             if (features.Count == 1)//Check if there is only one features that has been selected
             {
-                if (!SelteTia.SelteTia.IgnoreSelectedFeature(duplicatePosFeatures[0].sClass))//Ingore features
+                if (!SelteTia.SelteTia.IgnoreSelectedFeature(duplicatePosFeatures[positions[0]].sClass))//Ingore features
                 {
-                    SetSelectedRecord(0);
+                    SetSelectedRecord(positions[0]);
                 }
             }
             else if (features.Count > 1)//Check if there is more than one feature that has been selected then display pop up to user to select one feature to highlight
@@ -2014,7 +2019,7 @@ namespace SolvaLin.Droid
                 alert.SetTitle("Select Your Feature");
                 alert.SetItems(features.ToArray(), (sender, e) =>
                 {
-                    SetSelectedRecord(e.Which);
+                    SetSelectedRecord(positions[e.Which]);
                 });
                 alert.SetOnCancelListener(this);
                 alert.Create().Show();
@@ -2026,8 +2031,7 @@ namespace SolvaLin.Droid
         {
             try
             {
-                // pos indexes duplicatePosFeatures directly. The choice dialog lists only
-                // non-ignored features, so indexes line up only when none were skipped.
+                // pos indexes duplicatePosFeatures, the full list of features at the tapped position.
                 _jobRender.setSelectedFeature(duplicatePosFeatures[pos].sClass, duplicatePosFeatures[pos].sFoid);
                 _sSelectedRecord = _jobRender.getSelectedFeature(true);
                 _SelectedFeature = _jobRender.GetSelectedFeatureType();
@@ -2072,17 +2076,24 @@ namespace SolvaLin.Droid
                             sData = o.GetFullSourceData(CurrentJob());
                         }
                     }
+                    // A feature not yet saved has no record in the job to combine into.
+                    if (sData == "")
+                    {
+                        _bSelectAssetToCombine = false;
+                        Android.Widget.Toast.MakeText(this, "Save the feature before combining", ToastLength.Short).Show();
+                        return;
+                    }
 
                     string sFirstAssetGeom = SelteTia.SelteTia.PTStoWKT(_jobRender.LineNodes(), false);
 
                     string sSecondAssetGeom = SelteTia.SelteTia.PTStoWKT(_jobRender.GetSelectedFeatureType().nodeList, false);
 
                     _bSelectAssetToCombine = false;
-                    // Both originals are deleted before the merged record is written. A failure
-                    // after this point leaves neither feature in the job.
+                    // The merged record is written before both originals are deleted, so a
+                    // failure in the merge leaves both features in the job.
+                    CombineBothAssets(sData, sFirstAssetGeom, sSecondAssetGeom);
                     SelteTia.SelteTia.DeleteFeature(CurrentJob(), _SFOID, _sFeatureName);
                     SelteTia.SelteTia.DeleteFeature(CurrentJob(), _jobRender.GetSelectedFeatureType().sFoid, _jobRender.GetSelectedFeatureType().sClass);
-                    CombineBothAssets(sData, sFirstAssetGeom, sSecondAssetGeom);
                     SaveLineDrawable(_iMapType, false, false, "", true);
                 }
             }
@@ -2966,6 +2977,7 @@ namespace SolvaLin.Droid
                 else
                 {
                     bAddPoint = true;
+                    _bIgnoreRecordDistance = false;
                 }
                 if (bAddPoint == true)
                 {
@@ -3725,9 +3737,9 @@ namespace SolvaLin.Droid
 
                 if (KMTMaths.real_intersect(nodeOne, nodeTwo, pt1, pt2, ref intersect))
                 {
-                    // The distance is taken from (pt1.x, pt2.y), and the crossing furthest from
-                    // that point wins.
-                    double dDist = KMTMaths.GetDist(pt1.x, pt2.y, intersect.x, intersect.y);
+                    // The distance is taken from pt1, and the crossing furthest from that point
+                    // wins.
+                    double dDist = KMTMaths.GetDist(pt1.x, pt1.y, intersect.x, intersect.y);
                     // The first crossing is always taken, whatever its distance, so at least one
                     // result is stored when any crossing exists.
                     if(intersectCount == 0 | dDist > dMaxDist)
@@ -4687,6 +4699,7 @@ namespace SolvaLin.Droid
             if (_bLeftRightInTol && _bForwardBackInTol && _bNotifyAudioTol == false && SelteTia.SelteTia.GetConfigSetting("TRACKAUDIO") == "Enabled")
             {
                 Android.Media.MediaPlayer notifyTone = Android.Media.MediaPlayer.Create(this, Resource.Raw.AlertSlow);
+                notifyTone.Completion += (s, a) => notifyTone.Release();
                 notifyTone.Start();
                 _bNotifyAudioTol = true;
             }
@@ -4904,6 +4917,10 @@ namespace SolvaLin.Droid
                 SelteTia.SelteTia.DeleteFile(SelteTia.SelteTia.GetCacheFolder(SelteTia.SelteTia.GetJobCacheSetting()) + "/BotInstruction.TXT");
                 SelteTia.SelteTia.DeleteFile(SelteTia.SelteTia.GetCacheFolder(SelteTia.SelteTia.GetJobCacheSetting()) + "/FogInstruction.TXT");
                 SelteTia.SelteTia.DeleteFile(SelteTia.SelteTia.GetCacheFolder(SelteTia.SelteTia.GetJobCacheSetting()) + "/FogRInstruction.TXT");
+                SelteTia.SelteTia.DeleteFile(SelteTia.SelteTia.GetCacheFolder(SelteTia.SelteTia.GetJobCacheSetting()) + "/BogInstruction.TXT");
+                SelteTia.SelteTia.DeleteFile(SelteTia.SelteTia.GetCacheFolder(SelteTia.SelteTia.GetJobCacheSetting()) + "/EdgeInstruction.TXT");
+                SelteTia.SelteTia.DeleteFile(SelteTia.SelteTia.GetCacheFolder(SelteTia.SelteTia.GetJobCacheSetting()) + "/FogCInstruction.TXT");
+                SelteTia.SelteTia.DeleteFile(SelteTia.SelteTia.GetCacheFolder(SelteTia.SelteTia.GetJobCacheSetting()) + "/FogLInstruction.TXT");
             }
             else
             {

@@ -252,7 +252,7 @@ namespace Java.IO
 
 namespace Android.Media
 {
-    /// <summary>Plays a raw resource by printing its name; Create gives null when there is no such file.</summary>
+    /// <summary>Plays a raw resource by printing its name, which completes it at once; Create gives null when there is no such file.</summary>
     public class MediaPlayer : Java.Lang.Object
     {
         readonly string _name;
@@ -264,7 +264,11 @@ namespace Android.Media
             return name == null || ActivityThread.ResourceFile("raw", name) == null ? null : new MediaPlayer(name);
         }
 
-        public void Start() => ActivityThread.Print("Sound: " + _name);
+        public event EventHandler Completion;
+
+        public void Start() { ActivityThread.Print("Sound: " + _name); Completion?.Invoke(this, EventArgs.Empty); }
+
+        public void Release() { }
     }
 }
 

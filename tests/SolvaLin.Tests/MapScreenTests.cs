@@ -1,7 +1,10 @@
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Android.App;
+using Android.Content;
 using Android.Graphics;
+using Android.Views;
 using Android.Widget;
 using Xunit;
 using Path = System.IO.Path;
@@ -103,6 +106,23 @@ namespace SolvaLin.Tests
         }
 
         [Fact]
+        public void OverlappingFeaturesSelectTheOneChosenPassingOverNodeRecords()
+        {
+            using var phone = Home();
+            const string Node = "{_FOID:\"N1\",_CLASS:\"Tree Line_Node\",_STYLE:\"Red,3\",_GEOM:\"POINT(490 510 0)\"},\r\n";
+            // a node record under the tree is not offered, and the tree is selected
+            File.WriteAllText(JobFile(phone), Node + Job);
+            Assert.Contains("Toast: Oak Tree/P1", Do(phone, "tap btnMap", Fix, Tap(Tree)));
+            // with a gully there too, the dialog lists the tree and the gully, and choosing the gully selects it
+            File.WriteAllText(JobFile(phone), Node + Job + "{_FOID:\"G2\",_CLASS:\"Gully\",_STYLE:\"Green,2\",_GEOM:\"POINT(490 510 0)\",Prefix:\"X\"},\r\n");
+            Do(phone, "tap bCancel", "tap btnMap", Fix, Tap(Tree));
+            Dialog dialog = ActivityThread.Shown().Last();
+            Assert.Equal(2, dialog.Items.Length);
+            ActivityThread.Guard(() => dialog.Choose(dialog.Items[1]));
+            Assert.Contains("Toast: Gully/G2", phone.Do(""));
+        }
+
+        [Fact]
         public void ToolsActOnTheSelectedFeature()
         {
             using var phone = Home();
@@ -166,6 +186,44 @@ namespace SolvaLin.Tests
             screen = Do(phone, "start MapControllerV2 MapType=3", "tap bLineTools", "choose Auto record: start", Fix, "gps 49.7716740 -7.5506879 0 3",
                 "tap bLineTools", "choose Auto record: pause", "gps 49.7716740 -7.5504879 0 3", "tap btnOK");
             Assert.Contains("ReturnedGEOM=POLYGON(504.999 494.999 -51.762,505.826 506.107 -51.762) ", screen);
+        }
+
+        [Fact]
+        public void AnAddedGpsNodeLeavesTheAutoRecordDistanceAndNodeRecordsKeepTheirClass()
+        {
+            using var phone = Home("AUTORECDIST=5", "RECORDNODES=Yes");
+            // one fix added by hand, then auto record: the first fix is taken, the next, 1 m on, is not
+            string screen = Do(phone, "start MapControllerV2 MapType=2 FeatureName=Kerb FOID=K9", Fix, "tap bLineTools", "choose Add GPS node", Fix,
+                "tap bLineTools", "choose Auto record: start", "gps 49.7716740 -7.5506879 0 3", "gps 49.7716830 -7.5506879 0 3", "tap btnOK");
+            Assert.Contains("ReturnedGEOM=LINESTRING(504.999 494.999 -51.762,505.826 506.107 -51.762) ", screen);
+            string nodes = phone.Device.Current.GetSharedPreferences("NodeList.preferences", 0).GetString("Node", "");
+            Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(nodes, "_CLASS:\"Kerb Line_Node\"").Count);
+        }
+
+        [Theory]
+        [InlineData(1)]
+        [InlineData(2)]
+        public void ATapWhileTheJobIsLoadingIsPassedOver(int mapType)
+        {
+            using var phone = Home();
+            ActivityThread.Guard(() => phone.Device.Current.StartActivity(new Intent(phone.Device.Current, typeof(SolvaLin.Droid.MapControllerV2)).PutExtra("MapType", mapType)));
+            // the tap lands after the screen opens and before the job, read in the background, is drawn
+            ActivityThread.Post(() => phone.Device.FindView("mapView1").DispatchTouch(new MotionEvent(MotionEventActions.Down, 300, 1300)));
+            ActivityThread.Post(() => phone.Device.FindView("mapView1").DispatchTouch(new MotionEvent(MotionEventActions.Up, 300, 1300)));
+            string screen = Do(phone, Fix, Tap("300,1300"), "tap btnOK");
+            Assert.DoesNotContain(phone.Device.Printed, l => l.StartsWith("FATAL"));
+            Assert.Contains(mapType == 1 ? "ReturnedGEOM=POINT(474.999 452.499 0.000)" : "ReturnedGEOM=LINESTRING(474.999 452.499 0.000) ", screen);
+        }
+
+        [Theory]
+        [InlineData("start MapControllerV2 MapType=2 FeatureName=Kerb FOID=L1 'ExistingGEOM=LINESTRING(490 480 0,510 480 0,530 480 0)'", "tap bLineTools", "choose Clear GPS nodes")]
+        [InlineData("start MapControllerV2 MapType=2 FeatureName=Kerb FOID=K9", "touch mapView1 DOWN 300 1300", "touch mapView1 UP 300 1300")]
+        public void ACombineThatCannotBeMadeKeepsBothFeatures(params string[] edit)
+        {
+            using var phone = Home();
+            // the line's nodes cleared, or a new line not yet saved, combined with L2
+            Do(phone, edit.Concat(new[] { Fix, "tap bLinTools", "choose Combine feature", Tap("860,1080") }).ToArray());
+            Assert.Equal(("MapControllerV2", Job), (phone.Activity, File.ReadAllText(JobFile(phone))));
         }
 
         [Fact]
