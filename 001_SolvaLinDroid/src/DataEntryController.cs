@@ -363,7 +363,7 @@ namespace SolvaLin.Droid
             double d1 = Math.Abs(bBoux.pUR.x - bBoux.pLL.x);
             double d2 = Math.Abs(bBoux.pUR.y - bBoux.pLL.y);
 
-            if (d1 < d2)
+            if (d1 > d2)
             {
                 return d1;
             }
@@ -2466,7 +2466,7 @@ namespace SolvaLin.Droid
             if (sFieldDef.Contains("!JOIN"))
             {
                 string jointext = "!JOIN ";
-                string[] fields = sFieldDef.TrimStart(jointext.ToCharArray()).Split("+");
+                string[] fields = sFieldDef.Replace(jointext, "").Split("+");
 
                 foreach (string s in fields)
                 {
@@ -6287,6 +6287,10 @@ namespace SolvaLin.Droid
             else if (rgx.IsMatch(jobName))
             {
                 Alert("Error", "Can't contain illegal characters " + rgx);
+                RunOnUiThread(() =>
+                {
+                    SavePromptAlert.Dismiss();
+                });
                 return;
 
             }

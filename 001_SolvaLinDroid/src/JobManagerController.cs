@@ -126,6 +126,7 @@ namespace SolvaLin.Droid
                     double dEasting = 0, dNorth = 0, dLevel = 0;
                     List<PT3D> points = new List<PT3D>();
                     List<PT3D> updatedPoints = new List<PT3D>();
+                    bool bConverted = false;
                     string sWKT = "";
 
                     if (thisFoid.StartsWith("POINT"))
@@ -138,7 +139,9 @@ namespace SolvaLin.Droid
                     }
                     foreach (PT3D thisPt in points)
                     {
-                        // A 0,0 point is treated as unset and is never converted.
+                        // A 0,0 point is treated as unset and is never converted; like a point
+                        // already projected, it is kept as it is.
+                        PT3D newPt = thisPt;
                         if (!((thisPt.x == 0) && (thisPt.y == 0)))
                         {
                             // Only coordinates with both magnitudes below 180 are taken as
@@ -148,14 +151,15 @@ namespace SolvaLin.Droid
                             if ((System.Math.Abs(thisPt.x) < 180) && (System.Math.Abs(thisPt.y) < 180))
                             {
                                 ConvetCoord(thisPt, out dEasting, out dNorth, out dLevel);
-                                SelteTia.PT3D newPt = new PT3D(dEasting, dNorth, dLevel);
-                                updatedPoints.Add(newPt);
+                                newPt = new PT3D(dEasting, dNorth, dLevel);
+                                bConverted = true;
                             }
                         }
+                        updatedPoints.Add(newPt);
                     }
                     // If no point qualified, the line is not recorded, so already projected jobs
                     // cause no file write.
-                    if (updatedPoints.Count != 0)
+                    if (bConverted)
                     {
 
                         // A single point is written back as POINT, and two or more are rebuilt as
@@ -435,6 +439,7 @@ namespace SolvaLin.Droid
 
                 if (c == "ponpipe")
                 {
+                    sr.Close();
                     return true;
                 }
             }

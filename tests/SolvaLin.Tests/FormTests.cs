@@ -115,6 +115,19 @@ namespace SolvaLin.Tests
             Assert.Contains("_GEOM POINT(651411.838 313181.745 63.361)", phone.Screen);
         }
 
+        /// <summary>A fix some 10 m north, or east, of the first is movement, though the receiver drifted along one axis only.</summary>
+        [Theory]
+        [InlineData("gps 52.658097834 1.716073973 108.05 3")]
+        [InlineData("gps 52.658007834 1.716223973 108.05 3")]
+        public void AveragingStartsAgainWhenTheReceiverMovesAlongOneAxis(string drifted)
+        {
+            using var phone = Home(new[] { "CAPTURECOUNT=2", "CAPTURETOL=5" });
+            phone.Do("tap btnRecord");
+            Record(phone, "Tree");
+            Assert.Contains("Current accuracy: 3.00m / Current Spread: Moved\"", phone.Do(Fix, drifted));
+            Assert.DoesNotContain("_GEOM POINT", phone.Screen);
+        }
+
         [Fact]
         public void SettingsAreSavedToTheConfigAndTheGpsRestarts()
         {
