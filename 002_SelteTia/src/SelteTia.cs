@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using System.Globalization;
 using Android.Widget;
 using Android.Content;
 using Android.OS;
@@ -93,12 +94,13 @@ namespace SelteTia
 
 
         /// <summary>
-        /// Any value that cannot be parsed, including null, becomes 0 using the current culture.
+        /// Any value that cannot be parsed, including null, becomes 0 using the current culture,
+        /// or the given one.
         /// </summary>
-        public static double ToDouble(string sValue)
+        public static double ToDouble(string sValue, IFormatProvider provider = null)
         {
             try {
-                return Convert.ToDouble(sValue);
+                return Convert.ToDouble(sValue, provider);
             } catch {
                 return 0;
 
@@ -194,22 +196,24 @@ namespace SelteTia
         {
             string sSaveString = string.Empty;
             if (System.IO.File.Exists(strSettingFile)) { sSaveString = System.IO.File.ReadAllText(strSettingFile); }
-            // The colon is part of the search key, but a match can still land inside a longer name
-            // that ends with the same text (for "ID:" inside "JOBID:"), and that line is the one
-            // removed.
+            // The colon is part of the search key, and the match must start a line, so "ID:" is not
+            // found inside "JOBID:".
             strSetting += ":";
-            int isettingloc = sSaveString.IndexOf(strSetting);
+            int isettingloc = (SelteTia.PELRITONewLine() + sSaveString).IndexOf(SelteTia.PELRITONewLine() + strSetting);
             
             if (isettingloc > -1)
             {
                 // Searches from one past the match so the "\r\n" found is the one ending this
-                // setting's line, and the +2 below drops that separator too. If the setting is on
-                // the last line with no trailing newline, nothing is removed and the value is
-                // appended a second time.
+                // setting's line, and the +2 below drops that separator too. On a last line with
+                // no trailing newline, the rest of the file is that line.
                 int inewlineloc = sSaveString.IndexOf(SelteTia.PELRITONewLine(), isettingloc + 1);
                 if (inewlineloc > -1)
                 {
                     sSaveString = sSaveString.Substring(0, isettingloc) + sSaveString.Substring(inewlineloc+2);
+                }
+                else
+                {
+                    sSaveString = sSaveString.Substring(0, isettingloc);
                 }
                 
             }
@@ -357,7 +361,7 @@ namespace SelteTia
 
         }
 
-        public static double getCSVFieldN(int iField, string strline, string delim = ",")
+        public static double getCSVFieldN(int iField, string strline, string delim = ",", IFormatProvider provider = null)
         {
             double dNum = 0;
             try
@@ -366,7 +370,7 @@ namespace SelteTia
                 // An empty or missing field gives 0, the same result as text that cannot be
                 // parsed, so a caller cannot tell 0 from a missing value.
                 if (string.IsNullOrEmpty(sNum)) { return 0; }
-                dNum = Convert.ToDouble(sNum);
+                dNum = Convert.ToDouble(sNum, provider);
             }
 
             catch
@@ -406,23 +410,25 @@ namespace SelteTia
             if (sGEOM.StartsWith("POINT"))
             {
                 // Only "POINT(" with no space is stripped. Coordinates are split on single spaces,
-                // so "POINT (1 2)" or double spaces shift the fields.
+                // so "POINT (1 2)" or double spaces shift the fields. WKT numbers use '.' in any
+                // culture.
                 sGEOM = sGEOM.Replace("POINT(", string.Empty).Replace(")", string.Empty);
-                pt.x = getCSVFieldN(0, sGEOM, " ");
-                pt.y = getCSVFieldN(1, sGEOM, " ");
-                pt.z = getCSVFieldN(2, sGEOM, " ");
+                pt.x = getCSVFieldN(0, sGEOM, " ", CultureInfo.InvariantCulture);
+                pt.y = getCSVFieldN(1, sGEOM, " ", CultureInfo.InvariantCulture);
+                pt.z = getCSVFieldN(2, sGEOM, " ", CultureInfo.InvariantCulture);
                 return pt;
             }
             // For a line or polygon, only the first vertex is returned. Any other geometry gives
             // null rather than a zero point.
             if (sGEOM.StartsWith("LINESTRING") || sGEOM.StartsWith("POLYGON"))
             {
+                // Both "POLYGON(" and the standard "POLYGON((" open the vertex list.
                 int ipos = sGEOM.IndexOf("(");
-                sGEOM = sGEOM.Substring(ipos + 1);
+                sGEOM = sGEOM.Substring(ipos + 1).TrimStart('(');
                 sGEOM = getCSVField(0, sGEOM, ",");
-                pt.x = getCSVFieldN(0, sGEOM, " ");
-                pt.y = getCSVFieldN(1, sGEOM, " ");
-                pt.z = getCSVFieldN(2, sGEOM, " ");
+                pt.x = getCSVFieldN(0, sGEOM, " ", CultureInfo.InvariantCulture);
+                pt.y = getCSVFieldN(1, sGEOM, " ", CultureInfo.InvariantCulture);
+                pt.z = getCSVFieldN(2, sGEOM, " ", CultureInfo.InvariantCulture);
                 return pt;
 
             }
@@ -435,9 +441,8 @@ namespace SelteTia
             if (bIsPolyGon) { sWKT = "POLYGON("; }
             foreach (PT3D pt in pts)
             {
-                // Coordinates use the current culture's decimal separator. Under a culture that
-                // uses commas, the result cannot be split back by WKTtoPTS.
-                sWKT = sWKT + pt.x.ToString("0.000") + " " + pt.y.ToString("0.000") + " " + pt.z.ToString("0.000") + ",";
+                // Coordinates use '.' in any culture, so WKTtoPTS can split them back on ','.
+                sWKT = sWKT + pt.x.ToString("0.000", CultureInfo.InvariantCulture) + " " + pt.y.ToString("0.000", CultureInfo.InvariantCulture) + " " + pt.z.ToString("0.000", CultureInfo.InvariantCulture) + ",";
 
 
             }
@@ -466,18 +471,18 @@ namespace SelteTia
             sGEOM = sGEOM.Replace("POLYGON(", string.Empty);
             // All parentheses are removed, so in POLYGON((...)) the rings are merged into one flat
             // list of vertices.
-            sGEOM = sGEOM.Replace(")", string.Empty);
+            sGEOM = sGEOM.Replace(")", string.Empty).Replace("(", string.Empty);
             if (sGEOM == string.Empty) { return 0; }
             string[] alstCSV = sGEOM.Split(',');
             foreach (string sString in alstCSV)
             {
                 PT3D dpt = new PT3D(0, 0, 0);
                 string[] alstPoint = sString.Split(' ');
-                dpt.x = SelteTia.ToDouble(alstPoint[0]);
-                dpt.y = SelteTia.ToDouble(alstPoint[1]);
+                dpt.x = SelteTia.ToDouble(alstPoint[0], CultureInfo.InvariantCulture);
+                dpt.y = SelteTia.ToDouble(alstPoint[1], CultureInfo.InvariantCulture);
                 if (alstPoint.Length >= 3)
                 {
-                    dpt.z = SelteTia.ToDouble(alstPoint[2]);
+                    dpt.z = SelteTia.ToDouble(alstPoint[2], CultureInfo.InvariantCulture);
                 }
                 dptArray.Add(dpt);
 
@@ -622,13 +627,13 @@ namespace SelteTia
                   if (ExtractJSONfield("_FOID", sLine) == split[1] && (split[0] == string.Empty || ExtractJSONfield("_CLASS", sLine) == split[0]))
                   {
                       StartLoc = LineLength;
-                      length = sLine.Length;
+                      length = System.Text.Encoding.UTF8.GetByteCount(sLine);
                       sfoundData = sLine;
                       break;
                   }
-                  // The +2 assumes every line ends with "\r\n" and that each char is one byte.
-                  // Other line endings or multi-byte text move the blanked range off the line.
-                  LineLength = LineLength + sLine.Length + 2;
+                  // Offsets count the UTF-8 bytes the job file is written in. The +2 assumes every
+                  // line ends with "\r\n"; other line endings move the blanked range off the line.
+                  LineLength = LineLength + System.Text.Encoding.UTF8.GetByteCount(sLine) + 2;
                   Console.WriteLine(LineLength);
 
               }
@@ -673,7 +678,7 @@ namespace SelteTia
         public double z;
 
         public string AsWKT(){
-        return("POINT(" + x.ToString("0.000") + " " + y.ToString("0.000") + " " + z.ToString("0.000") + ")");
+        return("POINT(" + x.ToString("0.000", CultureInfo.InvariantCulture) + " " + y.ToString("0.000", CultureInfo.InvariantCulture) + " " + z.ToString("0.000", CultureInfo.InvariantCulture) + ")");
         }
 
     }

@@ -157,7 +157,7 @@ namespace map
                 return;
             }
 
-            System.IO.StreamReader srNTF = new System.IO.StreamReader(sCurrentJob);
+            using System.IO.StreamReader srNTF = new System.IO.StreamReader(sCurrentJob);
 
             while ((lineOfData = srNTF.ReadLine()) != null)
             {
@@ -865,8 +865,8 @@ namespace map
 
                 if (jobFeature.iFeatureType == 1)
                 {
-                    //don't snap to a text label
-                    if (jobFeature.featureStyle == 9)
+                    //don't snap to a text label, nor to a geometry that gave no node
+                    if (jobFeature.featureStyle == 9 || jobFeature.nodeList.Count == 0)
                     {
                         continue;
                     }
@@ -900,6 +900,7 @@ namespace map
                 else if ((jobFeature.iFeatureType == 2) | (jobFeature.iFeatureType == 3))
                 {
                     bool addfeat = false;
+                    PT3D lastNode = null;
                     foreach (PT3D node in jobFeature.nodeList)
                     {
                         double newDist = SelteTia.SelteTia.GetDist(node.x, node.y, X, Y);
@@ -907,9 +908,9 @@ namespace map
                         {
                             addfeat = true;
                             // Each node inside the radius overwrites the earlier one, so the snap
-                            // goes to the last matching node of the last matching feature, not to
+                            // goes to the last matching node of the last selected feature, not to
                             // the nearest one.
-                            lastFeature = node;
+                            lastNode = node;
                         }
                     }
 
@@ -922,6 +923,7 @@ namespace map
                     if (addfeat)
                     {
                         _SelectedFeatures.Add(jobFeature);
+                        lastFeature = lastNode;
                     }
 
                     // This is set for every line or area feature, whether or not it matched.

@@ -363,7 +363,7 @@ namespace map
                 {
                     {
                         string[] parts = sLine.Split(new char[] { ',' });
-                        if (parts.GetLength(0) > 2)
+                        if (parts.GetLength(0) > 3)
                         {
                             Color c = Color.Red;
                             int iCol = System.Convert.ToInt32(parts[1]);
@@ -424,7 +424,7 @@ namespace map
 
                 if (System.IO.File.Exists(sBAG))
                 {
-                    System.IO.FileStream fs = new System.IO.FileStream(sBAG, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
+                    using System.IO.FileStream fs = new System.IO.FileStream(sBAG, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
                     System.IO.BinaryReader brSKfile = new System.IO.BinaryReader(fs);
                     bool bFound = false;
                     pmpBAG bagFileRec = new pmpBAG();
@@ -647,7 +647,7 @@ namespace map
                                         string sMM = ExtractFromBAG(sBAG, sExpectedPMMfile);
                                         if (sMM.Length > 0)
                                         {
-                                            System.IO.FileStream fs2 = new System.IO.FileStream(sMM, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
+                                            using System.IO.FileStream fs2 = new System.IO.FileStream(sMM, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
                                             System.IO.BinaryReader brSKfile2 = new System.IO.BinaryReader(fs2);
                                             brSKfile2.BaseStream.Seek(mmAInx.fpos, SeekOrigin.Begin);
 
@@ -682,6 +682,8 @@ namespace map
                                         }
                                     }
                                 }
+                                if (iPolyCntTot == 0)  // the container polygon gave no segment: nothing to draw
+                                    bNotDrawable = true;
                                 if (bNotDrawable == false)
                                 {
                                     if (i == 0)  //1st container polygon
@@ -798,7 +800,7 @@ namespace map
                             ScalePointarray(pArr);
                         ptArrayMove(pArr, p);
 
-                        MapRender.CanvasFillPolly(gBuffer, ptArray, Color.Black, false, 1);
+                        MapRender.CanvasFillPolly(gBuffer, pArr, Color.Black, false, 1);
                     }
                 }
                 else if (iSymbolNum == 2)  //Square
@@ -1282,6 +1284,7 @@ namespace map
                                 if (System.IO.File.Exists(sMM))
                                 {
                                     DrawVectorOverlay(bmp, sMM, dX, dY, dScale, false);
+                                    LoadOverlayStyles(sGrp);  // the sub-group loaded its own styles
                                 }
                             }
                         }
@@ -1410,7 +1413,7 @@ namespace map
                     sAttrib = string.Empty;
                 }
 
-                if (sAttrib == string.Empty)
+                if (string.IsNullOrEmpty(sAttrib))
                     return string.Empty;
 
                 if (bStore)
@@ -1452,7 +1455,7 @@ namespace map
                     int fpos = 0;
                     int flen = 0;
 
-                    if (parts.Length > 5)// Mapping Files do not have file positions in their Inx files
+                    if (parts.Length > 6)// Mapping Files do not have file positions in their Inx files
                     {
                         fpos = Convert.ToInt32(parts[5]);
                         flen = Convert.ToInt32(parts[6]);
@@ -1584,6 +1587,8 @@ namespace map
                 List<TileInfo> lstTileInfo = new List<TileInfo>();
                 LoadMappingINX(sINX, lstTileInfo);
 
+                if (bMaster)  // a new redraw looks for its own centre tile; a sub-folder keeps its parent's
+                    tileCentreScreenTile = null;
                 if (bRealOS)
                 {       // use index to get file name underneath the centre pixil
                     FindCentreTileAnyWhere(ref tileCentreScreenTile, ref lstTileInfo, sINX);

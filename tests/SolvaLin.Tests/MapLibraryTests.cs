@@ -80,6 +80,16 @@ namespace SolvaLin.Tests
         }
 
         [Fact]
+        public void AFeatureOfAnUnknownGeometryIsPassedOverWhenSnapping()
+        {
+            var (phone, render, bmp) = DrawnJob("{_FOID:\"X1\",_CLASS:\"Note\",_STYLE:\"Red,2\",_GEOM:\"MULTIPOINT(90 110 0)\"},\n" + Job);
+            using var _ = phone;
+            double x = 92, y = 108;
+            Assert.True(render.SnapToFeature(ref x, ref y, false, 50));
+            Assert.Equal((90.0, 110.0, "Tree/P1"), (x, y, render.getSelectedFeature(true)));
+        }
+
+        [Fact]
         public void SnapRadiusZeroTakesOnlyAnExactHitAndDuplicateModeKeepsTheSelection()
         {
             var (phone, render, bmp) = DrawnJob();
@@ -222,6 +232,36 @@ namespace SolvaLin.Tests
             Assert.Equal("LINESTRING(460.000 520.000 0.000,540.000 520.000 0.000)", render._snappedNodeGeom);
             Assert.Equal("Name:High Street,Width:6", render.GetVectorAttributes(grp, line, true));
             Assert.Equal("High Street", File.ReadAllText(Path.Combine(phone.DaldaRix, "Cache", "Name.TXT")));
+            Assert.Equal("", render.GetVectorAttributes(grp, 5, true)); // past the last line of Roads.LAY
+        }
+
+        /// <summary>Whether this process holds a file open under the folder whose name ends so.</summary>
+        static bool IsOpen(string sFolder, string sEnd) =>
+            new DirectoryInfo("/proc/self/fd").GetFiles().Select(fd => { try { return fd.LinkTarget ?? ""; } catch (IOException) { return ""; } })
+                .Any(t => t.StartsWith(sFolder) && t.EndsWith(sEnd));
+
+        [Fact]
+        public void AStyleLineOfThreeFieldsAndAnAreaWithAnEmptyRingLeaveTheLayerDrawnAndItsFilesClosed()
+        {
+            using var phone = MapPhone();
+            File.AppendAllText(Path.Combine(phone.DaldaRix, "K-Style.txt"), "Rivers,4,3\n");
+            // Before the water area, an area whose one polygon lists no segment.
+            string grp = SelteTia.SelteTia.GetOSFolder() + "/Roads/Roads/Roads.GRP", area = Path.Combine(Path.GetDirectoryName(grp), "1A.PMM");
+            byte[] old = File.ReadAllBytes(area);
+            using (var w = Pmm(area))
+            {
+                Entity(w, 4, 4, 9);
+                w.Write(470.0); w.Write(470.0); w.Write(500.0); w.Write(500.0); w.Write((short)1); w.Write((short)0);
+                w.Write(old, 41, old.Length - 41);
+            }
+
+            var render = new map.MapRender.clsVectorRender(1.0f);
+            var bmp = Bitmap.CreateBitmap(200, 200, Bitmap.Config.Argb8888);
+            bmp.EraseColor(Color.White);
+            render.DrawVectorOverlay(bmp, grp, 500, 500, 0.5, true);
+            Assert.Equal("255,0,0", Rgb(bmp, 150, 60));     // the road, styled by K-Style.txt
+            Assert.Equal("153,255,255", Rgb(bmp, 70, 130)); // the water area
+            Assert.False(IsOpen(phone.Storage, ".PMM"));
         }
 
         [Fact]

@@ -84,6 +84,20 @@ namespace SolvaLin.Tests
         }
 
         [Fact]
+        public void DeleteFeatureBlanksItsOwnLineAfterCharactersOfMoreThanOneByte()
+        {
+            string sJFL = Path.GetTempFileName();
+            string[] sLines = {
+                "{_FOID:\"A-1\",_CLASS:\"Bend\",Note:\"45° for £20\"},",
+                "{_FOID:\"B-2\",_CLASS:\"Kerb\",Note:\"café\"},",
+                "{_FOID:\"C-3\",_CLASS:\"Kerb\"},"};
+            File.WriteAllText(sJFL, string.Join("\r\n", sLines) + "\r\n");
+            SelteTia.SelteTia.DeleteFeature(sJFL, "Kerb/B-2");
+            Assert.Equal(new[] { sLines[0], "", sLines[2] }, File.ReadAllLines(sJFL).Select(l => l.Trim()));
+            File.Delete(sJFL);
+        }
+
+        [Fact]
         public void SecondaryFeaturesAreWrittenToTheJobFileAndReplacedOnEdit()
         {
             using var phone = new Phone("COMPANY=Acme", "USERNAME=bob");
@@ -144,6 +158,49 @@ namespace SolvaLin.Tests
             SelteTia.SelteTia.WriteFilterFile("Wall");
             Assert.Equal(new[] { "Wall" }, File.ReadAllLines(SelteTia.SelteTia.GetFilterFile()));
             Pick("Filter Form");
+        }
+
+        [Fact]
+        public void SavingASettingReplacesOnlyTheLineOfThatName()
+        {
+            string sConfig = Path.GetTempFileName();
+            // "ID" after a longer name ending in it, on the first line, and on a last line with no line break
+            foreach (string sFile in new[] { "COMPANY:\"Acme\",\r\nJOBID:\"J7\",\r\nID:\"1\",\r\n", "ID:\"1\",\r\nJOBID:\"J7\",\r\n", "JOBID:\"J7\",\r\nID:\"1\"," })
+            {
+                File.WriteAllText(sConfig, sFile);
+                SelteTia.SelteTia.SetSetting("ID", "2", sConfig);
+                Assert.Equal("J7", SelteTia.SelteTia.GetSetting("JOBID", sConfig));
+                Assert.Equal("2", SelteTia.SelteTia.GetSetting("ID", sConfig));
+                Assert.Single(File.ReadAllLines(sConfig), l => l.StartsWith("ID:"));
+            }
+            File.Delete(sConfig);
+        }
+
+        [Fact]
+        public void GeometryTextUsesPointDecimalsInAnyCultureAndReadsStandardPolygons()
+        {
+            Assert.Equal(1.5, SelteTia.SelteTia.WKTtoPT("POLYGON((1.5 2 3,4 5 6,1.5 2 3))").x);
+            var pts = new List<PT3D>();
+            Assert.Equal(3, SelteTia.SelteTia.WKTtoPTS("POLYGON((1.5 2 3,4 5 6,1.5 2 3))", pts));
+            Assert.Equal(1.5, pts[0].x);
+
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                string sLine = SelteTia.SelteTia.PTStoWKT(new List<PT3D> { new PT3D(1.5, 2.25, 0), new PT3D(3, 4.5, 1) }, false);
+                Assert.Equal("LINESTRING(1.500 2.250 0.000,3.000 4.500 1.000)", sLine);
+                Assert.Equal(2, SelteTia.SelteTia.WKTtoPTS(sLine, pts));
+                Assert.Equal((3.0, 4.5, 1.0), (pts[1].x, pts[1].y, pts[1].z));
+                Assert.Equal("POINT(1.500 2.250 0.000)", new PT3D(1.5, 2.25, 0).AsWKT());
+                PT3D pt = SelteTia.SelteTia.WKTtoPT("POINT(1.500 2.250 0.000)");
+                Assert.Equal((1.5, 2.25), (pt.x, pt.y));
+                Assert.Equal(2.25, SelteTia.SelteTia.WKTtoPT(sLine).y);
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
