@@ -3639,7 +3639,7 @@ namespace SolvaLin.Droid
                         }
                     }
 
-                    var uri = Android.Net.Uri.Parse("http://maps.google.com/maps?saddr=" + gpsLat.ToString() + "," + gpsLong.ToString() + "&daddr=" + featLat.ToString() + "," + featLong.ToString());
+                    var uri = Android.Net.Uri.Parse(String.Format(System.Globalization.CultureInfo.InvariantCulture, "http://maps.google.com/maps?saddr={0},{1}&daddr={2},{3}", gpsLat, gpsLong, featLat, featLong));
 
                     var intent2 = new Intent(Android.Content.Intent.ActionView, uri);
 
@@ -4795,13 +4795,14 @@ namespace SolvaLin.Droid
                 {
 
                     iLineBeginning = iCountOfData;
-                    iJsonLength = jsonLine.Length;
+                    iJsonLength = System.Text.Encoding.UTF8.GetByteCount(jsonLine);
                     jsonLineToEdit = jsonLine;
                     System.Console.WriteLine(sFileFoid + _sGuid);
                     break;
 
                 }
-                iCountOfData = iCountOfData + jsonLine.Length + 2; // the "2" is the new line characters
+                // Offsets count the UTF-8 bytes the job file is written in; the "2" is the new line characters
+                iCountOfData = iCountOfData + System.Text.Encoding.UTF8.GetByteCount(jsonLine) + 2;
                 System.Console.WriteLine(iCountOfData);
             }
 

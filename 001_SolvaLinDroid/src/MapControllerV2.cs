@@ -2465,24 +2465,24 @@ namespace SolvaLin.Droid
                     }
 
                 }
-                
-                if (_bDisplayJobsAtZoom == false)
-                {
-                    // With job display limited by zoom, features are drawn only at level 0, that
-                    // is below 0.5 m per pixel.
-                    if (iMapLevel != 1 && iMapLevel != 2 && iMapLevel != 3 && iMapLevel != 4)
-                    {
-                        this._jobRender.DrawJob(this._bmp, this._dMapX, this._dMapY, this._dMapScale, _bInspectionMode);
-                    }
-                }
-                else
+            }
+
+            // The job and the screen refresh happen whether or not MapManager.txt exists.
+            if (_bDisplayJobsAtZoom == false)
+            {
+                // With job display limited by zoom, features are drawn only at level 0, that
+                // is below 0.5 m per pixel.
+                if (iMapLevel != 1 && iMapLevel != 2 && iMapLevel != 3 && iMapLevel != 4)
                 {
                     this._jobRender.DrawJob(this._bmp, this._dMapX, this._dMapY, this._dMapScale, _bInspectionMode);
                 }
-                
-                SetImgToBitMap();
-                
             }
+            else
+            {
+                this._jobRender.DrawJob(this._bmp, this._dMapX, this._dMapY, this._dMapScale, _bInspectionMode);
+            }
+
+            SetImgToBitMap();
         }
 
         void AcceptSingleBestTileLevel(List<string> sTiles, int iLevel)
@@ -4355,7 +4355,7 @@ namespace SolvaLin.Droid
             opOSSolution.ENZToLatLngAlt(sInitialPointENZ.x, sInitialPointENZ.y, sInitialPointENZ.z, out dToLat, out dToLong,out dAlt, sHem);
             opOSSolution.ENZToLatLngAlt(SelteTia.SelteTia.ToDouble(sCurrentEasting), SelteTia.SelteTia.ToDouble(sCurrentNorthing), SelteTia.SelteTia.ToDouble(sCurrentAlt), out dFromLat, out dFrotLong,out dFromAlt, sHem);
 
-            var uri = Android.Net.Uri.Parse("http://maps.google.com/maps?" + "saddr=" + dFromLat + "," + dFrotLong + "&daddr=" + dToLat + "," + dToLong);
+            var uri = Android.Net.Uri.Parse(String.Format(System.Globalization.CultureInfo.InvariantCulture, "http://maps.google.com/maps?saddr={0},{1}&daddr={2},{3}", dFromLat, dFrotLong, dToLat, dToLong));
             var intent = new Intent(Android.Content.Intent.ActionView, uri);
             intent.SetPackage("com.google.android.apps.maps");
             if (intent.ResolveActivity(this.PackageManager) != null)

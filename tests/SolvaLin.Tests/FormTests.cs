@@ -92,12 +92,16 @@ namespace SolvaLin.Tests
         [Fact]
         public void APenEditFromTheMapReplacesTheFeaturesLineAndPasteFillsTheNextOne()
         {
-            using var phone = Home(new string[0], p => File.WriteAllText(p.Job("J1"),
-                "{_FOID:\"T1\",_CLASS:\"Tree\",_STYLE:\"Red,1\",_GEOM:\"" + Point + "\",Name:\"Ash\",Height:\"3\",Min:\"1\",Max:\"30\",Type:\"Ash\"},\r\n"));
+            // A line before it holds characters of more than one byte.
+            const string Bench = "{_FOID:\"B1\",_CLASS:\"Bench\",_STYLE:\"Red,1\",_GEOM:\"POINT(651300 313100 0)\",Note:\"45° for £20\"},";
+            using var phone = Home(new string[0], p => File.WriteAllText(p.Job("J1"), Bench + "\r\n"
+                + "{_FOID:\"T1\",_CLASS:\"Tree\",_STYLE:\"Red,1\",_GEOM:\"" + Point + "\",Name:\"Ash\",Height:\"3\",Min:\"1\",Max:\"30\",Type:\"Ash\"},\r\n"));
             phone.Do("tap btnMap", Fix, "tap bCentreLocation", "touch mapView1 DOWN 540 960", "touch mapView1 UP 540 960", "tap bPen");
             Assert.Contains("| Name Ash | Height 3 |", phone.Screen);
             phone.Do("tap list 1", "type edtEditValue Old ash", "tap btnEditOk", "tap SaveFormButton");
-            string line = Assert.Single(Lines(phone));
+            Assert.Equal(2, Lines(phone).Length);
+            Assert.Equal(Bench, Lines(phone)[0].Trim());
+            string line = Lines(phone)[1];
             Assert.Equal(("T1", "Old ash", "3"), (SelteTia.SelteTia.ExtractJSONfield("_FOID", line), SelteTia.SelteTia.ExtractJSONfield("Name", line), SelteTia.SelteTia.ExtractJSONfield("Height", line)));
 
             phone.Do("tap bCancel", "tap btnRecord");

@@ -61,6 +61,11 @@ namespace SolvaLin.Tests
             Assert.True(File.Exists(Path.Combine(phone.Storage, "map.png")));
             Assert.Equal(("0,0,200", "255,0,0", "255,0,0", "0,0,255"), (At(phone, Tile), At(phone, Road), At(phone, Tree), At(phone, Kerb)));
             Assert.Equal("255,0,0", At(phone, "540,930")); // the fix's red ring
+
+            // With no MapManager.txt (as for a projection that installs none) the job is still drawn.
+            File.Delete(Path.Combine(phone.DaldaRix, "MapManager.txt"));
+            phone.Do("tap m_bZoomIn", "tap m_bZoomOut");
+            Assert.Equal(("255,255,255", "255,0,0"), (At(phone, Tile), At(phone, Tree)));
         }
 
         [Fact]
