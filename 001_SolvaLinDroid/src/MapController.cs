@@ -1017,12 +1017,7 @@ namespace SolvaLin.Droid
 
         protected void AddNextGpsPoint(double dNextPointX, double dNextPointY)
         {
-            // The GPS easting and northing are passed straight in as the node coordinates. The
-            // rounded point and its p2m result are not used.
-            Point pt = new Point(Convert.ToInt32(dNextPointX), Convert.ToInt32(dNextPointY));
-            
-            PT3D pt3 = p2m(pt);
-            
+            // The GPS easting and northing are passed straight in as the node coordinates.
             _jobRender.AddNewLineNode(1, dNextPointX, dNextPointY);
             SetImgToBitMap();
 

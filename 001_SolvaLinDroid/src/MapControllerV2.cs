@@ -1454,12 +1454,7 @@ namespace SolvaLin.Droid
                                 {
                                     PT3D linearMapPoint = p2m(ptClicked);
                                     if (linearMapPoint == null) { break; }
-                                    bool blnRecordSelected = false;
-                                    if (linearMapPoint != null)
-                                    {
-                                        blnRecordSelected = this._jobRender.SnapToFeature(ref linearMapPoint.x, ref linearMapPoint.y, _bDuplicateRecord, 50);
-
-                                    }
+                                    bool blnRecordSelected = this._jobRender.SnapToFeature(ref linearMapPoint.x, ref linearMapPoint.y, _bDuplicateRecord, 50);
                                     if(_bSplitFeature)
                                     {
                                         if(CheckAndSetSelectedItem(blnRecordSelected,linearMapPoint))
