@@ -9,7 +9,7 @@ using Path = System.IO.Path;
 
 namespace SolvaLin.Tests
 {
-    /// <summary>The map library (003_map) as MapControllerV2 drives it: centre (100,100) or (500,500), 0.5 m a pixel, 200x200 pixels.</summary>
+    /// <summary>The map library (map) as MapControllerV2 drives it: centre (100,100) or (500,500), 0.5 m a pixel, 200x200 pixels.</summary>
     public class MapLibraryTests
     {
         const string Job = "{_FOID:\"P1\",_CLASS:\"Tree\",_STYLE:\"Red,2,Name\",_GEOM:\"POINT(90 110 0)\",Name:\"Oak\"},\n"
