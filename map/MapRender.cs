@@ -88,19 +88,19 @@ namespace map
                     dptMin = new dPoint();
                     dptMax = new dPoint();
 
-                    byte[] bFileName = (byte[])br.ReadBytes(40);
+                    byte[] bFileName = br.ReadBytes(40);
                     sName = Encoding.Unicode.GetString(bFileName, 0, 40);
                     int iNameEnd = sName.IndexOf('\0');
                     if (iNameEnd > -1)
                         sName = sName.Substring(0, iNameEnd);
-                    GRPtype = (byte)br.ReadByte();
+                    GRPtype = br.ReadByte();
                     br.BaseStream.Seek(7, SeekOrigin.Current);  //dimensions
 
-                    dptMin.dX = (double)br.ReadDouble();
-                    dptMin.dY = (double)br.ReadDouble();
+                    dptMin.dX = br.ReadDouble();
+                    dptMin.dY = br.ReadDouble();
                     br.BaseStream.Seek(8, SeekOrigin.Current);  //bottom level
-                    dptMax.dX = (double)br.ReadDouble();
-                    dptMax.dY = (double)br.ReadDouble();
+                    dptMax.dX = br.ReadDouble();
+                    dptMax.dY = br.ReadDouble();
                     br.BaseStream.Seek(8, SeekOrigin.Current);  //top level
                 }
                 catch
@@ -116,15 +116,15 @@ namespace map
 
             public pmpBAG(System.IO.BinaryReader br)
             {
-                byte[] bFileName = (byte[])br.ReadBytes(20);
+                byte[] bFileName = br.ReadBytes(20);
                 filename = Encoding.ASCII.GetString(bFileName, 0, 20);
                 filename = filename.Trim();
                 int iNameEnd = filename.IndexOf('\0');
                 if (iNameEnd > -1)
                     filename = filename.Substring(0, iNameEnd);
 
-                fStart = (int)br.ReadInt32();
-                fLen = (int)br.ReadInt32();
+                fStart = br.ReadInt32();
+                fLen = br.ReadInt32();
             }
 
             public pmpBAG()
@@ -148,12 +148,12 @@ namespace map
                 {
                     mmMin = new dPoint();
                     mmMax = new dPoint();
-                    version = (byte)br.ReadByte();
-                    mmMin.dX = (double)br.ReadDouble();
-                    mmMin.dY = (double)br.ReadDouble();
-                    mmMax.dX = (double)br.ReadDouble();
-                    mmMax.dY = (double)br.ReadDouble();
-                    dCellSize = (double)br.ReadDouble();
+                    version = br.ReadByte();
+                    mmMin.dX = br.ReadDouble();
+                    mmMin.dY = br.ReadDouble();
+                    mmMax.dX = br.ReadDouble();
+                    mmMax.dY = br.ReadDouble();
+                    dCellSize = br.ReadDouble();
                 }
                 catch
                 { }
@@ -174,13 +174,13 @@ namespace map
             {
                 try
                 {
-                    mmEntityType = (byte)br.ReadByte();
-                    ID1 = (int)br.ReadInt32();
-                    ID2 = (int)br.ReadInt32();
-                    ilen = (short)br.ReadInt16();
-                    inxTheme = (byte)br.ReadByte();
-                    inxFeatureCode = (byte)br.ReadByte();
-                    inxMake = (byte)br.ReadByte();
+                    mmEntityType = br.ReadByte();
+                    ID1 = br.ReadInt32();
+                    ID2 = br.ReadInt32();
+                    ilen = br.ReadInt16();
+                    inxTheme = br.ReadByte();
+                    inxFeatureCode = br.ReadByte();
+                    inxMake = br.ReadByte();
                 }
                 catch
                 { mmEntityType = 99; }
@@ -231,10 +231,10 @@ namespace map
 
             public mmAreaSegmentInx(System.IO.BinaryReader br)
             {
-                ID1 = (int)br.ReadInt32();
-                ID2 = (int)br.ReadInt32();
-                fpos = (int)br.ReadInt32();
-                FileNum = (int)br.ReadInt32();
+                ID1 = br.ReadInt32();
+                ID2 = br.ReadInt32();
+                fpos = br.ReadInt32();
+                FileNum = br.ReadInt32();
             }
         }
 
@@ -443,9 +443,9 @@ namespace map
                     }
                     while (!bFound);
 
-                    brSKfile.BaseStream.Seek((long)bagFileRec.fStart, SeekOrigin.Begin);
+                    brSKfile.BaseStream.Seek(bagFileRec.fStart, SeekOrigin.Begin);
 
-                    byte[] bData = (byte[])brSKfile.ReadBytes(bagFileRec.fLen);
+                    byte[] bData = brSKfile.ReadBytes(bagFileRec.fLen);
                     System.IO.FileStream fsData = new System.IO.FileStream(sFileOut, FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
                     System.IO.BinaryWriter bwData = new System.IO.BinaryWriter(fsData);
                     bwData.Write(bData);
@@ -1004,7 +1004,7 @@ namespace map
                             case 5:
                                 {
                                     short iKnotCount = brSKfile.ReadInt16();
-                                    long fpos = (long)(16 + (4 * (iKnotCount - 1)));
+                                    long fpos = 16 + (4 * (iKnotCount - 1));
                                     brSKfile.BaseStream.Seek(fpos, SeekOrigin.Current);
                                     break;
                                 }
@@ -2013,7 +2013,7 @@ namespace map
                         case 5:
                             {
                                 short iKnotCount = brSKfile.ReadInt16();
-                                long fpos = (long)(16 + (4 * (iKnotCount - 1)));
+                                long fpos = 16 + (4 * (iKnotCount - 1));
                                 brSKfile.BaseStream.Seek(fpos, SeekOrigin.Current);
                                 break;
                             }
