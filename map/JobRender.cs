@@ -537,8 +537,7 @@ namespace map
         /// </summary>
         public string GetNewLineNodesAsWkt(bool bPoly)
         {
-            string sLineWKT = SelteTia.SelteTia.PTStoWKT(_lNewLineNodes, bPoly);
-            return sLineWKT;
+            return SelteTia.SelteTia.PTStoWKT(_lNewLineNodes, bPoly);
         }
 
         public void DisplayNewLineNodes(Bitmap bmp)

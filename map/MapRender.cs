@@ -1666,8 +1666,7 @@ namespace map
                     Android.Graphics.BitmapFactory.Options aOpts = new Android.Graphics.BitmapFactory.Options();
                     aOpts.InPreferredConfig = (Android.Graphics.Bitmap.Config.Argb8888);
 
-                    Android.Graphics.Bitmap bmp = Android.Graphics.BitmapFactory.DecodeFile(sJPG, aOpts);
-                    return bmp;
+                    return Android.Graphics.BitmapFactory.DecodeFile(sJPG, aOpts);
                 }
                 catch (System.Exception)
                 {
