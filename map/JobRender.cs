@@ -749,7 +749,7 @@ namespace map
                 Point[] ptArray = new Point[11];
                 // The star starts at an angle of pi and steps by pi/5 for 11 vertices, alternating
                 // radii of 10 and 4. The 11th vertex returns to the start and closes the outline.
-                double angle = 3.141592653589793;
+                double angle = Math.PI;
                 double radius = 0.0;
 
                 for (int i = 0; i <= 10; i++)
