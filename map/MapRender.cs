@@ -1853,7 +1853,7 @@ namespace map
                 DrawZoomInidcatorDots(g, iRad, dPosX, dPosY, svPen);
             }
 
-            protected void DrawZoomInidcatorDots(Canvas canvas, int yValue, double dPosX, double dPosY, Paint svPen)
+            protected void DrawZoomInidcatorDots(Canvas canvas, int iRad, double dPosX, double dPosY, Paint svPen)
             {
                 int iRangeY = System.Convert.ToInt32(dPosY / 3);
                 int iTLy = System.Convert.ToInt32(dPosY - (iRangeY * 2));
@@ -1862,21 +1862,21 @@ namespace map
                 int iBLy = System.Convert.ToInt32(dPosY + iRangeY);
                 int iBRy = System.Convert.ToInt32(dPosY + (iRangeY * 2));
 
-                canvas.DrawCircle(System.Convert.ToInt32(dPosX), iTLy, yValue, svPen);
-                canvas.DrawCircle(System.Convert.ToInt32(dPosX), iTy, yValue, svPen);
-                canvas.DrawCircle(System.Convert.ToInt32(dPosX), iCy, yValue, svPen);
-                canvas.DrawCircle(System.Convert.ToInt32(dPosX), iBLy, yValue, svPen);
-                canvas.DrawCircle(System.Convert.ToInt32(dPosX), iBRy, yValue, svPen);
+                canvas.DrawCircle(System.Convert.ToInt32(dPosX), iTLy, iRad, svPen);
+                canvas.DrawCircle(System.Convert.ToInt32(dPosX), iTy, iRad, svPen);
+                canvas.DrawCircle(System.Convert.ToInt32(dPosX), iCy, iRad, svPen);
+                canvas.DrawCircle(System.Convert.ToInt32(dPosX), iBLy, iRad, svPen);
+                canvas.DrawCircle(System.Convert.ToInt32(dPosX), iBRy, iRad, svPen);
 
             }
 
-            protected void DrawIconScale(Canvas canvas, int xValue, int yValue, Point t, Paint svPen)
+            protected void DrawIconScale(Canvas canvas, int iGap, int iRad, Point t, Paint svPen)
             {
-                canvas.DrawLine(t.X - xValue, t.Y, t.X - yValue, t.Y, svPen);
-                canvas.DrawLine(t.X + xValue, t.Y, t.X + yValue, t.Y, svPen);
-                canvas.DrawLine(t.X, t.Y - xValue, t.X, t.Y - yValue, svPen);
-                canvas.DrawLine(t.X, t.Y + xValue, t.X, t.Y + yValue, svPen);
-                canvas.DrawCircle(t.X, t.Y, yValue, svPen);
+                canvas.DrawLine(t.X - iGap, t.Y, t.X - iRad, t.Y, svPen);
+                canvas.DrawLine(t.X + iGap, t.Y, t.X + iRad, t.Y, svPen);
+                canvas.DrawLine(t.X, t.Y - iGap, t.X, t.Y - iRad, svPen);
+                canvas.DrawLine(t.X, t.Y + iGap, t.X, t.Y + iRad, svPen);
+                canvas.DrawCircle(t.X, t.Y, iRad, svPen);
             }
 
             private int pickle(dPoint BoxMin, dPoint BoxMax, dPoint pt1, dPoint pt2)
