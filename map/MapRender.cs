@@ -1879,7 +1879,7 @@ namespace map
                 canvas.DrawCircle(t.X, t.Y, iRad, svPen);
             }
 
-            private int pickle(dPoint BoxMin, dPoint BoxMax, dPoint pt1, dPoint pt2)
+            private int SegmentInBox(dPoint BoxMin, dPoint BoxMax, dPoint pt1, dPoint pt2)
             {//parametric test of a segment against the box
                 double x1 = pt1.dX, y1 = pt1.dY, x2 = pt2.dX, y2 = pt2.dY, xmin = BoxMin.dX, xmax = BoxMax.dX, ymin = BoxMin.dY, ymax = BoxMax.dY;
 
@@ -1970,7 +1970,7 @@ namespace map
                                     int iStartIndex = 0;
                                     for (short i = 1; i < iNodeCount; i++)
                                     {
-                                        if (pickle(WinMin, WinMax, ptArray[i - 1], ptArray[i]) == 1)
+                                        if (SegmentInBox(WinMin, WinMax, ptArray[i - 1], ptArray[i]) == 1)
                                         {
                                             bSnapped = true;
                                             bFound = true;
