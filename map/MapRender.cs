@@ -1074,8 +1074,8 @@ namespace map
                             case 3: //Chainage Text
                             {
                                 mmTextHeader mmText = new mmTextHeader(brSKfile);
-                                byte[] bFilename = brSKfile.ReadBytes(mmHead.ilen - 20);
-                                string sStatement = Encoding.ASCII.GetString(bFilename, 0, mmHead.ilen - 20);
+                                byte[] bStatement = brSKfile.ReadBytes(mmHead.ilen - 20);
+                                string sStatement = Encoding.ASCII.GetString(bStatement, 0, mmHead.ilen - 20);
 
                                 Point pt = new Point();
                                 pt = m2pix(mmText.cPT);
