@@ -43,7 +43,7 @@ namespace SelteTia
     public partial class SelteTia
     {
         /// <summary>Density-independent pixels to screen pixels, rounded to the nearest pixel.</summary>
-        public static int pxToDp(float fDp, Context context)
+        public static int dpToPx(float fDp, Context context)
         {
             return (int)(fDp * context.Resources.DisplayMetrics.Density + 0.5f);
         }

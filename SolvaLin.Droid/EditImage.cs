@@ -137,7 +137,7 @@ namespace SolvaLin.Droid
 
         /// <summary>
         /// Draws a half-transparent dark band along the bottom of the image, with stored latitude
-        /// and longitude on the left and the current time on the right. Sizes go through pxToDp so
+        /// and longitude on the left and the current time on the right. Sizes go through dpToPx so
         /// they scale with the screen.
         /// </summary>
         private void DrawTimeAndGeoStamp()
@@ -145,19 +145,19 @@ namespace SolvaLin.Droid
             Paint pText = new Paint();
             pText.SetStyle(Paint.Style.Fill);    //设置填充样式
             pText.StrokeWidth = 1;                //设置画笔宽度
-            pText.TextSize = SelteTia.SelteTia.pxToDp(15,this);
+            pText.TextSize = SelteTia.SelteTia.dpToPx(15,this);
 
             // Coordinates come from shared preferences, so "0" is shown when no location has been
             // stored.
             var prefs = GetSharedPreferences("Location.preferences", FileCreationMode.Private);
 
             pText.SetARGB(125, 0, 0, 0);
-            c.DrawRect(new Rect(0, _ImageView.Height - SelteTia.SelteTia.pxToDp(50, this), _ImageView.Width, _ImageView.Height), pText);
+            c.DrawRect(new Rect(0, _ImageView.Height - SelteTia.SelteTia.dpToPx(50, this), _ImageView.Width, _ImageView.Height), pText);
 
             pText.SetARGB(255, 255, 255, 255);
-            c.DrawText("X: " + prefs.GetString("Latitude", "0"), SelteTia.SelteTia.pxToDp(10,this), (_ImageView.Height - SelteTia.SelteTia.pxToDp(30, this)), pText);
-            c.DrawText("Y: " + prefs.GetString("Longitude", "0"), SelteTia.SelteTia.pxToDp(10, this), (_ImageView.Height - SelteTia.SelteTia.pxToDp(12, this)), pText);
-            c.DrawText(DateTime.Now.ToString(), _ImageView.Width - SelteTia.SelteTia.pxToDp(150, this), (_ImageView.Height - SelteTia.SelteTia.pxToDp(20, this)), pText);
+            c.DrawText("X: " + prefs.GetString("Latitude", "0"), SelteTia.SelteTia.dpToPx(10,this), (_ImageView.Height - SelteTia.SelteTia.dpToPx(30, this)), pText);
+            c.DrawText("Y: " + prefs.GetString("Longitude", "0"), SelteTia.SelteTia.dpToPx(10, this), (_ImageView.Height - SelteTia.SelteTia.dpToPx(12, this)), pText);
+            c.DrawText(DateTime.Now.ToString(), _ImageView.Width - SelteTia.SelteTia.dpToPx(150, this), (_ImageView.Height - SelteTia.SelteTia.dpToPx(20, this)), pText);
 
             SetImgToBitMap();
         }

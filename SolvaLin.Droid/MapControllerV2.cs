@@ -1375,7 +1375,7 @@ namespace SolvaLin.Droid
                                 }
                                 // Taps inside the 250 dp navigation window cycle the forced mode 0
                                 // → 1 → 2 → 1. Mode 0, automatic, is never returned to from here.
-                                if (this._bUpdateNavigationWindow && xDown < SelteTia.SelteTia.pxToDp(250, this) && yDown < SelteTia.SelteTia.pxToDp(250, this))
+                                if (this._bUpdateNavigationWindow && xDown < SelteTia.SelteTia.dpToPx(250, this) && yDown < SelteTia.SelteTia.dpToPx(250, this))
                                 {
                                     // Force navigation mode - tapping window toggles between arrow modes
                                     if (_iForcedNavMode == 0)
@@ -4585,8 +4585,8 @@ namespace SolvaLin.Droid
         #region in use
         private void picNav_Paint(Bitmap bmp)
         {
-            float fRectWidth = SelteTia.SelteTia.pxToDp(250, this);
-            float fRectHeight = SelteTia.SelteTia.pxToDp(250, this);
+            float fRectWidth = SelteTia.SelteTia.dpToPx(250, this);
+            float fRectHeight = SelteTia.SelteTia.dpToPx(250, this);
             Canvas c = new Canvas(bmp);
             int cx = (int)fRectWidth / 2;
             int cy = (int)fRectHeight / 2;
@@ -4606,12 +4606,12 @@ namespace SolvaLin.Droid
             {
                 DrawBullsEyeArrows(c, fRectWidth, fRectHeight);
             }
-            Paint textStyle = paint(Paint.Style.FillAndStroke, SelteTia.SelteTia.pxToDp(19, this),Android.Graphics.Color.Black);
+            Paint textStyle = paint(Paint.Style.FillAndStroke, SelteTia.SelteTia.dpToPx(19, this),Android.Graphics.Color.Black);
 
             if (_sDistanceLabel != "")
             {
-                float iLeftMargin = SelteTia.SelteTia.pxToDp(10, this);
-                float iTopMargin = SelteTia.SelteTia.pxToDp(50, this);
+                float iLeftMargin = SelteTia.SelteTia.dpToPx(10, this);
+                float iTopMargin = SelteTia.SelteTia.dpToPx(50, this);
                 // Multi-line golf labels stack one line per text height, then a translucent panel
                 // is painted over them.
                 if (_sDistanceLabel.Contains("\n"))
@@ -4623,7 +4623,7 @@ namespace SolvaLin.Droid
 
                     }
 
-                    Paint whitePen = paint(Paint.Style.Fill,SelteTia.SelteTia.pxToDp(15, this), Android.Graphics.Color.Argb(125, 255, 255,255));
+                    Paint whitePen = paint(Paint.Style.Fill,SelteTia.SelteTia.dpToPx(15, this), Android.Graphics.Color.Argb(125, 255, 255,255));
                      
                     fRectWidth = c.Width * 0.3f;
                     fRectHeight = iTopMargin + _mapRender.ResolutionIndependeantWidth(10);
@@ -4703,7 +4703,7 @@ namespace SolvaLin.Droid
             Paint greySelectedPen = paint(Paint.Style.Fill,0, Android.Graphics.Color.Argb(255, 255, 255, 255));
 
             Android.Graphics.Bitmap decodedImageArrow = BitmapFactory.DecodeResource(Resources, Resource.Drawable.ArrowLeft);
-            Android.Graphics.Bitmap scaledBitmap_Arrow = Android.Graphics.Bitmap.CreateScaledBitmap(decodedImageArrow, SelteTia.SelteTia.pxToDp(80, this), SelteTia.SelteTia.pxToDp(80, this), false);
+            Android.Graphics.Bitmap scaledBitmap_Arrow = Android.Graphics.Bitmap.CreateScaledBitmap(decodedImageArrow, SelteTia.SelteTia.dpToPx(80, this), SelteTia.SelteTia.dpToPx(80, this), false);
             iLeft = 0;
             iTop = (fRectHeight - scaledBitmap_Arrow.Height) / 2f;
             // The image resource names and the flags are paired crosswise, so the drawn side
@@ -4712,23 +4712,23 @@ namespace SolvaLin.Droid
             RecycleBitmaps(ref decodedImageArrow, ref scaledBitmap_Arrow);
 
             Android.Graphics.Bitmap decodedImageArrow_Right = BitmapFactory.DecodeResource(Resources, Resource.Drawable.ArrowRight);
-            Android.Graphics.Bitmap scaledImageArrow_Right = Android.Graphics.Bitmap.CreateScaledBitmap(decodedImageArrow_Right, SelteTia.SelteTia.pxToDp(80, this), SelteTia.SelteTia.pxToDp(80, this), false);
+            Android.Graphics.Bitmap scaledImageArrow_Right = Android.Graphics.Bitmap.CreateScaledBitmap(decodedImageArrow_Right, SelteTia.SelteTia.dpToPx(80, this), SelteTia.SelteTia.dpToPx(80, this), false);
             iLeft = fRectWidth - scaledImageArrow_Right.Height;
             iTop = (fRectHeight - scaledImageArrow_Right.Height) / 2f;
             e.DrawBitmap(scaledImageArrow_Right, iLeft, iTop, bshouldDrawLeft ? greySelectedPen : greyUnselectedPen);
             RecycleBitmaps(ref decodedImageArrow_Right, ref scaledImageArrow_Right);
 
             Android.Graphics.Bitmap decodedImage_ForBack = BitmapFactory.DecodeResource(Resources, Resource.Drawable.ArrowForward);
-            Android.Graphics.Bitmap scaledImage_ForBack = Android.Graphics.Bitmap.CreateScaledBitmap(decodedImage_ForBack, SelteTia.SelteTia.pxToDp(80, this), SelteTia.SelteTia.pxToDp(80, this), false);
+            Android.Graphics.Bitmap scaledImage_ForBack = Android.Graphics.Bitmap.CreateScaledBitmap(decodedImage_ForBack, SelteTia.SelteTia.dpToPx(80, this), SelteTia.SelteTia.dpToPx(80, this), false);
             iLeft = (fRectWidth - scaledImage_ForBack.Width) / 2f;
             iTop = 0;
             e.DrawBitmap(scaledImage_ForBack, iLeft, iTop, bshouldDrawDown ? greySelectedPen : greyUnselectedPen);
             RecycleBitmaps(ref decodedImage_ForBack, ref scaledImage_ForBack);
 
             Android.Graphics.Bitmap decodedImageArrowBack = BitmapFactory.DecodeResource(Resources, Resource.Drawable.ArrowBack);
-            Android.Graphics.Bitmap scaledImage_ArrowBack = Android.Graphics.Bitmap.CreateScaledBitmap(decodedImageArrowBack, SelteTia.SelteTia.pxToDp(80, this), SelteTia.SelteTia.pxToDp(80, this), false);
+            Android.Graphics.Bitmap scaledImage_ArrowBack = Android.Graphics.Bitmap.CreateScaledBitmap(decodedImageArrowBack, SelteTia.SelteTia.dpToPx(80, this), SelteTia.SelteTia.dpToPx(80, this), false);
             iLeft = (fRectWidth - scaledImage_ArrowBack.Width) / 2f;
-            iTop = fRectHeight - scaledImage_ArrowBack.Height - SelteTia.SelteTia.pxToDp(30, this);
+            iTop = fRectHeight - scaledImage_ArrowBack.Height - SelteTia.SelteTia.dpToPx(30, this);
             e.DrawBitmap(scaledImage_ArrowBack, iLeft, iTop, bshouldDrawUp ? greySelectedPen : greyUnselectedPen);
             RecycleBitmaps(ref decodedImageArrowBack, ref scaledImage_ArrowBack);
         }

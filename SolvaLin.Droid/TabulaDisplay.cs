@@ -289,7 +289,7 @@ namespace SolvaLin.Droid
             CollumContainer.LayoutParameters = llp;
             CollumContainer.SetBackgroundColor(Color.White);
 
-            int DP = SelteTia.SelteTia.pxToDp(1f, this.context);
+            int DP = SelteTia.SelteTia.dpToPx(1f, this.context);
 
             LinearLayout asstClass = new LinearLayout(this.context);
             LinearLayout.LayoutParams AsstClassLP = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.WrapContent, SingleWidth);
