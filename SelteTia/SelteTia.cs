@@ -556,20 +556,20 @@ namespace SelteTia
           public static double CalcTotalLength(List<PT3D> pts, bool bClosed)
         {
 
-            double dTotalArea = 0;
+            double dTotalLength = 0;
             int i1 = 0;
             int iMax = pts.Count;
             if (iMax < 2) { return 0; }
             for (i1 = 1; i1 <= iMax - 1; i1++)
             {
-                dTotalArea += GetDist(pts[i1 - 1].x , pts[i1 - 1].y, pts[i1].x, pts[i1].y);
+                dTotalLength += GetDist(pts[i1 - 1].x , pts[i1 - 1].y, pts[i1].x, pts[i1].y);
             }
             if (bClosed == true)
             {
-                dTotalArea += GetDist(pts[iMax - 1].x, pts[iMax - 1].y, pts[0].x, pts[0].y);
+                dTotalLength += GetDist(pts[iMax - 1].x, pts[iMax - 1].y, pts[0].x, pts[0].y);
             }
             
-            return dTotalArea;
+            return dTotalLength;
 
         }
 
