@@ -22,15 +22,13 @@ namespace SelteTia
         {
 
             string ExternalFolder = Android.OS.Environment.ExternalStorageDirectory.Path;
-            string PELRITOFolder = Path.Combine(ExternalFolder, "DaldaRix");
-            return PELRITOFolder;
+            return Path.Combine(ExternalFolder, "DaldaRix");
         }
         public static string GetOSFolder()
         {
             // The maps location is kept as the full text of MapsLocation.txt in the Temp folder.
             // Reading throws if the file is missing.
-            string MapsLoc = System.IO.File.ReadAllText(GetTempFolder() + "/MapsLocation.txt");
-            return MapsLoc;
+            return System.IO.File.ReadAllText(GetTempFolder() + "/MapsLocation.txt");
         }
         public static string GetTempFolder()
         {
@@ -167,8 +165,7 @@ namespace SelteTia
         public static void WriteToDebug(string Message)
         {
           
-            string SDCardLoc = GetLogFolder();
-            string fullPath = System.IO.Path.Combine(SDCardLoc, "DebugLog.txt");
+            string fullPath = System.IO.Path.Combine(GetLogFolder(), "DebugLog.txt");
             using (System.IO.StreamWriter sw = System.IO.File.AppendText(fullPath))
             {
                 sw.WriteLine("---------------------------------------");
@@ -244,8 +241,7 @@ namespace SelteTia
         public static string GetConfigSetting(string sSetting)
         {
 
-            string fileName = GetKMTFolder() + "/K-Config.txt";
-            return SelteTia.GetSetting(sSetting, fileName);
+            return SelteTia.GetSetting(sSetting, GetKMTFolder() + "/K-Config.txt");
         }
 
         /// <summary>
@@ -272,8 +268,7 @@ namespace SelteTia
             // gives "12".
             int iEndpos = sJSON.IndexOf("\"", iStartPos + 1);
             if (iEndpos == -1) { return string.Empty; }
-            string sReturn = sJSON.Substring(iStartPos + 1, iEndpos - iStartPos - 1);
-            return sReturn;
+            return sJSON.Substring(iStartPos + 1, iEndpos - iStartPos - 1);
 
         }
 
@@ -284,8 +279,7 @@ namespace SelteTia
 
         public static long GetFileLength(string sFile){
             if (!System.IO.File.Exists(sFile)){ return -1; }
-            System.IO.FileInfo fi = new System.IO.FileInfo(sFile);
-            return fi.Length;
+            return new System.IO.FileInfo(sFile).Length;
         }
         public static bool CopyFile(string source, string destination){
             try
@@ -315,8 +309,7 @@ namespace SelteTia
         public static string ReturnExisitingData(string sFoid, string sCurrentjob)
         {
             if (sFoid == string.Empty){return string.Empty;}
-            string path = sCurrentjob;
-            string sFileName = SelteTia.GetMobileDataFolder() + @"/" + path + @"/" + path + ".JFL";
+            string sFileName = SelteTia.GetMobileDataFolder() + @"/" + sCurrentjob + @"/" + sCurrentjob + ".JFL";
             string sLine;
             string sfoundData = string.Empty;
             StreamReader srFile = new StreamReader(sFileName);
