@@ -707,7 +707,7 @@ namespace SelteTia
         /// <summary>
         /// Degrees divided by (360 / 2π). For example, 180 gives π.
         /// </summary>
-        public static double asRads(double dDegs) { return (dDegs / (360 / ( 2 * 3.141592653589793))); }
+        public static double asRads(double dDegs) { return (dDegs / (360 / ( 2 * Math.PI))); }
         public static bool isOdd(int inumber)
         {
            if (Math.Floor((decimal)inumber / 2) * 2 != inumber)
@@ -748,12 +748,12 @@ namespace SelteTia
                 {
                     if (dy == 0) { return 0; }
                     if (dy > 0) { return 0; }
-                    if (dy < 0) { return 180 * (3.141592653589793 / 180); }
+                    if (dy < 0) { return 180 * (Math.PI / 180); }
                 }
                 if (dy == 0)
                 {
-                    if (dx > 0) { return 90 * (3.141592653589793 / 180); }
-                    if (dx < 0) { return 270 * (3.141592653589793 / 180); }
+                    if (dx > 0) { return 90 * (Math.PI / 180); }
+                    if (dx < 0) { return 270 * (Math.PI / 180); }
                 }
                 // Atan gives the angle of the first quadrant. The corrections below move it into
                 // the quadrant set by the signs of dx and dy. For example, dx=1, dy=-1 gives π −
@@ -762,14 +762,14 @@ namespace SelteTia
 
                 if (dx > 0 && dy < 0)
                 {
-                    bearing = ((180 * (3.141592653589793 / 180)) - bearing);
+                    bearing = ((180 * (Math.PI / 180)) - bearing);
 
                 }
 
                 if (dx < 0)
                 {
-                    if (dy < 0) { bearing = (180 * (3.141592653589793 / 180)) + bearing; }
-                    if (dy > 0) { bearing = ((360 * (3.141592653589793 / 180)) - bearing);
+                    if (dy < 0) { bearing = (180 * (Math.PI / 180)) + bearing; }
+                    if (dy > 0) { bearing = ((360 * (Math.PI / 180)) - bearing);
                     }
                 }
             }
