@@ -22,15 +22,13 @@ namespace SelteTia
         {
 
             string ExternalFolder = Android.OS.Environment.ExternalStorageDirectory.Path;
-            string PELRITOFolder = Path.Combine(ExternalFolder, "DaldaRix");
-            return PELRITOFolder;
+            return Path.Combine(ExternalFolder, "DaldaRix");
         }
         public static string GetOSFolder()
         {
             // The maps location is kept as the full text of MapsLocation.txt in the Temp folder.
             // Reading throws if the file is missing.
-            string MapsLoc = System.IO.File.ReadAllText(GetTempFolder() + "/MapsLocation.txt");
-            return MapsLoc;
+            return System.IO.File.ReadAllText(GetTempFolder() + "/MapsLocation.txt");
         }
         public static string GetTempFolder()
         {
@@ -167,8 +165,7 @@ namespace SelteTia
         public static void WriteToDebug(string Message)
         {
           
-            string SDCardLoc = GetLogFolder();
-            string fullPath = System.IO.Path.Combine(SDCardLoc, "DebugLog.txt");
+            string fullPath = System.IO.Path.Combine(GetLogFolder(), "DebugLog.txt");
             using (System.IO.StreamWriter sw = System.IO.File.AppendText(fullPath))
             {
                 sw.WriteLine("---------------------------------------");
@@ -244,8 +241,7 @@ namespace SelteTia
         public static string GetConfigSetting(string sSetting)
         {
 
-            string fileName = GetKMTFolder() + "/K-Config.txt";
-            return SelteTia.GetSetting(sSetting, fileName);
+            return SelteTia.GetSetting(sSetting, GetKMTFolder() + "/K-Config.txt");
         }
 
         /// <summary>
@@ -272,8 +268,7 @@ namespace SelteTia
             // gives "12".
             int iEndpos = sJSON.IndexOf("\"", iStartPos + 1);
             if (iEndpos == -1) { return string.Empty; }
-            string sReturn = sJSON.Substring(iStartPos + 1, iEndpos - iStartPos - 1);
-            return sReturn;
+            return sJSON.Substring(iStartPos + 1, iEndpos - iStartPos - 1);
 
         }
 
@@ -284,8 +279,7 @@ namespace SelteTia
 
         public static long GetFileLength(string sFile){
             if (!System.IO.File.Exists(sFile)){ return -1; }
-            System.IO.FileInfo fi = new System.IO.FileInfo(sFile);
-            return fi.Length;
+            return new System.IO.FileInfo(sFile).Length;
         }
         public static bool CopyFile(string source, string destination){
             try
@@ -315,8 +309,7 @@ namespace SelteTia
         public static string ReturnExisitingData(string sFoid, string sCurrentjob)
         {
             if (sFoid == string.Empty){return string.Empty;}
-            string path = sCurrentjob;
-            string sFileName = SelteTia.GetMobileDataFolder() + @"/" + path + @"/" + path + ".JFL";
+            string sFileName = SelteTia.GetMobileDataFolder() + @"/" + sCurrentjob + @"/" + sCurrentjob + ".JFL";
             string sLine;
             string sfoundData = string.Empty;
             StreamReader srFile = new StreamReader(sFileName);
@@ -556,20 +549,20 @@ namespace SelteTia
           public static double CalcTotalLength(List<PT3D> pts, bool bClosed)
         {
 
-            double dTotalArea = 0;
+            double dTotalLength = 0;
             int i1 = 0;
             int iMax = pts.Count;
             if (iMax < 2) { return 0; }
             for (i1 = 1; i1 <= iMax - 1; i1++)
             {
-                dTotalArea += GetDist(pts[i1 - 1].x , pts[i1 - 1].y, pts[i1].x, pts[i1].y);
+                dTotalLength += GetDist(pts[i1 - 1].x , pts[i1 - 1].y, pts[i1].x, pts[i1].y);
             }
             if (bClosed == true)
             {
-                dTotalArea += GetDist(pts[iMax - 1].x, pts[iMax - 1].y, pts[0].x, pts[0].y);
+                dTotalLength += GetDist(pts[iMax - 1].x, pts[iMax - 1].y, pts[0].x, pts[0].y);
             }
             
-            return dTotalArea;
+            return dTotalLength;
 
         }
 
@@ -714,7 +707,7 @@ namespace SelteTia
         /// <summary>
         /// Degrees divided by (360 / 2π). For example, 180 gives π.
         /// </summary>
-        public static double asRads(double dDegs) { return (dDegs / (360 / ( 2 * 3.141592653589793))); }
+        public static double asRads(double dDegs) { return (dDegs / (360 / ( 2 * Math.PI))); }
         public static bool isOdd(int inumber)
         {
            if (Math.Floor((decimal)inumber / 2) * 2 != inumber)
@@ -755,12 +748,12 @@ namespace SelteTia
                 {
                     if (dy == 0) { return 0; }
                     if (dy > 0) { return 0; }
-                    if (dy < 0) { return 180 * (3.141592653589793 / 180); }
+                    if (dy < 0) { return 180 * (Math.PI / 180); }
                 }
                 if (dy == 0)
                 {
-                    if (dx > 0) { return 90 * (3.141592653589793 / 180); }
-                    if (dx < 0) { return 270 * (3.141592653589793 / 180); }
+                    if (dx > 0) { return 90 * (Math.PI / 180); }
+                    if (dx < 0) { return 270 * (Math.PI / 180); }
                 }
                 // Atan gives the angle of the first quadrant. The corrections below move it into
                 // the quadrant set by the signs of dx and dy. For example, dx=1, dy=-1 gives π −
@@ -769,14 +762,14 @@ namespace SelteTia
 
                 if (dx > 0 && dy < 0)
                 {
-                    bearing = ((180 * (3.141592653589793 / 180)) - bearing);
+                    bearing = ((180 * (Math.PI / 180)) - bearing);
 
                 }
 
                 if (dx < 0)
                 {
-                    if (dy < 0) { bearing = (180 * (3.141592653589793 / 180)) + bearing; }
-                    if (dy > 0) { bearing = ((360 * (3.141592653589793 / 180)) - bearing);
+                    if (dy < 0) { bearing = (180 * (Math.PI / 180)) + bearing; }
+                    if (dy > 0) { bearing = ((360 * (Math.PI / 180)) - bearing);
                     }
                 }
             }
