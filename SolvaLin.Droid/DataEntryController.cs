@@ -1201,7 +1201,7 @@ namespace SolvaLin.Droid
             foreach (FormEntryDef item in tableItems)
             {
 
-                if (item.TopLevelGroupPosition == (int)iGroup)
+                if (item.TopLevelGroupPosition == iGroup)
                     return i + iChild +1;
 
                 i++;
