@@ -120,8 +120,7 @@ namespace SolvaLin.Droid
              * Orientation is same as starting page, could be a preference setting
             */     
 
-            ScreenOrientation _iScreenOrientation = SelteTia.SelteTia.GetScreenOrientation(this);
-                RequestedOrientation = _iScreenOrientation;
+            RequestedOrientation = SelteTia.SelteTia.GetScreenOrientation(this);
 
             ISharedPreferences chainagePrefs = GetSharedPreferences("Chainage.preferences", FileCreationMode.Private);
             _iStartChainage = SelteTia.SelteTia.ToInt(chainagePrefs.GetString("StartChainaige", "0"));
@@ -1249,9 +1248,7 @@ namespace SolvaLin.Droid
             }
 
 
-            int iType = _iFormType;
-
-            switch (iType)
+            switch (_iFormType)
             {
                 case DEFAULT:
                 case SETTINGS:
@@ -1260,11 +1257,8 @@ namespace SolvaLin.Droid
 
                     foreach (FormEntryDef lee in _expandableTableItems)
                     {
-                        string temp = lee.Heading;
-                        string tmpValue = lee.FieldValue;
-
-                        System.Console.WriteLine(temp);
-                        System.Console.WriteLine(tmpValue);
+                        System.Console.WriteLine(lee.Heading);
+                        System.Console.WriteLine(lee.FieldValue);
 
                         string sFieldDefinition = lee.FieldDefinition;
                         string sFieldName = SelteTia.SelteTia.ExtractJSONfield("FieldName", sFieldDefinition);
@@ -2419,8 +2413,7 @@ namespace SolvaLin.Droid
 
                                 break;
                             case "SKETCH":
-                                string _SignatureFileName = data.GetStringExtra("Signature") ?? "Error";
-                                _sCellDataReturned = _SignatureFileName;
+                                _sCellDataReturned = data.GetStringExtra("Signature") ?? "Error";
                                 break;
                         }//end switch(sFieldType)
 
@@ -2571,9 +2564,7 @@ namespace SolvaLin.Droid
             try
             {
 
-                string s = sFieldName;
-
-                File.WriteAllText(SelteTia.SelteTia.GetCacheFolder(SelteTia.SelteTia.GetJobCacheSetting()) + "/" + "DefectListFieldName.TXT", s);
+                File.WriteAllText(SelteTia.SelteTia.GetCacheFolder(SelteTia.SelteTia.GetJobCacheSetting()) + "/" + "DefectListFieldName.TXT", sFieldName);
 
             }
             catch (Exception ex)
@@ -2870,8 +2861,7 @@ namespace SolvaLin.Droid
 
             file.Close();
 
-            string returnFieldValue = SelteTia.SelteTia.ExtractJSONfield(sFieldName, sNodePoint);
-            return returnFieldValue;
+            return SelteTia.SelteTia.ExtractJSONfield(sFieldName, sNodePoint);
 
         }
 
@@ -3654,8 +3644,7 @@ namespace SolvaLin.Droid
                 default:
                         if(iReturnType == 2)
                         {
-                            int iIndex = iListPosition + 1;
-                            IncrementToNextField(iIndex);
+                            IncrementToNextField(iListPosition + 1);
                         }
 
                     break;
@@ -4234,8 +4223,7 @@ namespace SolvaLin.Droid
                     }
 
 
-                    double iAns = BegininngNumber(refValue);
-                    iTotal = iTotal + Convert.ToInt16(iAns);
+                    iTotal = iTotal + Convert.ToInt16(BegininngNumber(refValue));
                 }
             }
 
@@ -4628,11 +4616,8 @@ namespace SolvaLin.Droid
             string googleRef = "";
             foreach (FormEntryDef lee in _expandableTableItems)
             {
-                string temp = lee.Heading;
-                string tmpValue = lee.FieldValue;
-
-                System.Console.WriteLine(temp);
-                System.Console.WriteLine(tmpValue);
+                System.Console.WriteLine(lee.Heading);
+                System.Console.WriteLine(lee.FieldValue);
 
                 string sFieldDefinition = lee.FieldDefinition;
 
@@ -5159,7 +5144,6 @@ namespace SolvaLin.Droid
         string CompileJsonDataOfSecondary(string sGeom, string sClass, string sFoid, string sJson)
         {
 
-            string result;
             string sCompileString = "{";
 
             sCompileString = sCompileString + SelteTia.SelteTia.MKJsonPair("_CLASS", sClass) + ",";
@@ -5175,9 +5159,7 @@ namespace SolvaLin.Droid
 
             SelteTia.SelteTia.AppendLine(filename, sCompileString);
 
-            result = sCompileString;
-
-            return result;
+            return sCompileString;
         }
 
         protected void AdjustColorByAttribute() //RGBCOLOR
@@ -5334,9 +5316,8 @@ namespace SolvaLin.Droid
                 BitmapFactory.DecodeFile(sSourceFile, bounds);
                 var width = bounds.OutWidth;
 
-                int desired = iNewWidth;
                 var inSampleSize = 1;
-                while (width > desired)
+                while (width > iNewWidth)
                 {
                     width /= 2;
                     inSampleSize *= 2;
@@ -6163,9 +6144,8 @@ namespace SolvaLin.Droid
             try
             {
                 string sPath = SelteTia.SelteTia.GetCacheFolder(SelteTia.SelteTia.GetJobCacheSetting()) + "/" + "LastID.TXT";
-                string jobName = _sGuid;
 
-                System.IO.File.WriteAllText(sPath, jobName);
+                System.IO.File.WriteAllText(sPath, _sGuid);
 
             }
             catch (Exception ex)
