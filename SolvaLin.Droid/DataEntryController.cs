@@ -125,7 +125,7 @@ namespace SolvaLin.Droid
             ISharedPreferences chainagePrefs = GetSharedPreferences("Chainage.preferences", FileCreationMode.Private);
             _iStartChainage = SelteTia.SelteTia.ToInt(chainagePrefs.GetString("StartChainaige", "0"));
 
-            _iFormType = Intent.Extras.GetInt("IsSetting", 0);
+            _iFormType = Intent.Extras.GetInt("IsSetting", DEFAULT);
             _ChildForms = Intent.Extras.GetStringArray("ChildForms");
 
             if (_ChildForms != null)
