@@ -5205,7 +5205,7 @@ namespace SolvaLin.Droid
             _sFeatureStyling = _sFeatureStyling.Replace(sOuterRgb, sColor);
         }
 
-        private void ExportBitmapAsPNG(Bitmap bitmap, string sPhotoFile)
+        private void ExportBitmapAsJPEG(Bitmap bitmap, string sPhotoFile)
         {
             var stream = new FileStream(sPhotoFile, FileMode.Create);
             bitmap.Compress(Bitmap.CompressFormat.Jpeg, 98, stream);
