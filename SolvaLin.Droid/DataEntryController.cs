@@ -6165,13 +6165,13 @@ namespace SolvaLin.Droid
                 string sClassFormName = SelteTia.SelteTia.GetCacheFolder(SelteTia.SelteTia.GetJobCacheSetting()) + "/" + _sFormName + ".TXT";
                 sClassFormName = sClassFormName.Replace("WRITE-", "");
 
-                string jobName = _sGuid;
+                string sFoid = _sGuid;
 
-                System.IO.File.WriteAllText(sClassFormName, jobName);
+                System.IO.File.WriteAllText(sClassFormName, sFoid);
 
                 if (IsParentForm() == true)
                 {
-                    System.IO.File.WriteAllText(SelteTia.SelteTia.GetCacheFolder(SelteTia.SelteTia.GetJobCacheSetting())  + "/lastParentID.TXT", jobName);
+                    System.IO.File.WriteAllText(SelteTia.SelteTia.GetCacheFolder(SelteTia.SelteTia.GetJobCacheSetting())  + "/lastParentID.TXT", sFoid);
                 }
 
 
