@@ -1174,7 +1174,7 @@ namespace SolvaLin.Droid
                     {
                         // Zoom to indicator
                         _bZooming = true;
-                        _mapRender.DrawZoomIndicators(_TempBmp, (double)iZoomCoordx, (double)iZoomCoordy);
+                        _mapRender.DrawZoomIndicators(_TempBmp, iZoomCoordx, iZoomCoordy);
                         _mapRender.DisplayHighlightedZoomIndicator(_TempBmp, iZoomSliderX, iZoomSliderY, false);
                         SetImgToBitMap();
                     }
@@ -1968,7 +1968,7 @@ namespace SolvaLin.Droid
                 totalChain = totalChain + SelteTia.SelteTia.CalcTotalLength(_jobRender.LineNodes(), false);
 
 
-                sAnswer = SelteTia.SelteTia.NiceDistance(System.Convert.ToDouble(totalChain));
+                sAnswer = SelteTia.SelteTia.NiceDistance(totalChain);
                 c.DrawText(sAnswer, _mapRender.ResolutionIndependeantWidth(10), c.Height - _mapRender.ResolutionIndependeantWidth(10), black_pen);
             }
             else
@@ -2294,7 +2294,7 @@ namespace SolvaLin.Droid
         {
             // _dMapScale is metres per pixel, so a 200 px drag at scale 0.5 moves the map by 100
             // m.
-            return (double)pix * this._dMapScale;
+            return pix * this._dMapScale;
         }
         #endregion
 
@@ -5063,7 +5063,7 @@ namespace SolvaLin.Droid
             {
                 // Bluetooth nodes extend the line in line and polygon modes, and become the
                 // captured position otherwise.
-                _jobRender.AddNewLineNode(1, dNode.x, dNode.y, (float)0);
+                _jobRender.AddNewLineNode(1, dNode.x, dNode.y, 0);
             }
             else
             {
