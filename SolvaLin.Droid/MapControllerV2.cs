@@ -4101,7 +4101,7 @@ namespace SolvaLin.Droid
             {
                 // -1 is Result.Ok. The overlay screen returns the folder to zoom to, or an empty
                 // string for none.
-                if ((int)resultCode == -1)
+                if (resultCode == Result.Ok)
                 {
                     string sDir = data.GetStringExtra("ZoomExtents");
 
