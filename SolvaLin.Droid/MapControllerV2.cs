@@ -1051,8 +1051,7 @@ namespace SolvaLin.Droid
         bool AnyIntersect(List<PT3D> dPts1 , List<PT3D> dPts2)
         {
             PT3D intersect = new PT3D(0, 0, 0);
-            int iIntersect = KMTMaths.FindFirstIntersect(dPts1, dPts2, ref intersect);
-            if (iIntersect >= 0)
+            if (KMTMaths.FindFirstIntersect(dPts1, dPts2, ref intersect) >= 0)
             {
                 return true;
             }
@@ -2339,9 +2338,7 @@ namespace SolvaLin.Droid
              
                 if (this._bmp == null)
                 {
-                    int iTempWidth = mapView.Width;
-                    int iTempHeight = mapView.Height;
-                    this._bmp = Bitmap.CreateBitmap(iTempWidth, iTempHeight, Bitmap.Config.Argb8888);
+                    this._bmp = Bitmap.CreateBitmap(mapView.Width, mapView.Height, Bitmap.Config.Argb8888);
                 }
             }
             catch(Exception ex)
@@ -2351,7 +2348,6 @@ namespace SolvaLin.Droid
             // If bitmap creation failed above, _bmp is null here and this line throws out of
             // MapZoom.
             this._bmp.EraseColor(Android.Graphics.Color.White);
-            map.MapRender.clsVectorRender mapRender = this._mapRender;
             this._mapRender.intialiseMapCenter(this._bmp, this._dMapX, this._dMapY, this._dMapScale);
            
             // The scale picks a map level in steps of four times. Below 0.5 m/px it is level 0,
@@ -2877,8 +2873,7 @@ namespace SolvaLin.Droid
             intent.PutExtra("East", this._tempNewX);
             intent.PutExtra("North", this._tempNewY);
             PT3D dPoint = new PT3D(_tempNewX, _tempNewY, _tempNewZ);
-            string sNewWKT = dPoint.AsWKT();
-            intent.PutExtra("ReturnedGEOM", sNewWKT);
+            intent.PutExtra("ReturnedGEOM", dPoint.AsWKT());
 
             base.SetResult(Result.Ok, intent);
             SaveCurrentNavigationSession();
@@ -3100,8 +3095,7 @@ namespace SolvaLin.Droid
             // directly as the bearing.
             Android.Hardware.SensorManager.GetRotationMatrix(_fRotationMatrix, null, _fAccelerometerReading, _fMagnetometerReading);
             Android.Hardware.SensorManager.GetOrientation(_fRotationMatrix, _fOrientationAngles);
-            var degreeAngle = _fOrientationAngles[0];
-            bearing = degreeAngle;
+            bearing = _fOrientationAngles[0];
             System.Console.WriteLine(bearing.ToString());
         }
 
@@ -4233,8 +4227,7 @@ namespace SolvaLin.Droid
             }
             // The X stays at its -9999999 start when no feature qualified, so the zoom is skipped.
             if (dptTopRight.x < -999999) { return; }
-            double dBetterScale = CalcBestScale(dptBottomLeft, dptTopRight, this._bmp.Width);
-            _dMapScale = dBetterScale;
+            _dMapScale = CalcBestScale(dptBottomLeft, dptTopRight, this._bmp.Width);
             _dMapX = (dptTopRight.x + dptBottomLeft.x) / 2;
             _dMapY = (dptTopRight.y + dptBottomLeft.y) / 2;
             MapZoom(1);
@@ -4390,8 +4383,7 @@ namespace SolvaLin.Droid
 
             if (_NavigatePoint == null || _sNavGeom != _NavigatePoint.AsWKT())
             {
-                PT3D pt = SelteTia.SelteTia.WKTtoPT(_sNavGeom);
-                this._NavigatePoint = pt;
+                this._NavigatePoint = SelteTia.SelteTia.WKTtoPT(_sNavGeom);
             }
             if (_iNavigateMode == NAV_MODES.FEATURE && this._NavigatePoint != null)
             {
