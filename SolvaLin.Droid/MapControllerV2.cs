@@ -3143,19 +3143,19 @@ namespace SolvaLin.Droid
             KMTMaths.CalcChainageDownLine(editbleGeom, currentGeom, ref dChn, ref dDist);
             // A result of 0 means cancel or an unreadable entry, and the trim is abandoned after
             // the compass is released.
-            double iNoOfFeatures = await DisplayTrimInputList();
+            double dTrimLength = await DisplayTrimInputList();
             // The target point is projected the chosen length ahead along the compass heading,
             // before the user's cancel is checked.
-            KMTMaths.BrgDistCalc2D(currentGeom.x, currentGeom.y, bearing, iNoOfFeatures, ref ptLookingAt.x, ref ptLookingAt.y);
+            KMTMaths.BrgDistCalc2D(currentGeom.x, currentGeom.y, bearing, dTrimLength, ref ptLookingAt.x, ref ptLookingAt.y);
             UnregisterCompassSensors();
-            if (iNoOfFeatures == 0)
+            if (dTrimLength == 0)
             {
                 return;
             }
             // Both candidate ends lie the chosen length along the line from the current chainage.
             // The one nearer the point the device faces is kept.
-            PT3D forwardChain = KMTMaths.CalcXYDownLine(editbleGeom, dChn + iNoOfFeatures, 0);
-            PT3D BackwardChain = KMTMaths.CalcXYDownLine(editbleGeom, dChn - iNoOfFeatures, 0);
+            PT3D forwardChain = KMTMaths.CalcXYDownLine(editbleGeom, dChn + dTrimLength, 0);
+            PT3D BackwardChain = KMTMaths.CalcXYDownLine(editbleGeom, dChn - dTrimLength, 0);
 
             double forwardLengthValue = KMTMaths.GetDist(ptLookingAt.x, ptLookingAt.y, forwardChain.x, forwardChain.y);
             double backwardLengthValue = KMTMaths.GetDist(ptLookingAt.x, ptLookingAt.y, BackwardChain.x, BackwardChain.y);
