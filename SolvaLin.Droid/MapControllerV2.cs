@@ -4190,8 +4190,8 @@ namespace SolvaLin.Droid
 
         private double CalcBestScale(PT3D dptBL, PT3D dptTR, int iMapPixWidth)
         {
-            double dMetersPerPixWidth = Math.Abs(dptTR.x - dptBL.x);
-            double dMetersPerPixHeight = Math.Abs(dptTR.y - dptBL.y);
+            double dExtentWidth = Math.Abs(dptTR.x - dptBL.x);
+            double dExtentHeight = Math.Abs(dptTR.y - dptBL.y);
 
             double dResult = 0.5;
             for (int k = 1; k <= 10; k++)
@@ -4199,7 +4199,7 @@ namespace SolvaLin.Droid
                 // The scale grows by four times from 0.5 until the view width covers the X extent.
                 // For example, a 1000 m wide job on an 800 px map fails at 0.5 (400) and 2 (1600 >
                 // 1000 passes), so it returns 2. At most ten steps are tried.
-                if (iMapPixWidth * dResult > dMetersPerPixWidth)
+                if (iMapPixWidth * dResult > dExtentWidth)
                 {
                     return dResult;
                 }
