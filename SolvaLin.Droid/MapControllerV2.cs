@@ -1051,8 +1051,7 @@ namespace SolvaLin.Droid
         bool AnyIntersect(List<PT3D> dPts1 , List<PT3D> dPts2)
         {
             PT3D intersect = new PT3D(0, 0, 0);
-            int iIntersect = KMTMaths.FindFirstIntersect(dPts1, dPts2, ref intersect);
-            if (iIntersect >= 0)
+            if (KMTMaths.FindFirstIntersect(dPts1, dPts2, ref intersect) >= 0)
             {
                 return true;
             }
@@ -1174,7 +1173,7 @@ namespace SolvaLin.Droid
                     {
                         // Zoom to indicator
                         _bZooming = true;
-                        _mapRender.DrawZoomIndicators(_TempBmp, (double)iZoomCoordx, (double)iZoomCoordy);
+                        _mapRender.DrawZoomIndicators(_TempBmp, iZoomCoordx, iZoomCoordy);
                         _mapRender.DisplayHighlightedZoomIndicator(_TempBmp, iZoomSliderX, iZoomSliderY, false);
                         SetImgToBitMap();
                     }
@@ -1968,7 +1967,7 @@ namespace SolvaLin.Droid
                 totalChain = totalChain + SelteTia.SelteTia.CalcTotalLength(_jobRender.LineNodes(), false);
 
 
-                sAnswer = SelteTia.SelteTia.NiceDistance(System.Convert.ToDouble(totalChain));
+                sAnswer = SelteTia.SelteTia.NiceDistance(totalChain);
                 c.DrawText(sAnswer, _mapRender.ResolutionIndependeantWidth(10), c.Height - _mapRender.ResolutionIndependeantWidth(10), black_pen);
             }
             else
@@ -2294,7 +2293,7 @@ namespace SolvaLin.Droid
         {
             // _dMapScale is metres per pixel, so a 200 px drag at scale 0.5 moves the map by 100
             // m.
-            return (double)pix * this._dMapScale;
+            return pix * this._dMapScale;
         }
         #endregion
 
@@ -2339,9 +2338,7 @@ namespace SolvaLin.Droid
              
                 if (this._bmp == null)
                 {
-                    int iTempWidth = mapView.Width;
-                    int iTempHeight = mapView.Height;
-                    this._bmp = Bitmap.CreateBitmap(iTempWidth, iTempHeight, Bitmap.Config.Argb8888);
+                    this._bmp = Bitmap.CreateBitmap(mapView.Width, mapView.Height, Bitmap.Config.Argb8888);
                 }
             }
             catch(Exception ex)
@@ -2351,7 +2348,6 @@ namespace SolvaLin.Droid
             // If bitmap creation failed above, _bmp is null here and this line throws out of
             // MapZoom.
             this._bmp.EraseColor(Android.Graphics.Color.White);
-            map.MapRender.clsVectorRender mapRender = this._mapRender;
             this._mapRender.intialiseMapCenter(this._bmp, this._dMapX, this._dMapY, this._dMapScale);
            
             // The scale picks a map level in steps of four times. Below 0.5 m/px it is level 0,
@@ -2877,8 +2873,7 @@ namespace SolvaLin.Droid
             intent.PutExtra("East", this._tempNewX);
             intent.PutExtra("North", this._tempNewY);
             PT3D dPoint = new PT3D(_tempNewX, _tempNewY, _tempNewZ);
-            string sNewWKT = dPoint.AsWKT();
-            intent.PutExtra("ReturnedGEOM", sNewWKT);
+            intent.PutExtra("ReturnedGEOM", dPoint.AsWKT());
 
             base.SetResult(Result.Ok, intent);
             SaveCurrentNavigationSession();
@@ -3100,8 +3095,7 @@ namespace SolvaLin.Droid
             // directly as the bearing.
             Android.Hardware.SensorManager.GetRotationMatrix(_fRotationMatrix, null, _fAccelerometerReading, _fMagnetometerReading);
             Android.Hardware.SensorManager.GetOrientation(_fRotationMatrix, _fOrientationAngles);
-            var degreeAngle = _fOrientationAngles[0];
-            bearing = degreeAngle;
+            bearing = _fOrientationAngles[0];
             System.Console.WriteLine(bearing.ToString());
         }
 
@@ -3149,19 +3143,19 @@ namespace SolvaLin.Droid
             KMTMaths.CalcChainageDownLine(editbleGeom, currentGeom, ref dChn, ref dDist);
             // A result of 0 means cancel or an unreadable entry, and the trim is abandoned after
             // the compass is released.
-            double iNoOfFeatures = await DisplayTrimInputList();
+            double dTrimLength = await DisplayTrimInputList();
             // The target point is projected the chosen length ahead along the compass heading,
             // before the user's cancel is checked.
-            KMTMaths.BrgDistCalc2D(currentGeom.x, currentGeom.y, bearing, iNoOfFeatures, ref ptLookingAt.x, ref ptLookingAt.y);
+            KMTMaths.BrgDistCalc2D(currentGeom.x, currentGeom.y, bearing, dTrimLength, ref ptLookingAt.x, ref ptLookingAt.y);
             UnregisterCompassSensors();
-            if (iNoOfFeatures == 0)
+            if (dTrimLength == 0)
             {
                 return;
             }
             // Both candidate ends lie the chosen length along the line from the current chainage.
             // The one nearer the point the device faces is kept.
-            PT3D forwardChain = KMTMaths.CalcXYDownLine(editbleGeom, dChn + iNoOfFeatures, 0);
-            PT3D BackwardChain = KMTMaths.CalcXYDownLine(editbleGeom, dChn - iNoOfFeatures, 0);
+            PT3D forwardChain = KMTMaths.CalcXYDownLine(editbleGeom, dChn + dTrimLength, 0);
+            PT3D BackwardChain = KMTMaths.CalcXYDownLine(editbleGeom, dChn - dTrimLength, 0);
 
             double forwardLengthValue = KMTMaths.GetDist(ptLookingAt.x, ptLookingAt.y, forwardChain.x, forwardChain.y);
             double backwardLengthValue = KMTMaths.GetDist(ptLookingAt.x, ptLookingAt.y, BackwardChain.x, BackwardChain.y);
@@ -4101,7 +4095,7 @@ namespace SolvaLin.Droid
             {
                 // -1 is Result.Ok. The overlay screen returns the folder to zoom to, or an empty
                 // string for none.
-                if ((int)resultCode == -1)
+                if (resultCode == Result.Ok)
                 {
                     string sDir = data.GetStringExtra("ZoomExtents");
 
@@ -4196,8 +4190,8 @@ namespace SolvaLin.Droid
 
         private double CalcBestScale(PT3D dptBL, PT3D dptTR, int iMapPixWidth)
         {
-            double dMetersPerPixWidth = Math.Abs(dptTR.x - dptBL.x);
-            double dMetersPerPixHeight = Math.Abs(dptTR.y - dptBL.y);
+            double dExtentWidth = Math.Abs(dptTR.x - dptBL.x);
+            double dExtentHeight = Math.Abs(dptTR.y - dptBL.y);
 
             double dResult = 0.5;
             for (int k = 1; k <= 10; k++)
@@ -4205,7 +4199,7 @@ namespace SolvaLin.Droid
                 // The scale grows by four times from 0.5 until the view width covers the X extent.
                 // For example, a 1000 m wide job on an 800 px map fails at 0.5 (400) and 2 (1600 >
                 // 1000 passes), so it returns 2. At most ten steps are tried.
-                if (iMapPixWidth * dResult > dMetersPerPixWidth)
+                if (iMapPixWidth * dResult > dExtentWidth)
                 {
                     return dResult;
                 }
@@ -4233,8 +4227,7 @@ namespace SolvaLin.Droid
             }
             // The X stays at its -9999999 start when no feature qualified, so the zoom is skipped.
             if (dptTopRight.x < -999999) { return; }
-            double dBetterScale = CalcBestScale(dptBottomLeft, dptTopRight, this._bmp.Width);
-            _dMapScale = dBetterScale;
+            _dMapScale = CalcBestScale(dptBottomLeft, dptTopRight, this._bmp.Width);
             _dMapX = (dptTopRight.x + dptBottomLeft.x) / 2;
             _dMapY = (dptTopRight.y + dptBottomLeft.y) / 2;
             MapZoom(1);
@@ -4390,8 +4383,7 @@ namespace SolvaLin.Droid
 
             if (_NavigatePoint == null || _sNavGeom != _NavigatePoint.AsWKT())
             {
-                PT3D pt = SelteTia.SelteTia.WKTtoPT(_sNavGeom);
-                this._NavigatePoint = pt;
+                this._NavigatePoint = SelteTia.SelteTia.WKTtoPT(_sNavGeom);
             }
             if (_iNavigateMode == NAV_MODES.FEATURE && this._NavigatePoint != null)
             {
@@ -5063,7 +5055,7 @@ namespace SolvaLin.Droid
             {
                 // Bluetooth nodes extend the line in line and polygon modes, and become the
                 // captured position otherwise.
-                _jobRender.AddNewLineNode(1, dNode.x, dNode.y, (float)0);
+                _jobRender.AddNewLineNode(1, dNode.x, dNode.y, 0);
             }
             else
             {
