@@ -111,7 +111,7 @@ namespace SolvaLin.Droid
         /// </summary>
         private void CheckGEOMValues(string sSeletcedJob)
         {
-            List<string> sooLines = new List<string>();
+            List<string> originalLines = new List<string>();
             List<string> updatedLines = new List<string>();
             string sFilename = SelteTia.SelteTia.GetMobileDataFolder() + "/" + sSeletcedJob + "/" + sSeletcedJob + ".JFL";
 
@@ -120,8 +120,8 @@ namespace SolvaLin.Droid
             string thisLine;
             while ((thisLine = theFile.ReadLine()) != null)
             {
-                string thisFoid = SelteTia.SelteTia.ExtractJSONfield("_GEOM", thisLine);
-                if (thisFoid != "")
+                string thisGeom = SelteTia.SelteTia.ExtractJSONfield("_GEOM", thisLine);
+                if (thisGeom != "")
                 {
                     double dEasting = 0, dNorth = 0, dLevel = 0;
                     List<PT3D> points = new List<PT3D>();
@@ -129,13 +129,13 @@ namespace SolvaLin.Droid
                     bool bConverted = false;
                     string sWKT = "";
 
-                    if (thisFoid.StartsWith("POINT"))
+                    if (thisGeom.StartsWith("POINT"))
                     {
-                        points.Add(SelteTia.SelteTia.WKTtoPT(thisFoid));
+                        points.Add(SelteTia.SelteTia.WKTtoPT(thisGeom));
                     }
-                    if (thisFoid.StartsWith("LINESTRING"))
+                    if (thisGeom.StartsWith("LINESTRING"))
                     {
-                        SelteTia.SelteTia.WKTtoPTS(thisFoid, points);
+                        SelteTia.SelteTia.WKTtoPTS(thisGeom, points);
                     }
                     foreach (PT3D thisPt in points)
                     {
@@ -174,8 +174,8 @@ namespace SolvaLin.Droid
                         }
                         // The original and updated lines are kept as pairs at matching indices, so
                         // the replace loop below can map each old line to its new text.
-                        sooLines.Add(thisLine);
-                        thisLine = thisLine.Replace(thisFoid, sWKT);
+                        originalLines.Add(thisLine);
+                        thisLine = thisLine.Replace(thisGeom, sWKT);
                         updatedLines.Add(thisLine);
                     }
                 }
@@ -189,7 +189,7 @@ namespace SolvaLin.Droid
                 string fdata = File.ReadAllText(sFilename);
                 for (int i = 0; i < updatedLines.Count; i++)
                 {
-                    fdata = fdata.Replace(sooLines[i], updatedLines[i]);
+                    fdata = fdata.Replace(originalLines[i], updatedLines[i]);
                 
                 }
                 File.WriteAllText(sFilename, fdata);
