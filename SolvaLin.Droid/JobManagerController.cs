@@ -241,7 +241,7 @@ namespace SolvaLin.Droid
             // names do not mix with the new ones.
             string outFolder = SelteTia.SelteTia.GetOSFolder();
 
-            List<string> dircList = ListFilesInZip(archiveFilenameIn);
+            List<string> dircList = ListFoldersInZip(archiveFilenameIn);
             DeleteExisitingJobWMSData(dircList);
 
             ZipFile zf = null;
@@ -321,9 +321,9 @@ namespace SolvaLin.Droid
         /// Returns only the directory entries of the archive, not its files. These are the folders
         /// that get cleared before extraction.
         /// </summary>
-        private List<string> ListFilesInZip(string sZip)
+        private List<string> ListFoldersInZip(string sZip)
         {
-            List<string> ZippedFiles = new List<string>();
+            List<string> ZippedFolders = new List<string>();
             using (FileStream fs = new FileStream(sZip, FileMode.Open, FileAccess.Read))
             {
                 using (var zf = new ZipFile(fs))
@@ -331,11 +331,11 @@ namespace SolvaLin.Droid
                     foreach (ZipEntry ze in zf)
                     {
                         if (ze.IsDirectory)
-                            ZippedFiles.Add(ze.Name);
+                            ZippedFolders.Add(ze.Name);
                     }
                 }
             }
-            return ZippedFiles;
+            return ZippedFolders;
         }
 
 
