@@ -385,7 +385,7 @@ namespace SolvaLin.Droid
 				{
 					SelteTia.SelteTia.DeleteFile(sFIN);
 				}
-				FinshedJobsCount();
+				OngoingJobsCount();
 				SaveCurrentJob(sSelectedJob);
 
 				tableItems.Clear();
@@ -896,7 +896,7 @@ namespace SolvaLin.Droid
                     SendJsonData();
                 }
 
-                FinshedJobsCount();
+                OngoingJobsCount();
                 // This appends a FinishedTime pair to the JFL and drops a .MRK marker into the
                 // outbox for upload.
                 SetJobFinishTimeStamp(selectedJob);
@@ -1087,7 +1087,7 @@ namespace SolvaLin.Droid
         /// Returns the number of ongoing jobs: job folders minus .FIN files found one level down.
         /// It returns 0 if listing fails.
         /// </summary>
-        public int FinshedJobsCount()
+        public int OngoingJobsCount()
         {
             string sJobFolder = SelteTia.SelteTia.GetMobileDataFolder() + "/";
 
