@@ -883,10 +883,10 @@ namespace SolvaLin.Droid
             alert.SetPositiveButton("Yes", (senderAlert, args) =>
             {
                 //Create .FIN file
-                using (StreamWriter jfl = new StreamWriter(SelteTia.SelteTia.GetMobileDataFolder() + "/" + selectedJob + "/" + selectedJob + ".FIN", true))
+                using (StreamWriter fin = new StreamWriter(SelteTia.SelteTia.GetMobileDataFolder() + "/" + selectedJob + "/" + selectedJob + ".FIN", true))
                 {
-                    jfl.WriteLine("Finished");
-                    jfl.Close();
+                    fin.WriteLine("Finished");
+                    fin.Close();
                 }
 
                 // The .FIN file is already written at this point. The partner handoff reads the
