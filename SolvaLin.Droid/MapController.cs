@@ -1222,7 +1222,7 @@ namespace SolvaLin.Droid
             double sLongitude = 0;
             double sAltitude = 0;
             
-            string fileLine = _jobRender.getSelectedFeature(false);
+            string sSelectedFoid = _jobRender.getSelectedFeature(false);
             string sGeom = String.Empty;
 
             var prefsRTK = GetSharedPreferences("Location.preferences",FileCreationMode.Private);
@@ -1243,7 +1243,7 @@ namespace SolvaLin.Droid
             while ((sLine = fileGDB.ReadLine()) != null)
             {
                 string sFoid = SelteTia.SelteTia.ExtractJSONfield("_FOID", sLine);
-                if (sFoid == fileLine)
+                if (sFoid == sSelectedFoid)
                 {
                     sGeom = SelteTia.SelteTia.ExtractJSONfield("_GEOM", sLine);
                 }
