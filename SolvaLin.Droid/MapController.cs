@@ -648,9 +648,7 @@ namespace SolvaLin.Droid
 
                if (_bmp == null)
                {
-                   int iw = mapView.Width;
-                   int ih = mapView.Height;
-                   _bmp = Android.Graphics.Bitmap.CreateBitmap(iw, ih, Android.Graphics.Bitmap.Config.Argb8888);
+                   _bmp = Android.Graphics.Bitmap.CreateBitmap(mapView.Width, mapView.Height, Android.Graphics.Bitmap.Config.Argb8888);
                }
            }
            catch (Exception ex)
@@ -983,8 +981,7 @@ namespace SolvaLin.Droid
                 LocResult.PutExtra("North",_tempNewY);
                     var ptResult = new PT3D(_tempNewX, _tempNewY, _tempNewZ);
 
-                string sNewPt = ptResult.AsWKT();
-                LocResult.PutExtra("ReturnedGEOM", sNewPt);
+                LocResult.PutExtra("ReturnedGEOM", ptResult.AsWKT());
                 SetResult(Result.Ok, LocResult);
                 Finish();
             }
@@ -1328,8 +1325,7 @@ namespace SolvaLin.Droid
             fileGDB.Close();
 
 
-            PT3D _nPoint = SelteTia.SelteTia.WKTtoPT(geom);
-            _NavigatePoint = _nPoint;
+            _NavigatePoint = SelteTia.SelteTia.WKTtoPT(geom);
 
             if (_iNavigateMode == 1 & _NavigatePoint != null)
             {
