@@ -1481,9 +1481,9 @@ namespace SolvaLin.Droid
                 _whitePaint.SetStyle(Paint.Style.Fill);
                 _whitePaint.Color = Android.Graphics.Color.White;
 
-                float w2 = (float)(canvas.Width) * 0.25f;
+                float w2 = canvas.Width * 0.25f;
 
-                canvas.DrawRect(0.0f, 0.0f, (float)(canvas.Width) * 0.25f, (float)(canvas.Height) * 0.25f, _whitePaint);
+                canvas.DrawRect(0.0f, 0.0f, canvas.Width * 0.25f, canvas.Height * 0.25f, _whitePaint);
 
                 // ok, and paint the current 'arrow'
 
@@ -1528,10 +1528,10 @@ namespace SolvaLin.Droid
                 {
                     // canvas.Width / canvas.Width always evaluates to 1, so the text starts 1 px
                     // from the left edge.
-                    canvas.DrawText(_sDistanceLabel, canvas.Width / canvas.Width, (float)(canvas.Height) / 4.1f, _whitePaint);
+                    canvas.DrawText(_sDistanceLabel, canvas.Width / canvas.Width, canvas.Height / 4.1f, _whitePaint);
                 }
                 else
-                    canvas.DrawText("No Fix", canvas.Width / canvas.Width, (float)(canvas.Height) / 4.1f, _whitePaint);
+                    canvas.DrawText("No Fix", canvas.Width / canvas.Width, canvas.Height / 4.1f, _whitePaint);
 
                 _dBullsEyeOrientation = -1.0;//refresh the bullseye to a new orientation
 
