@@ -139,8 +139,7 @@ namespace SolvaLin.Droid
                 Finish();
                 return;
             }
-            Android.Content.Res.AssetManager assets = this.Assets;
-            InstallAssetFiles(assets);
+            InstallAssetFiles(this.Assets);
             if (iVersion == MGIS)
                 {
                 if (!_bPinAuth)
