@@ -111,7 +111,7 @@ namespace SolvaLin.Droid
         /// </summary>
         private void CheckGEOMValues(string sSeletcedJob)
         {
-            List<string> sooLines = new List<string>();
+            List<string> originalLines = new List<string>();
             List<string> updatedLines = new List<string>();
             string sFilename = SelteTia.SelteTia.GetMobileDataFolder() + "/" + sSeletcedJob + "/" + sSeletcedJob + ".JFL";
 
@@ -120,8 +120,8 @@ namespace SolvaLin.Droid
             string thisLine;
             while ((thisLine = theFile.ReadLine()) != null)
             {
-                string thisFoid = SelteTia.SelteTia.ExtractJSONfield("_GEOM", thisLine);
-                if (thisFoid != "")
+                string thisGeom = SelteTia.SelteTia.ExtractJSONfield("_GEOM", thisLine);
+                if (thisGeom != "")
                 {
                     double dEasting = 0, dNorth = 0, dLevel = 0;
                     List<PT3D> points = new List<PT3D>();
@@ -129,13 +129,13 @@ namespace SolvaLin.Droid
                     bool bConverted = false;
                     string sWKT = "";
 
-                    if (thisFoid.StartsWith("POINT"))
+                    if (thisGeom.StartsWith("POINT"))
                     {
-                        points.Add(SelteTia.SelteTia.WKTtoPT(thisFoid));
+                        points.Add(SelteTia.SelteTia.WKTtoPT(thisGeom));
                     }
-                    if (thisFoid.StartsWith("LINESTRING"))
+                    if (thisGeom.StartsWith("LINESTRING"))
                     {
-                        SelteTia.SelteTia.WKTtoPTS(thisFoid, points);
+                        SelteTia.SelteTia.WKTtoPTS(thisGeom, points);
                     }
                     foreach (PT3D thisPt in points)
                     {
@@ -174,8 +174,8 @@ namespace SolvaLin.Droid
                         }
                         // The original and updated lines are kept as pairs at matching indices, so
                         // the replace loop below can map each old line to its new text.
-                        sooLines.Add(thisLine);
-                        thisLine = thisLine.Replace(thisFoid, sWKT);
+                        originalLines.Add(thisLine);
+                        thisLine = thisLine.Replace(thisGeom, sWKT);
                         updatedLines.Add(thisLine);
                     }
                 }
@@ -189,7 +189,7 @@ namespace SolvaLin.Droid
                 string fdata = File.ReadAllText(sFilename);
                 for (int i = 0; i < updatedLines.Count; i++)
                 {
-                    fdata = fdata.Replace(sooLines[i], updatedLines[i]);
+                    fdata = fdata.Replace(originalLines[i], updatedLines[i]);
                 
                 }
                 File.WriteAllText(sFilename, fdata);
@@ -241,7 +241,7 @@ namespace SolvaLin.Droid
             // names do not mix with the new ones.
             string outFolder = SelteTia.SelteTia.GetOSFolder();
 
-            List<string> dircList = ListFilesInZip(archiveFilenameIn);
+            List<string> dircList = ListFoldersInZip(archiveFilenameIn);
             DeleteExisitingJobWMSData(dircList);
 
             ZipFile zf = null;
@@ -321,9 +321,9 @@ namespace SolvaLin.Droid
         /// Returns only the directory entries of the archive, not its files. These are the folders
         /// that get cleared before extraction.
         /// </summary>
-        private List<string> ListFilesInZip(string sZip)
+        private List<string> ListFoldersInZip(string sZip)
         {
-            List<string> ZippedFiles = new List<string>();
+            List<string> ZippedFolders = new List<string>();
             using (FileStream fs = new FileStream(sZip, FileMode.Open, FileAccess.Read))
             {
                 using (var zf = new ZipFile(fs))
@@ -331,11 +331,11 @@ namespace SolvaLin.Droid
                     foreach (ZipEntry ze in zf)
                     {
                         if (ze.IsDirectory)
-                            ZippedFiles.Add(ze.Name);
+                            ZippedFolders.Add(ze.Name);
                     }
                 }
             }
-            return ZippedFiles;
+            return ZippedFolders;
         }
 
 
@@ -385,7 +385,7 @@ namespace SolvaLin.Droid
 				{
 					SelteTia.SelteTia.DeleteFile(sFIN);
 				}
-				FinshedJobsCount();
+				OngoingJobsCount();
 				SaveCurrentJob(sSelectedJob);
 
 				tableItems.Clear();
@@ -883,10 +883,10 @@ namespace SolvaLin.Droid
             alert.SetPositiveButton("Yes", (senderAlert, args) =>
             {
                 //Create .FIN file
-                using (StreamWriter jfl = new StreamWriter(SelteTia.SelteTia.GetMobileDataFolder() + "/" + selectedJob + "/" + selectedJob + ".FIN", true))
+                using (StreamWriter fin = new StreamWriter(SelteTia.SelteTia.GetMobileDataFolder() + "/" + selectedJob + "/" + selectedJob + ".FIN", true))
                 {
-                    jfl.WriteLine("Finished");
-                    jfl.Close();
+                    fin.WriteLine("Finished");
+                    fin.Close();
                 }
 
                 // The .FIN file is already written at this point. The partner handoff reads the
@@ -896,7 +896,7 @@ namespace SolvaLin.Droid
                     SendJsonData();
                 }
 
-                FinshedJobsCount();
+                OngoingJobsCount();
                 // This appends a FinishedTime pair to the JFL and drops a .MRK marker into the
                 // outbox for upload.
                 SetJobFinishTimeStamp(selectedJob);
@@ -1087,7 +1087,7 @@ namespace SolvaLin.Droid
         /// Returns the number of ongoing jobs: job folders minus .FIN files found one level down.
         /// It returns 0 if listing fails.
         /// </summary>
-        public int FinshedJobsCount()
+        public int OngoingJobsCount()
         {
             string sJobFolder = SelteTia.SelteTia.GetMobileDataFolder() + "/";
 

@@ -648,9 +648,7 @@ namespace SolvaLin.Droid
 
                if (_bmp == null)
                {
-                   int iw = mapView.Width;
-                   int ih = mapView.Height;
-                   _bmp = Android.Graphics.Bitmap.CreateBitmap(iw, ih, Android.Graphics.Bitmap.Config.Argb8888);
+                   _bmp = Android.Graphics.Bitmap.CreateBitmap(mapView.Width, mapView.Height, Android.Graphics.Bitmap.Config.Argb8888);
                }
            }
            catch (Exception ex)
@@ -983,8 +981,7 @@ namespace SolvaLin.Droid
                 LocResult.PutExtra("North",_tempNewY);
                     var ptResult = new PT3D(_tempNewX, _tempNewY, _tempNewZ);
 
-                string sNewPt = ptResult.AsWKT();
-                LocResult.PutExtra("ReturnedGEOM", sNewPt);
+                LocResult.PutExtra("ReturnedGEOM", ptResult.AsWKT());
                 SetResult(Result.Ok, LocResult);
                 Finish();
             }
@@ -1222,7 +1219,7 @@ namespace SolvaLin.Droid
             double sLongitude = 0;
             double sAltitude = 0;
             
-            string fileLine = _jobRender.getSelectedFeature(false);
+            string sSelectedFoid = _jobRender.getSelectedFeature(false);
             string sGeom = String.Empty;
 
             var prefsRTK = GetSharedPreferences("Location.preferences",FileCreationMode.Private);
@@ -1243,7 +1240,7 @@ namespace SolvaLin.Droid
             while ((sLine = fileGDB.ReadLine()) != null)
             {
                 string sFoid = SelteTia.SelteTia.ExtractJSONfield("_FOID", sLine);
-                if (sFoid == fileLine)
+                if (sFoid == sSelectedFoid)
                 {
                     sGeom = SelteTia.SelteTia.ExtractJSONfield("_GEOM", sLine);
                 }
@@ -1328,8 +1325,7 @@ namespace SolvaLin.Droid
             fileGDB.Close();
 
 
-            PT3D _nPoint = SelteTia.SelteTia.WKTtoPT(geom);
-            _NavigatePoint = _nPoint;
+            _NavigatePoint = SelteTia.SelteTia.WKTtoPT(geom);
 
             if (_iNavigateMode == 1 & _NavigatePoint != null)
             {
@@ -1485,9 +1481,9 @@ namespace SolvaLin.Droid
                 _whitePaint.SetStyle(Paint.Style.Fill);
                 _whitePaint.Color = Android.Graphics.Color.White;
 
-                float w2 = (float)(canvas.Width) * 0.25f;
+                float w2 = canvas.Width * 0.25f;
 
-                canvas.DrawRect(0.0f, 0.0f, (float)(canvas.Width) * 0.25f, (float)(canvas.Height) * 0.25f, _whitePaint);
+                canvas.DrawRect(0.0f, 0.0f, canvas.Width * 0.25f, canvas.Height * 0.25f, _whitePaint);
 
                 // ok, and paint the current 'arrow'
 
@@ -1532,10 +1528,10 @@ namespace SolvaLin.Droid
                 {
                     // canvas.Width / canvas.Width always evaluates to 1, so the text starts 1 px
                     // from the left edge.
-                    canvas.DrawText(_sDistanceLabel, canvas.Width / canvas.Width, (float)(canvas.Height) / 4.1f, _whitePaint);
+                    canvas.DrawText(_sDistanceLabel, canvas.Width / canvas.Width, canvas.Height / 4.1f, _whitePaint);
                 }
                 else
-                    canvas.DrawText("No Fix", canvas.Width / canvas.Width, (float)(canvas.Height) / 4.1f, _whitePaint);
+                    canvas.DrawText("No Fix", canvas.Width / canvas.Width, canvas.Height / 4.1f, _whitePaint);
 
                 _dBullsEyeOrientation = -1.0;//refresh the bullseye to a new orientation
 
