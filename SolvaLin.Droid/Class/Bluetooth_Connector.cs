@@ -188,22 +188,22 @@ namespace SolvaLin.Droid.Class
         /// </summary>
         public static string CalcLaserOffSetPosition(PT3D ptGPS)
         {
-            double fromEastings = 0.0;
-            double fromNorthings = 0.0;
-            double fromOrthoHeight = 0.0;
+            double dHa = 0.0;
+            double dVa = 0.0;
+            double dSd = 0.0;
 
             double toOrthoHeight;
             double toEasting;
             double toNorthing;
 
-            if (!GetLazerData(ref fromEastings, ref fromNorthings, ref fromOrthoHeight))
+            if (!GetLazerData(ref dHa, ref dVa, ref dSd))
                 return "";
 
-            if (fromOrthoHeight == 0)
+            if (dSd == 0)
                 return "";
 
             // Calc Offset point
-            KMTMaths.BrgDistCalc3D(ptGPS.x, ptGPS.y, ptGPS.z, fromEastings, fromNorthings, fromOrthoHeight,
+            KMTMaths.BrgDistCalc3D(ptGPS.x, ptGPS.y, ptGPS.z, dHa, dVa, dSd,
                                    out toEasting, out toNorthing, out toOrthoHeight);
 
             PT3D ptOffSet = new PT3D(toEasting, toNorthing, toOrthoHeight);
