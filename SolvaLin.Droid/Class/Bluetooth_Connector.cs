@@ -141,7 +141,7 @@ namespace SolvaLin.Droid.Class
                         // The device is polled once a second for new data instead of using a
                         // blocking read.
                         _myTimer = new System.Timers.Timer();
-                        _myTimer.Elapsed += new ElapsedEventHandler(DisplayTimeEvent);
+                        _myTimer.Elapsed += new ElapsedEventHandler(PollLaserEvent);
                         _myTimer.Interval = 1000;
                         _myTimer.Start();
 
@@ -248,7 +248,7 @@ namespace SolvaLin.Droid.Class
         /// Timer callback on a thread-pool thread. UI work is sent through RunOnUiThread on the
         /// current context.
         /// </summary>
-        public static async void DisplayTimeEvent(object source, ElapsedEventArgs e)
+        public static async void PollLaserEvent(object source, ElapsedEventArgs e)
         {
             byte[] aBuffer = new byte[256];
 
