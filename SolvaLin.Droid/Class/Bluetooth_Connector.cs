@@ -109,7 +109,6 @@ namespace SolvaLin.Droid.Class
                     }
 
                     ICollection <BluetoothDevice> pairedDevices = _bluetoothAdapter.BondedDevices;
-                    List<string> deviceList = new List<string>();
 
                     // Matches on a substring of the paired name. If several paired devices match,
                     // the last one wins. If none does, the adapter is dropped so the next call
@@ -504,8 +503,6 @@ namespace SolvaLin.Droid.Class
             double dVa = 0.0;      // This is our inc
             double dSd = 0.0;
 
-            Context _Context = context;
-
             double dFinalHeight = 0.0;
             double dFinalWidth = 0;
 
@@ -571,7 +568,7 @@ namespace SolvaLin.Droid.Class
 
             if (MyLaserCalculatedDataEvent != null)
             {
-                ((Activity)_Context).RunOnUiThread(() => {
+                ((Activity)context).RunOnUiThread(() => {
                     MyLaserCalculatedDataEvent(null, new MyLaserCalculatedDataArgs(dFinalWidth, dFinalHeight, _dFixedHd, _dBTD));
                 });
             }
