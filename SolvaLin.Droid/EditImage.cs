@@ -200,14 +200,14 @@ namespace SolvaLin.Droid
         /// </summary>
         private void Refresh_Click(object sender, EventArgs e)
         {
-            var prefs = new Paint();
-            prefs.SetARGB(255, 255, 255, 255);
-            prefs.SetStyle(Paint.Style.Stroke);    //设置填充样式
-            prefs.StrokeWidth = 1;                //设置画笔宽度
+            var paint = new Paint();
+            paint.SetARGB(255, 255, 255, 255);
+            paint.SetStyle(Paint.Style.Stroke);    //设置填充样式
+            paint.StrokeWidth = 1;                //设置画笔宽度
             
             _bmp.EraseColor(Color.White);
             
-            c.DrawBitmap(_bitmapBackup, new Rect(0, 0, _bitmapBackup.Width, _bitmapBackup.Height), new Rect(0, 0, _bmp.Width, _bmp.Height), prefs);
+            c.DrawBitmap(_bitmapBackup, new Rect(0, 0, _bitmapBackup.Width, _bitmapBackup.Height), new Rect(0, 0, _bmp.Width, _bmp.Height), paint);
             _ImageView.SetImageBitmap(_bmp);
         }
 
