@@ -273,13 +273,13 @@ namespace SolvaLin.Droid
 
             // Each row is one fifth of the panel height, for example 300 px gives 60 px per row,
             // with the header strip rows set to match.
-            int SingleWidth = view.LayoutParameters.Height / 5;
+            int SingleHeight = view.LayoutParameters.Height / 5;
 
-            BlankLeft.LayoutParameters = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.MatchParent, SingleWidth);
-            this.Condition.LayoutParameters = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.MatchParent, SingleWidth);
-            this.XRP.LayoutParameters = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.MatchParent, SingleWidth);
-            this.Material.LayoutParameters = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.MatchParent, SingleWidth);
-            Defects.LayoutParameters = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.MatchParent, SingleWidth);
+            BlankLeft.LayoutParameters = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.MatchParent, SingleHeight);
+            this.Condition.LayoutParameters = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.MatchParent, SingleHeight);
+            this.XRP.LayoutParameters = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.MatchParent, SingleHeight);
+            this.Material.LayoutParameters = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.MatchParent, SingleHeight);
+            Defects.LayoutParameters = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.MatchParent, SingleHeight);
 
             Console.WriteLine(TabMainLeft.Height);
             LinearLayout CollumContainer = new LinearLayout(this.context);
@@ -292,7 +292,7 @@ namespace SolvaLin.Droid
             int DP = SelteTia.SelteTia.pxToDp(1f, this.context);
 
             LinearLayout asstClass = new LinearLayout(this.context);
-            LinearLayout.LayoutParams AsstClassLP = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.WrapContent, SingleWidth);
+            LinearLayout.LayoutParams AsstClassLP = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.WrapContent, SingleHeight);
             // This layout params object is shared by all five cells in the column, so a change
             // here affects every cell.
             AsstClassLP.SetMargins(DP * 25, 0, 0, 0);
