@@ -239,9 +239,8 @@ namespace SolvaLin.Droid
             try
             {
 
-                string sTargetFile = NewFileName;
-                DeleteFromFTP(sTargetFile);
-                _client.Rename(sourceFile, sTargetFile);
+                DeleteFromFTP(NewFileName);
+                _client.Rename(sourceFile, NewFileName);
                 return true;
             }
 
