@@ -109,7 +109,6 @@ namespace SolvaLin.Droid.Class
                     }
 
                     ICollection <BluetoothDevice> pairedDevices = _bluetoothAdapter.BondedDevices;
-                    List<string> deviceList = new List<string>();
 
                     // Matches on a substring of the paired name. If several paired devices match,
                     // the last one wins. If none does, the adapter is dropped so the next call
@@ -141,7 +140,7 @@ namespace SolvaLin.Droid.Class
                         // The device is polled once a second for new data instead of using a
                         // blocking read.
                         _myTimer = new System.Timers.Timer();
-                        _myTimer.Elapsed += new ElapsedEventHandler(DisplayTimeEvent);
+                        _myTimer.Elapsed += new ElapsedEventHandler(PollLaserEvent);
                         _myTimer.Interval = 1000;
                         _myTimer.Start();
 
@@ -188,22 +187,22 @@ namespace SolvaLin.Droid.Class
         /// </summary>
         public static string CalcLaserOffSetPosition(PT3D ptGPS)
         {
-            double fromEastings = 0.0;
-            double fromNorthings = 0.0;
-            double fromOrthoHeight = 0.0;
+            double dHa = 0.0;
+            double dVa = 0.0;
+            double dSd = 0.0;
 
             double toOrthoHeight;
             double toEasting;
             double toNorthing;
 
-            if (!GetLazerData(ref fromEastings, ref fromNorthings, ref fromOrthoHeight))
+            if (!GetLazerData(ref dHa, ref dVa, ref dSd))
                 return "";
 
-            if (fromOrthoHeight == 0)
+            if (dSd == 0)
                 return "";
 
             // Calc Offset point
-            KMTMaths.BrgDistCalc3D(ptGPS.x, ptGPS.y, ptGPS.z, fromEastings, fromNorthings, fromOrthoHeight,
+            KMTMaths.BrgDistCalc3D(ptGPS.x, ptGPS.y, ptGPS.z, dHa, dVa, dSd,
                                    out toEasting, out toNorthing, out toOrthoHeight);
 
             PT3D ptOffSet = new PT3D(toEasting, toNorthing, toOrthoHeight);
@@ -248,7 +247,7 @@ namespace SolvaLin.Droid.Class
         /// Timer callback on a thread-pool thread. UI work is sent through RunOnUiThread on the
         /// current context.
         /// </summary>
-        public static async void DisplayTimeEvent(object source, ElapsedEventArgs e)
+        public static async void PollLaserEvent(object source, ElapsedEventArgs e)
         {
             byte[] aBuffer = new byte[256];
 
@@ -504,8 +503,6 @@ namespace SolvaLin.Droid.Class
             double dVa = 0.0;      // This is our inc
             double dSd = 0.0;
 
-            Context _Context = context;
-
             double dFinalHeight = 0.0;
             double dFinalWidth = 0;
 
@@ -571,7 +568,7 @@ namespace SolvaLin.Droid.Class
 
             if (MyLaserCalculatedDataEvent != null)
             {
-                ((Activity)_Context).RunOnUiThread(() => {
+                ((Activity)context).RunOnUiThread(() => {
                     MyLaserCalculatedDataEvent(null, new MyLaserCalculatedDataArgs(dFinalWidth, dFinalHeight, _dFixedHd, _dBTD));
                 });
             }
