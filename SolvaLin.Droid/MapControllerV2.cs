@@ -4093,7 +4093,7 @@ namespace SolvaLin.Droid
         {
             if (requestCode == 10) //Code to seperate what ever this file is doing from other returns
             {
-                // -1 is Result.Ok. The overlay screen returns the folder to zoom to, or an empty
+                // The overlay screen returns the folder to zoom to, or an empty
                 // string for none.
                 if (resultCode == Result.Ok)
                 {
